@@ -1,0 +1,8 @@
+namespace velleza.util
+{
+	using velleza.util;
+
+	class Base64
+	{
+	}
+}

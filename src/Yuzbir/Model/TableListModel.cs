@@ -1,0 +1,9 @@
+namespace Yuzbir.Model
+{
+    public class TableListModel
+    {
+        public object Table;
+        public long FilterScore;
+        public long BetScore;
+    }
+}
