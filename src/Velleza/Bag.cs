@@ -1,6 +1,6 @@
 using System;
 
-namespace velleza
+namespace Velleza
 {
 	/// <summary>
 	/// Unordered growable array: removal swaps in the last element, so indices of remaining items

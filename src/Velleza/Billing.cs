@@ -3,14 +3,13 @@ using Android.BillingClient.Api;
 using Android.Content;
 using Android.Runtime;
 using Velleza;
-using velleza;
 using Microsoft.AppCenter.Crashes;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 
-namespace velleza
+namespace Velleza
 {
     /// <summary>
     /// Preserve keeps all members when the linker trims the app, since they are reached through
@@ -91,6 +90,15 @@ namespace velleza
         public static Task<Response> ConsumePurchase(Purchase purchase)
         {
             return _MakeRequest(RequestType.Consume, purchase);
+        }
+
+        /// <summary>
+        /// Connects to the store at start-up. Results reach the game thread through
+        /// Threading.RunOnGameThread, which feeds the queue given here.
+        /// </summary>
+        public static void Initialize(Activity activity, System.Collections.Concurrent.ConcurrentQueue<Action> gameThreadQueue)
+        {
+            ConnectAsync();
         }
 
 

@@ -1224,7 +1224,7 @@ namespace Velleza
 			RenderState.RenderMode = RenderMode.None;
 			RenderState.Projection = RenderState.UserVec = null;
 
-			RenderStateStack.Clear( false );
+			RenderStateStack.Clear();
 			HasScreenCapture = false;
 			CommandCount = 0;
 
@@ -1472,7 +1472,8 @@ namespace Velleza
 		/// </summary>
 		public static void PushRenderState()
 		{
-			RenderStateCache cache = RenderStateStack.Add();
+			RenderStateCache cache = new RenderStateCache();
+			RenderStateStack.Add( cache );
 			cache.State = Graphics.RenderState;
 			cache.Scissor.set( CurrentClipRect );
 			cache.Viewport.set( CurrentViewport );

@@ -1,9 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using velleza.geom;
 
-namespace velleza
+namespace Velleza
 {
 	/// <summary>
 	/// Picture element showing a bundled or web texture, optionally cropped to a rectangle and
@@ -242,7 +241,7 @@ namespace velleza
 				// An empty string means no downloaded bytes exist for this source yet.
 				return "";
 			}
-			var md5 = new velleza.util.Crypto.MD5(cachedItem.Bytes);
+			var md5 = new Velleza.util.Crypto.MD5(cachedItem.Bytes);
 			string hash = md5.getMD5();
 			return hash;
 		}
@@ -367,11 +366,11 @@ namespace velleza
 		}
 	}
 
-	public class BackgroundImageBehaviour : behaviour.Behaviour
+	public class BackgroundImageBehaviour : Behaviour
 	{
 		private Image img;
 
-		public override bool update(float time)
+		public override bool Update(float time)
 		{
 			// A fully opaque loaded image covers the stage, so clearing the background each frame
 			// is skipped.
@@ -382,10 +381,10 @@ namespace velleza
 			return true;
 		}
 
-		public override void init()
+		public override void Init()
 		{
-			base.init();
-			img = parent as Image;
+			base.Init();
+			img = Parent as Image;
 		}
 	}
 }

@@ -1,7 +1,6 @@
 using System;
-using velleza.geom;
 
-namespace velleza
+namespace Velleza
 {
 	/// <summary>
 	/// Nine-slice image: corners keep their size while the middle row and column stretch to Width
@@ -94,8 +93,8 @@ namespace velleza
 					Texture2D t = parts[index];
 					if (t != null)
 					{
-						w = (iy == 1) ? gw : t.drawWidth;
-						h = (ix == 1) ? gh : t.drawHeight;
+						w = (iy == 1) ? gw : (int)t.drawWidth;
+						h = (ix == 1) ? gh : (int)t.drawHeight;
 						_quads[_quadCount].SetTexture(t);
 						_quads[_quadCount].SetSize((int)dx, (int)dy, (int)w, (int)h);
 						_quadCount++;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace velleza
+namespace Velleza
 {
 	/// <summary>
 	/// Forwards touch events to registered listeners and keeps the last pointer position.

@@ -1,7 +1,7 @@
-using velleza;
+using Velleza;
 using System;
 
-namespace velleza
+namespace Velleza
 {
     /// <summary>
     /// shared cache for arrays of quads.

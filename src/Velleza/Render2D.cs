@@ -1,7 +1,6 @@
 using System;
-using velleza.geom;
 
-namespace velleza
+namespace Velleza
 {
     /// <summary>
     /// Static 2D batcher over GLES 2.0. Geometry accumulates in client buffers until a state change
@@ -388,6 +387,11 @@ namespace velleza
             CurrentMatrix = matrix;
         }
 
+        public static void setModelMatrix(Matrix2D matrix)
+        {
+            setModelMatrix(matrix, false);
+        }
+
         public static Matrix2D getModelMatrix()
         {
             return CurrentMatrix;
@@ -652,6 +656,11 @@ namespace velleza
             }
         }
 
+        public static void beginQuad(Texture texture, uint color)
+        {
+            beginQuad(texture, color, 1);
+        }
+
         private static void SwitchToQuadMode()
         {
             if (!BatchingQuads)
@@ -741,6 +750,15 @@ namespace velleza
             VertexBuffer.Quad(VertexCount, CurrentMatrix, ref CurrentColor, x, y, width, height, u1, v1, u2, v2, u3, v3, u4, v4);
             VertexCount += 4;
             IndexCount += 6;
+        }
+
+        /// <summary>
+        /// UV rectangle from (u1, v1) at the top-left to (u2, v2) at the bottom-right; Screenshot
+        /// passes v1 = 1 and v2 = 0 to show its bottom-up capture upright.
+        /// </summary>
+        public static void drawTexture(float x, float y, float width, float height, float u1, float v1, float u2, float v2 = 0)
+        {
+            drawTexture(x, y, width, height, u1, v1, u2, v1, u2, v2, u1, v2);
         }
 
         public static void drawTexture2D(Texture2D texture, float x, float y)
@@ -833,6 +851,11 @@ namespace velleza
 
                 drawTexture(x, y, width, height, 0, 0, 0.5f, 0, 0.5f, 0.5f, 0, 0.5f);
             }
+        }
+
+        public static void fillRect(float x, float y, float width, float height, uint color)
+        {
+            fillRect(x, y, width, height, color, 1);
         }
 
         public static void fillRoundRect(float x, float y, float width, float height, uint color, float alpha, float radius)

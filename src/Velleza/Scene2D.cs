@@ -1,7 +1,6 @@
 using System;
-using velleza.geom;
 
-namespace velleza
+namespace Velleza
 {
     public class SceneTransition
     {

@@ -1,6 +1,6 @@
 using System;
 
-namespace velleza
+namespace Velleza
 {
 
     class ScrollTextView : ScrollView

@@ -1,7 +1,6 @@
-using velleza;
-using velleza.geom;
+using Velleza;
 
-namespace velleza
+namespace Velleza
 {
     /// <summary>
     /// Thin wrapper over a parsed TrueType font; every call goes through the same font info created
@@ -10,6 +9,16 @@ namespace velleza
     public class StbFont
     {
         private StbTrueType.Stbtt_fontinfo font;
+
+        /// <summary>
+        /// Multiplies the space width (TruetypeFont.registerTTF).
+        /// </summary>
+        public float SpaceScale { get; set; }
+
+        /// <summary>
+        /// Atlas the glyphs are drawn into; null until the first glyph picks the shared one.
+        /// </summary>
+        public DynamicTextureAtlas TargetAtlas { get; set; }
 
         public float GetScaleForPixelHeight(float size)
         {

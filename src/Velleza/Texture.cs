@@ -180,6 +180,25 @@ namespace Velleza
 				callback(this);
 		}
 
+		public void load(byte[] bytes, Action<Texture> callback)
+		{
+			Load(bytes, callback);
+		}
+
+		/// <summary>
+		/// Sends pending pixels (Sync), binds to the texture unit and sets filters and wrapping.
+		/// </summary>
+		public void bind(int unit, int minFilter, int magFilter, int wrapS, int wrapT)
+		{
+			Sync();
+			GL.ActiveTexture(TextureUnit.Texture0 + unit);
+			GL.BindTexture(TextureTarget.Texture2D, Handle);
+			GL.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureMinFilter, minFilter);
+			GL.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureMagFilter, magFilter);
+			GL.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureWrapS, wrapS);
+			GL.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureWrapT, wrapT);
+		}
+
         public void CreateFrameBuffer(int width, int height, bool hasDepthAndStencil = false)
         {
             // Frees any previous GL objects, so the call can also resize an existing target.

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
-using velleza.geom;
 
-namespace velleza
+namespace Velleza
 {
 	/// <summary>
 	/// Packs many small textures into fixed-size cells of one frame-buffer sheet, shared by key

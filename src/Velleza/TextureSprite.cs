@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace velleza
+namespace Velleza
 {
 	public class TextureSprite : Sprite2D
 	{

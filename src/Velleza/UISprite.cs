@@ -1,7 +1,6 @@
 using System;
-using velleza.layout;
 
-namespace velleza
+namespace Velleza
 {
 	/// <summary>
 	/// Layout sprite with margins, min/max size, snapping to the parent's edges, stretching to the

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using velleza.geom;
-using velleza.layout;
 
-namespace velleza
+namespace Velleza
 {
 	/// <summary>
 	/// Root sprite that scales the design size to fit the screen, routes pointer events, counts

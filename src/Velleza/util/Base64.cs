@@ -1,6 +1,6 @@
-namespace velleza.util
+namespace Velleza.util
 {
-	using velleza.util;
+	using Velleza.util;
 
 	class Base64
 	{

@@ -1,4 +1,4 @@
-namespace velleza.util
+namespace Velleza.util
 {
 	using System;
 	using System.Collections.Generic;

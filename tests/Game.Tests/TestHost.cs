@@ -1,0 +1,61 @@
+using Android.App;
+using Android.Opengl;
+using Android.Views;
+using Velleza;
+
+/// <summary>
+/// Plays the host for tests: one GameActivity with its GL window, created once and reused.
+/// </summary>
+public static class TestHost
+{
+    static GameActivity activity;
+    static GLSurfaceView view;
+
+    /// <summary>
+    /// Creates the activity once (OnCreate, OnResume), then runs one frame, which makes the GL
+    /// context current on the calling thread.
+    /// </summary>
+    public static GameActivity Start()
+    {
+        if (activity == null)
+        {
+            activity = new GameActivity();
+            activity.PerformCreate(null);
+            activity.PerformResume();
+            view = (GLSurfaceView)activity.ContentView;
+        }
+        Frames(1);
+        return activity;
+    }
+
+    /// <summary>
+    /// Runs n frames as the host loop does: the UI queue, then one step of the GL view.
+    /// </summary>
+    public static void Frames(int n)
+    {
+        for (int i = 0; i < n; i++)
+        {
+            Activity.RunUiQueue();
+            view.Step();
+        }
+    }
+
+    /// <summary>
+    /// RGBA of the last frame at (x, y), top-left origin, as 0xRRGGBBAA.
+    /// </summary>
+    public static uint Pixel(int x, int y)
+    {
+        return view.ReadPixel(x, y);
+    }
+
+    /// <summary>
+    /// Delivers a touch (0 down, 1 move, 2 up) through the GL view, then runs one frame, in which
+    /// the game thread hands it to Velleza.Input.
+    /// </summary>
+    public static void Touch(int type, float x, float y)
+    {
+        var action = type == 0 ? MotionEventActions.Down : type == 1 ? MotionEventActions.Move : MotionEventActions.Up;
+        view.DispatchTouchEvent(new MotionEvent(action, x, y));
+        Frames(1);
+    }
+}
