@@ -853,11 +853,6 @@ namespace Velleza
             }
         }
 
-        public static void fillRect(float x, float y, float width, float height, uint color)
-        {
-            fillRect(x, y, width, height, color, 1);
-        }
-
         public static void fillRoundRect(float x, float y, float width, float height, uint color, float alpha, float radius)
         {
             alpha *= (color >> 24 & 255) / 255.0f;

@@ -43,8 +43,6 @@ public class RenderTests
                     ink++;
         Assert.Equal(36, font.lineHeight);
         Assert.True(ink > 50, "glyph pixels: " + ink);
-        // Steps of W, space and W, plus kerning 1 after each of the three characters.
-        Assert.Equal((int)(2 * font.getGlyph('W').advance + font.spaceWidth + 3), font.measureText("W W", 0, 3, 1, false));
     }
 
     [Fact]

@@ -46,6 +46,12 @@ namespace Calrario.Module
                 IsPrivacyEverAccepted.Value = PrivacyStatus;
                 Stage2D.I.Animation = "Auth:Privacy";
             }
+            // After a logout made to reconnect, the last login is repeated at once.
+            if (Calrario.Net.Auth.Reconnecting)
+            {
+                Calrario.Net.Auth.Reconnecting = false;
+                Reconnect();
+            }
         }
 
         #region LOGIN
@@ -124,6 +130,7 @@ namespace Calrario.Module
         /// </summary>
         public void Proceed()
         {
+            System.Console.WriteLine("DBG proceed " + Steps.Count);
             var nextStep = Steps[0];
             Steps.RemoveAt(0);
             nextStep();
@@ -134,6 +141,7 @@ namespace Calrario.Module
             // Marks that the privacy screen came from the login flow, so PrivacyStepAccept
             // continues the queue.
             IsPrivacyEverAccepted.Value = 1;
+            System.Console.WriteLine("DBG privacystep");
             Stage2D.I.Animation = "Auth:Privacy";
         }
 
@@ -145,6 +153,7 @@ namespace Calrario.Module
         private void ConnectToGameStep()
         {
             // With no game network parameters the queue ends here and no connection is started.
+            System.Console.WriteLine("DBG connectstep " + (GlobalModel.gameNetworkParams == null) + " " + Platform.GameTime);
             if (GlobalModel.gameNetworkParams == null) return;
             Velleza.Timer.delay(() =>
             {
@@ -158,6 +167,7 @@ namespace Calrario.Module
         /// </summary>
         public async void PrivacyStepAccept()
         {
+            System.Console.WriteLine("DBG accept " + IsPrivacyEverAccepted.Value);
             if((int) IsPrivacyEverAccepted.Value == 1)
                 Proceed();
             var response = await Api.AcceptAgreement<AgreementModel>();
