@@ -2,11 +2,19 @@
 // Settings.Secure, the WifiManager's connection info and the linker's Preserve attribute. The
 // values are fixed plain ones, as a device that shares nothing would give.
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using Android.Content;
 
 namespace Android.OS
 {
-    public class Bundle { }
+    public class Bundle
+    {
+        readonly Dictionary<string, object> values = new Dictionary<string, object>();
+        public void PutString(string key, string value) { values[key] = value; }
+        public void PutDouble(string key, double value) { values[key] = value; }
+        public override string ToString() { return "Bundle[{" + string.Join(", ", values.Select(v => v.Key + "=" + v.Value)) + "}]"; }
+    }
 
     public static class Build
     {

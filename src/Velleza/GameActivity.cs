@@ -83,8 +83,8 @@ namespace Velleza
             }
 
             /// <summary>
-            /// One frame: clock, queued work from other threads, timers, the stage's update, the
-            /// pre-render queue (Graphics.BeginFrame runs it), then the stage is drawn.
+            /// One frame: clock, queued work from other threads, timers, the stage's update, the FPS
+            /// counter, the pre-render queue (Graphics.BeginFrame runs it), then the stage is drawn.
             /// </summary>
             public void OnDrawFrame()
             {
@@ -92,6 +92,7 @@ namespace Velleza
                 Threading.Update();
                 Timer.Update();
                 Stage2D.I?.OnUpdate();
+                Calrario.FPSCounter.Update();
                 Graphics.BeginFrame();
                 Stage2D.I?.Render();
             }

@@ -81,8 +81,10 @@ public class CalrarioTests : IDisposable
         CalrarioController.Setup(_controller, new TableModel());
         _root = XmlLoader.loadFromAsset<UISprite>(Path.Combine(AppContext.BaseDirectory, "Data", "calrario.xml"));
         Stage2D.I.AddChild(_root);
-        // Nothing is accepted on this device yet, so AuthModule2.Init shows the privacy panel.
+        // Nothing is accepted on this device yet, so AuthModule2.Init shows the privacy panel (the
+        // animation's frame runs before the marker is hidden again).
         Until(() => Played("Auth:Privacy"));
+        TestHost.Frames(1);
         _root.GetChildByNameRecursive("Auth:Privacy").Visible = false;
         return _root.GetChildByNameRecursive<AuthModule2>("Auth");
     }
@@ -123,7 +125,7 @@ public class CalrarioTests : IDisposable
         Until(() => _controller.Calls.Contains("refreshLobbyList"));
         Assert.Equal(new[] { "refreshPlayer:login", "LoginSuccess", "refreshLobbyList" }, _controller.Calls);
         Assert.Equal(3, GlobalModel.lobbyList.Count);
-        Assert.Equal(1, auth.PrivacyStatus);
+        Until(() => auth.PrivacyStatus == 1);
 
         GameNetwork.sendJoinLobby("1");
         Until(() => _controller.Calls.Contains("refreshTableList"));

@@ -130,7 +130,6 @@ namespace Calrario.Module
         /// </summary>
         public void Proceed()
         {
-            System.Console.WriteLine("DBG proceed " + Steps.Count);
             var nextStep = Steps[0];
             Steps.RemoveAt(0);
             nextStep();
@@ -141,7 +140,6 @@ namespace Calrario.Module
             // Marks that the privacy screen came from the login flow, so PrivacyStepAccept
             // continues the queue.
             IsPrivacyEverAccepted.Value = 1;
-            System.Console.WriteLine("DBG privacystep");
             Stage2D.I.Animation = "Auth:Privacy";
         }
 
@@ -153,7 +151,6 @@ namespace Calrario.Module
         private void ConnectToGameStep()
         {
             // With no game network parameters the queue ends here and no connection is started.
-            System.Console.WriteLine("DBG connectstep " + (GlobalModel.gameNetworkParams == null) + " " + Platform.GameTime);
             if (GlobalModel.gameNetworkParams == null) return;
             Velleza.Timer.delay(() =>
             {
@@ -167,7 +164,6 @@ namespace Calrario.Module
         /// </summary>
         public async void PrivacyStepAccept()
         {
-            System.Console.WriteLine("DBG accept " + IsPrivacyEverAccepted.Value);
             if((int) IsPrivacyEverAccepted.Value == 1)
                 Proceed();
             var response = await Api.AcceptAgreement<AgreementModel>();

@@ -57,8 +57,8 @@ namespace Calrario.Net
         }
 
         /// <summary>
-        /// The player's messages of a type ("sm": from the game's staff) after lastId, sending text
-        /// when there is one; the answer carries the unread count.
+        /// Asks for the player's messages of a type ("sm": from the game's staff); the answer
+        /// carries the unread count.
         /// </summary>
         public static Task<T> Message<T>(int playerId, string type, string text, long lastId)
         {

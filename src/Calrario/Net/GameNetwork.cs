@@ -40,7 +40,6 @@ namespace Calrario.Net
         /// </summary>
         public static void start()
         {
-            Console.WriteLine("DBG start " + Json.stringify(GlobalModel.gameNetworkParams));
             I?.kill();
             var p = GlobalModel.gameNetworkParams;
             if (p == null)
@@ -69,7 +68,7 @@ namespace Calrario.Net
                         Threading.RunOnGameThread(() => Receive(message));
                     }
                 }
-                catch (Exception e) { Console.WriteLine("DBG " + e); }
+                catch (Exception) { }
                 // The end of the connection queues behind the messages.
                 Threading.RunOnGameThread(() => Receive(null));
             }) { IsBackground = true }.Start();
@@ -123,7 +122,6 @@ namespace Calrario.Net
 
         private void Receive(Dynamic message)
         {
-            Console.WriteLine("DBG recv " + Json.stringify(message));
             _inbox.Enqueue(message);
             Pump();
         }
