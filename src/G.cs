@@ -154,7 +154,7 @@ public static class G
         // were not passed.
         if (loc != null)
         {
-            args = loc.Split("/",0);
+            args = loc.Split("/", StringSplitOptions.None);
         }
 
         // "current" stands for the lobby the player is already in.

@@ -363,21 +363,19 @@ namespace Velleza
 
 		/// <summary>
 		/// The deepest visible Interactive sprite whose natural-size box holds the screen point:
-		/// children are tried top-most first and only where InteractiveChildren is set.
+		/// children are tried top-most first. InteractiveChildren only decides whether a sprite
+		/// gets its children's pointer events as they bubble up (Stage2D).
 		/// </summary>
 		public Sprite2D HitTest(float x, float y)
 		{
 			if (!Visible)
 				return null;
 
-			if (InteractiveChildren)
+			for (Sprite2D c = _lastChild; c != null; c = c._prev)
 			{
-				for (Sprite2D c = _lastChild; c != null; c = c._prev)
-				{
-					Sprite2D hit = c.HitTest(x, y);
-					if (hit != null)
-						return hit;
-				}
+				Sprite2D hit = c.HitTest(x, y);
+				if (hit != null)
+					return hit;
 			}
 
 			if (Interactive)

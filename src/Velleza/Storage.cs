@@ -45,6 +45,11 @@ namespace Velleza
 			InternalSave(id, s);
 		}
 
+		public static void Save<T>(string id, T value)
+		{
+			Save(id, (object)value);
+		}
+
 		static ISharedPreferences Preferences => GameActivity.I.GetSharedPreferences(SHARED_KEY, Android.Content.FileCreationMode.Private);
 
 		static string InternalLoad(string id)

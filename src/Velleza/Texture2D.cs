@@ -169,7 +169,9 @@ namespace Velleza
 				if (!t.Valid)
 					t.Load("img/" + id + ".jpg");
 				result = fromTexture(t);
-				map[id] = result;
+				// Missing art is not kept, so GarbageCollect only meets real textures.
+				if (result != null)
+					map[id] = result;
 			}
 			if (result == null)
 			{

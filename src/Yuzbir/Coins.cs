@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Velleza;
-using Velleza.Tween;
 using Calrario;
 using Calrario.Model;
 

@@ -278,7 +278,7 @@ namespace Yuzbir
 				}
 			}
 
-			var shuffled = fitToBoard(pairList, new List<List<int>>(), otherList, 16);
+			var shuffled = fitToBoard(pairList, new List<List<int>>(), otherList, Table.StoneLayer.StonesPerRow);
 
 			return new Result()
 			{
@@ -659,7 +659,7 @@ namespace Yuzbir
 				}
 			}
 
-			var shuffled = fitToBoard(ordered, splitted, others, 16);
+			var shuffled = fitToBoard(ordered, splitted, others, Table.StoneLayer.StonesPerRow);
 
 			// If the rack cannot hold everything, the smallest partial group is broken up and its
 			// stones are moved to the loose leftovers. When no partial groups are left, null is
@@ -688,7 +688,7 @@ namespace Yuzbir
 				}
 
 
-				shuffled = fitToBoard(ordered, splitted, others, 16);
+				shuffled = fitToBoard(ordered, splitted, others, Table.StoneLayer.StonesPerRow);
 			}
 
 			result.OrderedHand = shuffled;

@@ -2,7 +2,8 @@ using System;
 using System.Collections.Generic;
 using Velleza;
 using Calrario.Model;
-using Calrario.Notification;
+using static Calrario.Notification;
+using Calrario;
 using Calrario.Net;
 using Yuzbir.Dialogs;
 using Yuzbir.Model;
@@ -391,6 +392,51 @@ namespace Yuzbir
         #endregion
 
         #region PAYLASH
+
+        /// <summary>
+        /// A table-play message came: the model holds the hand after it and its act (k, seat,
+        /// stone, stones), which the relays below play on the table. What follows another player's
+        /// discard is held back (GameNetwork.DelayFrameCount) so each turn can be watched, and
+        /// what follows the end of a hand longer.
+        /// </summary>
+        public override void refreshTableState()
+        {
+            var model = GlobalModel.tableModel as YuzbirTableModel;
+            int seat = model.Act.ToInt("seat"), left = (seat + 3) % 4;
+            bool me = seat == model.MySeat;
+            switch (model.Act.ToString("k"))
+            {
+                case "deal": ResetAfterFinish(); break;
+                case "turn":
+                    if (me) TableScene.roundCount++;
+                    SetStoneUsefulColor();
+                    (Scene2D.currentScene as TableScene)?.RefreshSeats();
+                    break;
+                case "draw": if (me) PickFromBoard(model.Act.ToInt("stone")); else PickFromBoardAndThrow(seat); break;
+                case "take":
+                    if (me) PickFromPlayer(left);
+                    else if (left == model.MySeat) CollectThrowedStone();
+                    else PickFromPlayerAndThrow(seat);
+                    break;
+                case "takeback": if (me) GiveBacktoPlayer(left); else CollectBackFromPlayer(seat); break;
+                case "discard": ThrowStone(seat); break;
+                case "open":
+                case "useful":
+                    if (me)
+                    {
+                        GatherOpenedPlaygroundPers();
+                        CheckIfIsThereAnyStoneLeftInIstaka();
+                    }
+                    else
+                        OpenStonesToPlayGround(model.ActStones, seat);
+                    if (model.ActStones.Count > 2 && model.ActStones[2] == -1)
+                        RefreshTwinInfo(seat);
+                    break;
+                case "finish": (Scene2D.currentScene as TableScene)?.ShowScores(); break;
+            }
+            if (model.Act.ToString("k") == "finish" || model.Act.ToString("k") == "discard" && !me)
+                GameNetwork.I.DelayFrameCount = model.Act.ToString("k") == "finish" ? 120 : 30;
+        }
 
         public void CollectBackFromPlayer(int seat)
         {

@@ -86,6 +86,7 @@ class Session
             case "playNow": PlayNow(m["params"].AsObject()); break;
             case "relation": Relate(Num(m["op"]), Num(m["target"])); break;
             case "props": _me.Loc = (string)m["props"]?["loc"] ?? _me.Loc; break;
+            default: _me.Table?.Move(_me, type, m); break;
         }
     }
 
@@ -109,6 +110,7 @@ class Session
         Send(new JsonObject { ["t"] = "lobbies", ["list"] = new JsonArray(World.Lobbies.Select(l => (JsonNode)l.Json()).ToArray()) });
         Send(new JsonObject { ["t"] = "bonus", ["id"] = "daily", ["info"] = new JsonObject { ["money"] = 500, ["remaining"] = 0 } });
         Send(new JsonObject { ["t"] = "custom", ["type"] = "custom", ["message"] = new JsonObject { ["Title"] = "Welcome", ["Text"] = "Tables are open." } });
+        LobbyEvents.LoggedIn(_me);
     }
 
     /// <summary>

@@ -66,7 +66,7 @@ class Lobby
     }
 }
 
-class Table
+partial class Table
 {
     public int Id;
     public Lobby Lobby;
@@ -114,6 +114,7 @@ static class World
             t.Seats[0] = Players[1];
             t.Seats[2] = Players[2];
         }
+        LobbyEvents.Seed();
     }
 
     static void AddLobby(string id, string name, long minBet, long maxBet, string betFilter, long minMoney, int minXP)
@@ -184,6 +185,7 @@ static class World
         var bot = t.Seats.FirstOrDefault(o => o != null && o.Bot);
         if (bot != null)
             p.Send(new JsonObject { ["t"] = "gift", ["gift"] = new JsonObject { ["id"] = 1, ["receiver"] = p.Id, ["sender"] = new JsonObject { ["id"] = bot.Id, ["name"] = bot.Name } } });
+        t.Start();
     }
 
     /// <summary>
@@ -197,6 +199,7 @@ static class World
         int seat = Array.IndexOf(t.Seats, p);
         t.Send(new JsonObject { ["t"] = "standup", ["seat"] = seat, ["player"] = p.Id, ["reason"] = reason, ["data"] = p.Json() });
         t.Seats[seat] = null;
+        t.Play();
         p.Table = null;
         if (t.Seats.All(o => o == null))
             t.Lobby.Tables.Remove(t);

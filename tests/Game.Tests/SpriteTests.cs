@@ -59,7 +59,7 @@ public class SpriteTests
     }
 
     [Fact]
-    public void HitTestTakesTopVisibleChildOnlyWhereChildrenAreInteractive()
+    public void HitTestTakesTopVisibleInteractiveSprite()
     {
         var (group, fill) = Tree();
         var top = new Fill { Pivot = "0,0", Width = 50, Height = 50 };
@@ -69,7 +69,7 @@ public class SpriteTests
         Assert.Same(top, Stage2D.I.HitTest(p.x, p.y));
         top.Visible = false;
         Assert.Same(fill, Stage2D.I.HitTest(p.x, p.y));
-        group.InteractiveChildren = false;
+        fill.Interactive = false;
         Assert.Same(group, Stage2D.I.HitTest(p.x, p.y));
         group.RemoveSelf();
     }

@@ -120,6 +120,19 @@ namespace Calrario.Net
             I?.Send(new Dynamic { ["t"] = "playNow", ["params"] = filters });
         }
 
+        /// <summary>
+        /// The player's moves at the table, on their turn: draw from the centre pile, take the
+        /// left neighbour's discard or give it back, discard, open melds (lists of tile codes), add
+        /// a stone to the opened meld of that index (stones: the meld after it), finish.
+        /// </summary>
+        public static void sendDraw() { I?.Send(new Dynamic { ["t"] = "draw" }); }
+        public static void sendTake() { I?.Send(new Dynamic { ["t"] = "take" }); }
+        public static void sendTakeBack() { I?.Send(new Dynamic { ["t"] = "takeback" }); }
+        public static void sendDiscard(int stone) { I?.Send(new Dynamic { ["t"] = "discard", ["stone"] = stone }); }
+        public static void sendOpen(List<List<int>> melds) { I?.Send(new Dynamic { ["t"] = "open", ["melds"] = melds }); }
+        public static void sendUseful(int stone, int meld, List<int> stones) { I?.Send(new Dynamic { ["t"] = "useful", ["stone"] = stone, ["meld"] = meld, ["stones"] = stones }); }
+        public static void sendFinish(int stone, List<List<int>> melds) { I?.Send(new Dynamic { ["t"] = "finish", ["stone"] = stone, ["melds"] = melds }); }
+
         private void Receive(Dynamic message)
         {
             _inbox.Enqueue(message);
@@ -234,6 +247,25 @@ namespace Calrario.Net
                     break;
                 case "error":
                     c.onError(m.ToInt("code"), m.ToString("message"));
+                    break;
+                // Table play: the table record holds the hand after the act; the controller plays it.
+                case "deal":
+                case "turn":
+                case "draw":
+                case "take":
+                case "takeback":
+                case "discard":
+                case "open":
+                case "useful":
+                case "finish":
+                    GlobalModel.tableModel.Update(m.ToDynamic("table"));
+                    c.refreshTableState();
+                    break;
+                case "chat":
+                    c.refreshChat(m.ToDynamic("chat"));
+                    break;
+                case "tablegift":
+                    c.ReceiveGiftToTable(m.ToDynamic("gift"));
                     break;
             }
         }

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Velleza;
-using Yuzbir.GUI;
 using Yuzbir.Model;
 
 namespace Yuzbir.Table

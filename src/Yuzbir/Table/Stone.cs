@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Calrario.GUI;
 using Calrario.Model;
 using Velleza;
 
@@ -28,6 +27,8 @@ namespace Yuzbir.Table
     public bool Turned { get; internal set; }
 
     private Image _usefulTexture;
+    private readonly Label _face = new Label { Face = "DejaVu", Size = 60, X = WIDTH / 2, Y = HEIGHT / 2 - 10, Interactive = false };
+    private static readonly uint[] Colours = { 0xFFE0A000, 0xFF1565C0, 0xFF212121, 0xFFC62828, 0xFF2E7D32 };
     public bool Dragging, ForceUI;
 
     public bool DoubleClickable => !Dragging && !Moving;
@@ -55,6 +56,8 @@ namespace Yuzbir.Table
     public Stone()
     {
       _model = GlobalModel.tableModel as YuzbirTableModel;
+      // Without the tile art the face is plain: Draw fills the tile and this label shows the number.
+      AddChild(_face);
 
       if (_usefulTexture == null)
       {
@@ -153,6 +156,7 @@ namespace Yuzbir.Table
           // through the model's stone id lookup.
           int id = Turned ? 53 : (value != 53 ? _model.GetStoneId(value) : 53);
           Src = $"s{id}";
+          ShowFace();
         }
       }
     }
@@ -178,6 +182,28 @@ namespace Yuzbir.Table
       Turned = !Turned;
       int id = No != 53 ? _model.GetStoneId(No) : 53;
       Src = Turned ? "s53" : $"s{id}";
+      ShowFace();
+    }
+
+    /// <summary>
+    /// The plain face: the number in its colour, J for the joker, nothing on a turned stone.
+    /// </summary>
+    private void ShowFace()
+    {
+      bool back = Turned || _no < 0 || _no > 52;
+      _face.Text = back ? "" : _no == 52 ? "J" : (_no % 13 + 1).ToString();
+      _face.Color = Colours[back ? 0 : _no / 13];
+    }
+
+    public override void Draw()
+    {
+      // Missing tile art draws a plain tile: light, green when marked useful, dark when turned.
+      if (Texture == null)
+      {
+        Render2D.setBlendMode(BlendMode);
+        Render2D.fillRect(0, 0, WIDTH, HEIGHT, Turned || _no == 53 ? 0xFF5D4037 : _usefulTexture.Alpha > 0 ? 0xFFC8E6C9 : 0xFFF4EBD0, 1);
+      }
+      base.Draw();
     }
 
     public void MoveTo(float x, float y, int delay = 0, int decreaseArriveTime = 0)

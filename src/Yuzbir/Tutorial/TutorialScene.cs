@@ -1,8 +1,6 @@
 using System.Runtime;
-using Android.Animation;
 using Android.Content;
 using Android.OS;
-using Android.Util;
 using Velleza;
 using Calrario.Model;
 using Microsoft.AppCenter.Crashes;
@@ -114,8 +112,8 @@ namespace Yuzbir.Tutorial {
                     this._tutorialStateManager.Add("Tutorial:Step:5");
                 break;
 
-                // The zoom-out and seat turn states are queued before the step state, so they play
-                // first in the queue.
+                // The zoom-out state is queued before the step state and the seat turns after it,
+                // so they play in that order.
                 case TutorialSteps.PickFromBoard2:
                     this._tutorialStateManager.Add("Playground:ZoomedOut");
                     this._tutorialStateManager.Add("Tutorial:Step:6");

@@ -1,7 +1,6 @@
 using Android.Content;
 using Android.Graphics;
 using Velleza;
-using Java.Net;
 using OpenTK.Input;
 using Yuzbir.Model;
 using Stage2D = Velleza.Stage2D;

@@ -1,4 +1,3 @@
-using Android.Util;
 using Android.Views;
 using Velleza;
 using Yuzbir.Model;

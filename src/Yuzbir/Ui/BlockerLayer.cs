@@ -202,8 +202,8 @@ namespace Yuzbir.Ui {
                 AddChild(emptyRegions[i]);
             }
 
-            // Sits over the hole with its own input, so a touch inside the hole is taken by this
-            // named image.
+            // Marks the hole without input of its own, so a touch inside the hole reaches what
+            // lies below.
             var emptyImage = new Image9
             {
                 Src = EmptySrc,
@@ -215,7 +215,7 @@ namespace Yuzbir.Ui {
                 X = x,
                 Y = y,
                 Name = name,
-                Interactive = true
+                Interactive = false
             };
             AddChild(emptyImage);
         }

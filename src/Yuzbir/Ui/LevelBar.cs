@@ -1,6 +1,4 @@
 using Android.Graphics;
-using Android.Text;
-using Android.Text.Style;
 using Velleza;
 using Calrario.Model;
 using Yuzbir.Model;

@@ -1,0 +1,344 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Calrario;
+using Calrario.Model;
+using Calrario.Module;
+using Calrario.Net;
+using Velleza;
+using Xunit;
+using Yuzbir;
+using Yuzbir.Dialogs;
+using Yuzbir.Ui;
+
+/// <summary>
+/// The game from its start through login, the lobby and its dialogs, against the server stand-in
+/// (stubs/Server) on free ports.
+/// </summary>
+public class LobbyTests : IDisposable
+{
+    Process _server;
+    int _api, _game;
+
+    static YuzbirController Controller => (YuzbirController)CalrarioController.instance;
+
+    static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    /// <summary>
+    /// Runs frames until the condition holds (5 s at most).
+    /// </summary>
+    static void Until(Func<bool> condition)
+    {
+        for (var clock = Stopwatch.StartNew(); !condition() && clock.ElapsedMilliseconds < 5000; Thread.Sleep(5))
+            TestHost.Frames(1);
+        Assert.True(condition());
+    }
+
+    static List<T> All<T>(Sprite2D root) where T : Sprite2D
+    {
+        var found = new List<T>();
+        for (var c = root.FirstChild; c != null; c = c.Next)
+        {
+            if (c is T t)
+                found.Add(t);
+            found.AddRange(All<T>(c));
+        }
+        return found;
+    }
+
+    void StartServer()
+    {
+        var start = new ProcessStartInfo("dotnet") { ArgumentList = { Path.Combine(AppContext.BaseDirectory, "Server.dll"), "--api", _api.ToString(), "--game", _game.ToString() } };
+        _server = Process.Start(start);
+        Until(() => { try { new TcpClient("127.0.0.1", _game).Close(); return true; } catch (SocketException) { return false; } });
+    }
+
+    /// <summary>
+    /// Starts the game as the activity does, with nothing kept from earlier runs.
+    /// </summary>
+    void StartGame()
+    {
+        SynchronizationContext.SetSynchronizationContext(null);
+        TestHost.Start();
+        foreach (var key in new[] { TableFilter.TABLEFILTERPARAMKEY, "5" + YuzbirSettings.PlaynowParamsKey, "__lastTablePercent__", "__lastTableFlags__" })
+            Storage.Delete(key);
+        Storage.Save("__privacyStatus__", 1);
+        TableFilter.FinalFlags = new FilterFlags();
+        TableFilter.FinalBetInterval = new BetInterval();
+        new YuzbirGame().Start();
+    }
+
+    /// <summary>
+    /// Logs in as a guest on the login scene, accepts the privacy step and waits for the lobby.
+    /// </summary>
+    LobbyScene Login()
+    {
+        _api = FreePort();
+        _game = FreePort();
+        Environment.SetEnvironmentVariable("GAME_API_URL", $"http://127.0.0.1:{_api}/");
+        TestHost.Start();
+        StartServer();
+        StartGame();
+        Assert.IsType<LoginScene>(Scene2D.currentScene);
+        var auth = Scene2D.currentScene.GetChild<AuthModule2>();
+        auth.GuestLogin();
+        Until(() => auth.GetChildByNameRecursive("Privacy").Visible);
+        auth.PrivacyStepAccept();
+        Until(() => Scene2D.currentScene is LobbyScene);
+        // The server's welcome (an information panel over everything) is closed first.
+        Until(() => Stage2D.I.GetChild<NotificationModule>() != null);
+        Stage2D.I.GetChild<NotificationModule>().RemoveSelf();
+        return (LobbyScene)Scene2D.currentScene;
+    }
+
+    static LobbyScene Join(LobbyScene lobby, string id)
+    {
+        GameNetwork.sendJoinLobby(id);
+        Until(() => lobby.Lobby.Value.ToString("id") == id);
+        return lobby;
+    }
+
+    static void Click(float x, float y)
+    {
+        TestHost.Touch(0, x, y);
+        TestHost.Touch(2, x, y);
+    }
+
+    public void Dispose()
+    {
+        if (_server != null && !_server.HasExited)
+            _server.Kill();
+        GameNetwork.I?.kill();
+        Thread.Sleep(50);
+        TestHost.Frames(2);
+        Stage2D.I.RemoveAllChildren();
+        Scene2D.currentScene = null;
+    }
+
+    [Fact]
+    public void GameStartsAtLoginAndAGuestReachesTheLobbyAndItsTables()
+    {
+        var lobby = Login();
+        Assert.Equal(3, ((List<object>)lobby.LobbyList.Value).Count);
+        Assert.Equal(10000, GlobalModel.myMoney);
+        Join(lobby, "1");
+        Assert.Equal(2, ((List<object>)lobby.TableList.Value).Count);
+        TestHost.Frames(2);
+        Assert.Equal(0x1F2630FFu, TestHost.Pixel(5, 450));
+
+        // The Masters lobby needs experience: the server's answer is a notification.
+        GameNetwork.sendJoinLobby("3");
+        Until(() => All<NotificationModule>(lobby).Any(n => n.Info.Value.ToInt("Type") == 9));
+    }
+
+    [Fact]
+    public void TableFilterKeepsCoupledOnlyAndOneBetRange()
+    {
+        var lobby = Join(Login(), "1");
+        Popup.Open("layout/table.filter.xml");
+        var filter = Stage2D.I.GetChild<TableFilter>();
+        filter.SetValues(1, TableFilter.YES);
+        Assert.Equal(true, filter.Changed.Value);
+        filter.SetTempBet(1);
+        filter.SaveValues();
+        var table = Assert.Single((List<object>)lobby.TableList.Value);
+        Assert.Equal(200, table.ToLong("bet"));
+
+        // A restart keeps the options (not the bet range) and the lobby applies them.
+        TableFilter.FinalFlags = new FilterFlags();
+        new LobbyScene();
+        Assert.Equal(TableFilter.YES, TableFilter.FinalFlags.Coupled);
+
+        var tables = new List<object> { new Dynamic { ["bet"] = 100, ["fl"] = 0 }, new Dynamic { ["bet"] = 200, ["fl"] = 5 }, new Dynamic { ["bet"] = 300, ["fl"] = 1 } };
+        TableFilter.FinalFlags = new FilterFlags(TableFilter.NO, TableFilter.YES);
+        Assert.Equal(new long[] { 300 }, TableFilter.FilterTableList(tables).Select(t => t.ToLong("bet")));
+        TableFilter.FinalFlags = new FilterFlags();
+        TableFilter.FinalBetInterval.Equalz(new BetInterval { Min = 100, Max = 200 });
+        Assert.Equal(2, TableFilter.FilterTableList(tables).Count);
+    }
+
+    [Fact]
+    public void CreateTableSendsBetHandsAndOptionsAndKeepsThem()
+    {
+        Join(Login(), "1");
+        UserPreferences.LastTablePercent = 0.5f;
+        Popup.Open("layout/create.table.xml");
+        var create = Stage2D.I.GetChild<CreateTable>();
+        TestHost.Frames(1);
+        Assert.Equal(550L, create.Bet.Value);
+        Assert.Equal(11, All<Fill>(create.HandCountContainer).Count(f => f.Parent == create.HandCountContainer));
+
+        Click(486, 330);
+        Click(450, 410);
+        Assert.Equal(3, create.Hand.Value);
+        Assert.True(TableFlags.Coupled && !TableFlags.Assisted);
+        create.Accept();
+        Until(() => GlobalModel.tableModel.Bet == 550);
+        Assert.Equal(1, UserPreferences.LastTableFlags);
+        Assert.Equal(0.5f, UserPreferences.LastTablePercent);
+
+        create.ShowNotification(0);
+        Assert.Equal(302, Notification.Singleton.NotificationParams.ToInt("Type"));
+        create.ShowNotification(5);
+        Assert.Equal(303, Notification.Singleton.NotificationParams.ToInt("Type"));
+    }
+
+    [Fact]
+    public void PlayNowAsksFirstThenSendsAtOnceWhenNotShownAgain()
+    {
+        var lobby = Join(Login(), "1");
+        Assert.Equal(2, G.PlayNow());
+        var dialog = lobby.GetChildByNameRecursive<YuzbirSettings>("PlayNowDialog");
+        dialog.SetValues(1, 1);
+        dialog.SetValues(3, 1);
+        var kept = YuzbirSettings.GetPlayNowModel();
+        Assert.True(kept.Coupled == 1 && kept.DontShowAgain);
+
+        Assert.Equal(1, G.PlayNow());
+        Until(() => GlobalModel.tableModel.getSeatNoByPlayerId(GlobalModel.myId) >= 0);
+        Assert.Equal(2, GlobalModel.tableModel.id);
+
+        GlobalModel.ME["money"] = 0;
+        Assert.Equal(0, G.PlayNow());
+    }
+
+    [Fact]
+    public void JoinRefusesShortExperienceOrMoneyAndSitsByLocation()
+    {
+        Join(Login(), "1");
+        Assert.Equal(2, G.Join("3", "5"));
+        Assert.Equal(0, G.Join(null, null, "1/2"));
+        Until(() => GlobalModel.tableModel.id == 2);
+        GlobalModel.ME["money"] = 100;
+        Assert.Equal(1, G.Join("2", "3"));
+
+        UserPreferences.LastTablePercent = 0.5f;
+        Assert.Equal(0, G.Sitdown(-1, 0));
+        Until(() => GlobalModel.tableModel.Bet == 600);
+    }
+
+    [Fact]
+    public void LevelUpMoneyIsHeldUntilClaimedAndCoinsShowOneAtATime()
+    {
+        StartGame();
+        var old = new Dynamic { ["id"] = 5, ["money"] = 1000, ["level"] = 1, ["xp"] = 0 };
+        GlobalModel.ME = new Dynamic { ["id"] = 5, ["money"] = 1200, ["level"] = 2, ["xp"] = 100, ["gift"] = 200 };
+        Controller.refreshPlayer(GlobalModel.ME, "levelup", old);
+        Assert.Equal(1000, GlobalModel.myMoney);
+        Assert.Equal(1, GlobalModel.myLevelId);
+        Assert.True(SummaryModel.Ready);
+
+        Controller.ClaimLevelUpBonus();
+        Assert.Equal(1200, GlobalModel.myMoney);
+        Assert.Equal(2, GlobalModel.myLevelId);
+        Assert.Equal(200L, Coins.Amount.Value);
+        Coins.Update(1500, 1200, "rate");
+        Assert.Single(All<Coins>(Stage2D.I));
+        Assert.Equal(200L, Coins.Amount.Value);
+        Coins.Finish();
+        Assert.Equal(300L, Coins.Amount.Value);
+        Coins.Finish();
+
+        // A diff counts back from the balance.
+        All<Coins>(Stage2D.I).ForEach(c => c.RemoveSelf());
+        Coins.Update(0, 0, "bonus", 50);
+        Assert.Equal(1150L, Coins.OldCoins.Value);
+        Coins.Finish();
+    }
+
+    [Fact]
+    public void LostConnectionOpensTheDialogAndLoggingInAgainReachesTheLobby()
+    {
+        var lobby = Login();
+        _server.Kill();
+        Until(() => Stage2D.I.GetChild<Connection>()?.Type.Value is int type && type == (int)LoginError.GameserverDisconnected);
+        Assert.Empty((List<object>)lobby.LobbyList.Value);
+
+        StartServer();
+        Stage2D.I.GetChild<Connection>().Reconnect();
+        Until(() => Scene2D.currentScene is LoginScene && Scene2D.currentScene.GetChildByNameRecursive("Privacy").Visible);
+        Scene2D.currentScene.GetChild<AuthModule2>().PrivacyStepAccept();
+        Until(() => Scene2D.currentScene is LobbyScene && Stage2D.I.GetChild<Connection>() == null);
+
+        // A login elsewhere keeps the dialog open.
+        Connection.Open(LoginError.GameserverDc);
+        Connection.Close();
+        TestHost.Frames(1);
+        Assert.True(Stage2D.I.GetChild<Connection>().Visible);
+    }
+
+    [Fact]
+    public void RateStarCountsTheStarsUnderThePointer()
+    {
+        StartGame();
+        Popup.Open("layout/rate.xml");
+        var rate = All<RateStar>(Stage2D.I).Single();
+        TestHost.Touch(0, 635, 310);
+        TestHost.Frames(1);
+        Assert.True(rate.GetChildByNameRecursive("FeedbackButton").Visible);
+        Assert.False(rate.GetChildByNameRecursive("RateButton").Visible);
+        TestHost.Touch(1, 860, 310);
+        TestHost.Frames(1);
+        Assert.True(rate.GetChildByNameRecursive("RateButton").Visible);
+        TestHost.Touch(1, 300, 310);
+        TestHost.Frames(1);
+        Assert.False(rate.GetChildByNameRecursive("RateButton").Visible);
+        Assert.True(Stage2D.I.GetChildByNameRecursive("Hint").Visible);
+        TestHost.Touch(2, 300, 310);
+    }
+
+    [Fact]
+    public void NotificationsShowByKindAndScene()
+    {
+        StartGame();
+        var login = Scene2D.currentScene;
+        Notification.Singleton.ShowError(new Dynamic { ["Type"] = 5 });
+        Notification.Singleton.ShowInvite(new Dynamic { ["name"] = "Can", ["loc"] = "1/2" });
+        Notification.Singleton.ShowError(new Dynamic { ["Type"] = 1, ["Nick"] = "no money" });
+        Until(() => All<NotificationModule>(login).Count == 1);
+        Assert.Equal(1, All<NotificationModule>(login)[0].Info.Value.ToInt("Type"));
+        Notification.Singleton.ShowInformation(new Dynamic { ["Title"] = "Hi" });
+        Until(() => Stage2D.I.GetChild<NotificationModule>() != null);
+
+        var lobby = Scene2D.GotoByLayout("layout/lobby.scene.xml");
+        UserPreferences.GameInvite = false;
+        Notification.Singleton.ShowInvite(new Dynamic { ["name"] = "Can", ["loc"] = "1/2" });
+        UserPreferences.GameInvite = true;
+        Notification.Singleton.ShowInvite(new Dynamic { ["name"] = "Can", ["loc"] = "1/2", ["tpc"] = 5, ["fl"] = 1 });
+        Until(() => All<NotificationModule>(lobby).Count == 1);
+        Assert.Equal(5, All<NotificationModule>(lobby)[0].Info.Value.ToInt("PlayCount"));
+    }
+
+    [Fact]
+    public void LevelBarShowsTheLevelAndOpensTheNewsOnlyAfterExperience()
+    {
+        StartGame();
+        GlobalModel.ME = new Dynamic { ["id"] = 5, ["level"] = 3, ["levelPercent"] = 50, ["xp"] = 250 };
+        SummaryModel.Setup(new Dynamic { ["level"] = 3, ["levelPercent"] = 1, ["xp"] = 250 }, GlobalModel.ME);
+        var lobby = (LobbyScene)Scene2D.GotoByLayout("layout/lobby.scene.xml");
+        TestHost.Frames(1);
+        lobby.LEVEL.SetValues();
+        Assert.Equal(5f, LevelBar.THUMB.Width);
+        lobby.LEVEL.SetValues(true);
+        Assert.Equal(100f, LevelBar.THUMB.Width);
+        Assert.Equal(3, LevelBar.Level.Value);
+
+        lobby.LEVEL.Refresh();
+        Assert.Null(Stage2D.I.GetChild<Popup>());
+        SummaryModel.Setup(new Dynamic { ["xp"] = 200 }, GlobalModel.ME);
+        lobby.LEVEL.Refresh();
+        Assert.NotNull(Stage2D.I.GetChild<Popup>());
+    }
+}
