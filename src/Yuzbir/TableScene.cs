@@ -249,29 +249,33 @@ namespace Yuzbir
         /// among them or, when there are none, the pairs; the first opening worth 101 points or
         /// five pairs; a tile kept to discard.
         /// </summary>
-        private bool TryOpen(List<List<int>> groups)
+        private bool TryOpen(List<List<Stone>> groups)
         {
             if (!CanMove(true))
                 return false;
-            bool Meld(List<int> x) => x.Count >= 3 && (YuzbirCheck.RunCheck(x.ToArray()) || YuzbirCheck.SetCheck(x.ToArray()));
-            var melds = groups.Where(Meld).ToList();
-            bool pairs = melds.Count == 0;
+            int[] Codes(List<Stone> x) => x.Select(s => s.No).ToArray();
+            bool Meld(List<Stone> x) => x.Count >= 3 && (YuzbirCheck.RunCheck(Codes(x)) || YuzbirCheck.SetCheck(Codes(x)));
+            var chosen = groups.Where(Meld).ToList();
+            bool pairs = chosen.Count == 0;
             if (pairs)
-                melds = groups.Where(x => x.Count == 2 && YuzbirCheck.DoubleCheck(x.ToArray())).ToList();
+                chosen = groups.Where(x => x.Count == 2 && YuzbirCheck.DoubleCheck(Codes(x))).ToList();
             var bad = groups.FirstOrDefault(x => x.Count >= 3 && !Meld(x));
-            int points = melds.Sum(x => YuzbirCheck.CalculateValuesOf(x.ToArray()));
-            string refusal = melds.Count == 0 ? (bad != null ? "Not a meld: " + string.Join(" ", bad.Select(Name)) + "." : "Put the tiles of each meld side by side in the rack.")
+            int points = chosen.Sum(x => YuzbirCheck.CalculateValuesOf(Codes(x)));
+            string refusal = chosen.Count == 0 ? (bad != null ? "Not a meld: " + string.Join(" ", Codes(bad).Select(Name)) + "." : "Put the tiles of each meld side by side in the rack.")
                 : TableModel.DidIOpened ? null
-                : pairs ? (melds.Count < 5 ? "Five pairs are needed to open." : null)
+                : pairs ? (chosen.Count < 5 ? "Five pairs are needed to open." : null)
                 : points < 101 ? "Melds worth " + points + " points; 101 are needed to open." : null;
-            if (refusal == null && melds.Sum(x => x.Count) >= Rack.Stones.Count())
+            if (refusal == null && chosen.Sum(x => x.Count) >= Rack.Stones.Count())
                 refusal = "Keep a tile to discard.";
             if (refusal != null)
             {
                 GameLog(refusal);
                 return false;
             }
-            GameNetwork.sendOpen(melds);
+            GameNetwork.sendOpen(chosen.Select(x => Codes(x).ToList()).ToList());
+            // The opened stones leave the rack now, the very ones the player laid out.
+            foreach (var stone in chosen.SelectMany(x => x))
+                stone.RemoveSelf();
             return true;
         }
 
@@ -296,7 +300,7 @@ namespace Yuzbir
                 {
                     var stone = Rack.Stones.First(s => s.Order == i);
                     stone.RemoveSelf();
-                    GameNetwork.sendFinish(board[i], Rack.Segments());
+                    GameNetwork.sendFinish(board[i], Rack.Segments().Select(x => x.Select(s => s.No).ToList()).ToList());
                     return;
                 }
             }
@@ -377,11 +381,12 @@ namespace Yuzbir
         }
 
         /// <summary>
-        /// A run dragged onto the playground opens as one meld (the rules of TryOpen).
+        /// A run dragged onto the playground (the rack's DraggingStones) opens as one meld, by the
+        /// rules of TryOpen.
         /// </summary>
         public List<int> OpenPersToPlayground(List<int> per, bool isMale, int perId, bool findFromDragging)
         {
-            return TryOpen(new List<List<int>> { per }) ? per : null;
+            return TryOpen(new List<List<Stone>> { Rack.DraggingStones.ToList() }) ? per : null;
         }
 
         /// <summary>

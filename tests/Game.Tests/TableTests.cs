@@ -213,13 +213,13 @@ public class TableTests : IDisposable
         Scene.Open();
         Until(() => Rows().Any(r => r.Contains("Not a meld")));
         Scene.Sort();
-        var melds = Scene.Rack.Segments().Where(m => YuzbirCheck.RunCheck(m.ToArray()) || YuzbirCheck.SetCheck(m.ToArray())).ToList();
-        Assert.Equal(150, melds.Sum(m => YuzbirCheck.CalculateValuesOf(m.ToArray())));
+        var melds = Scene.Rack.Segments().Select(m => m.Select(s => s.No).ToArray()).Where(m => YuzbirCheck.RunCheck(m) || YuzbirCheck.SetCheck(m)).ToList();
+        Assert.Equal(150, melds.Sum(YuzbirCheck.CalculateValuesOf));
         Scene.Open();
         Until(() => Model.DidIOpened);
         Assert.Equal(melds.Count, Model.Melds.Count);
-        Assert.Equal(22 - melds.Sum(m => m.Count), Scene.Rack.Stones.Count());
-        Assert.Equal(melds.Sum(m => m.Count), CountStones(Scene.Playground));
+        Assert.Equal(22 - melds.Sum(m => m.Length), Scene.Rack.Stones.Count());
+        Assert.Equal(melds.Sum(m => m.Length), CountStones(Scene.Playground));
     }
 
     static int CountStones(Sprite2D sprite)

@@ -134,8 +134,8 @@ namespace Yuzbir.Table
             if (DraggingStones.Count == 0)
                 return;
             RemoveBehaviour<StoneDragBehaviour>();
+            // The dragged stones stay listed until the drop is done: an opening takes them from there.
             var stones = DraggingStones.ToArray();
-            DraggingStones.Clear();
             foreach (var s in stones)
             {
                 s.Dragging = false;
@@ -150,10 +150,15 @@ namespace Yuzbir.Table
                     Controller.OpenUsefulStones(stones[0]);
                 else
                     Controller.OpenPersToPlayground(stones.Select(s => s.No).ToList(), false, -1, true);
+                DraggingStones.Clear();
                 Controller.CollectBackStones();
             }
-            else if (stones.Length > 1 || scene == null || !scene.Throw(stones[0]))
-                Place(stones);
+            else
+            {
+                DraggingStones.Clear();
+                if (stones.Length > 1 || scene == null || !scene.Throw(stones[0]))
+                    Place(stones);
+            }
         }
 
         /// <summary>
@@ -182,19 +187,19 @@ namespace Yuzbir.Table
         }
 
         /// <summary>
-        /// The groups of stones standing side by side in each row, as tile codes.
+        /// The groups of stones standing side by side in each row.
         /// </summary>
-        public List<List<int>> Segments()
+        public List<List<Stone>> Segments()
         {
-            var board = Board();
-            var segments = new List<List<int>>();
-            for (int i = 0; i < board.Length; i++)
+            var hand = CollectAnimatedHand(null);
+            var segments = new List<List<Stone>>();
+            for (int i = 0; i < hand.Length; i++)
             {
-                if (board[i] < 0)
+                if (hand[i] == null)
                     continue;
-                if (i == 0 || i == StonesPerRow || board[i - 1] < 0)
-                    segments.Add(new List<int>());
-                segments[segments.Count - 1].Add(board[i]);
+                if (i == 0 || i == StonesPerRow || hand[i - 1] == null)
+                    segments.Add(new List<Stone>());
+                segments[segments.Count - 1].Add(hand[i]);
             }
             return segments;
         }

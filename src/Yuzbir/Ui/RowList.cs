@@ -1,13 +1,12 @@
 using System;
-using System.Collections.Generic;
 using Velleza;
 
 namespace Yuzbir.Ui
 {
     /// <summary>
-    /// One XmlPath row per item of Items (set XmlPath first; a text is a comma list), placed Gap apart down or, when
-    /// Horizontal, across. A click on a row sets Selected to First plus the row's index, then calls
-    /// OnSelect; with Selected, the other rows are dimmed.
+    /// One XmlPath row per item of Items (set XmlPath first; a text is a comma list), placed Gap
+    /// apart down or, when Horizontal, across. A click on a row sets Selected to First plus the
+    /// row's index, then calls OnSelect; with Selected, the other rows are dimmed.
     /// </summary>
     public class RowList : Group2D
     {
