@@ -403,6 +403,7 @@ namespace Yuzbir
             else if (CanMove(true))
             {
                 GameNetwork.sendUseful(stone.No, meld, stones);
+                stone.RemoveSelf();
                 return row;
             }
             return -1;

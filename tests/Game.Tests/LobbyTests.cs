@@ -121,8 +121,12 @@ public class LobbyTests : IDisposable
         if (_server != null && !_server.HasExited)
             _server.Kill();
         GameNetwork.I?.kill();
-        Thread.Sleep(50);
-        TestHost.Frames(2);
+        // Lets the queued messages and the timers they start run out before the next test.
+        for (int i = 0; i < 3; i++)
+        {
+            Thread.Sleep(60);
+            TestHost.Frames(2);
+        }
         Stage2D.I.RemoveAllChildren();
         Scene2D.currentScene = null;
     }

@@ -193,7 +193,8 @@ public class TableTests : IDisposable
         Move(stone, Scene.Discard0);
         Assert.True(Scene.Throw(stone));
         // The three bots draw and discard at once; the player's next turn starts undrawn.
-        Until(() => Model.isMyTurn && !Model.Drew);
+        Until(() => Model.isMyTurn && Model.Discards[3].Count == 1);
+        Assert.False(Model.Drew);
         Assert.Equal(new[] { 21, 21, 21, 21 }, Model.Counts);
         Assert.Equal(new[] { 1, 1, 1, 1 }, Model.Discards.Select(d => d.Count));
         Assert.True(Scene.Discard3.Visible);

@@ -145,11 +145,11 @@ namespace Yuzbir.Table
             if (Model.StoneInPlayground)
             {
                 Model.StoneInPlayground = false;
-                Controller.SetCollectBackToPlayground();
                 if (stones.Length == 1)
                     Controller.OpenUsefulStones(stones[0]);
                 else
                     Controller.OpenPersToPlayground(stones.Select(s => s.No).ToList(), false, -1, true);
+                Controller.SetCollectBackToPlayground();
                 DraggingStones.Clear();
                 Controller.CollectBackStones();
             }
