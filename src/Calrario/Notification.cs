@@ -1,5 +1,6 @@
 using Velleza;
 using Calrario.Model;
+using Calrario.Module;
 
 namespace Calrario
 {
@@ -58,9 +59,18 @@ namespace Calrario
             NotificationParams = props;
         }
 
+        /// <summary>
+        /// A badge earned (badge: name); the panel (layout/notification.xml) opens here, in the
+        /// current scene, since the game adds nothing to it.
+        /// </summary>
         public virtual void ShowAchivements(Dynamic badge)
         {
             NotificationParams = new Dynamic { ["Type"] = BadgeType, ["Params"] = badge };
+            var notification = XmlLoader.loadFromAsset<NotificationModule>("layout/notification.xml");
+            if (notification == null)
+                return;
+            notification.SetInfo(NotificationParams);
+            Scene2D.currentScene.AddChild(notification);
         }
     }
 }

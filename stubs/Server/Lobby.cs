@@ -1,5 +1,5 @@
 // The server stand-in's lobby events: what a player in the lobby gets without asking (a friend
-// request, the daily bonus, a level up) and the answers that refuse (a table whose bet is above
+// request, the daily bonus, a level up, a badge) and the answers that refuse (a table whose bet is above
 // anyone's money, a lobby that needs more experience than a new player has).
 using System;
 using System.Collections.Generic;
@@ -22,8 +22,8 @@ static class LobbyEvents
 
     /// <summary>
     /// After the game socket first took the player: a bot asks to be friends (3 s), the daily
-    /// bonus is paid (6 s) and the player levels up with a gift (9 s), each while that connection
-    /// is still the player's and they are not at a table.
+    /// bonus is paid (6 s), the player levels up with a gift (9 s) and earns a badge (12 s), each
+    /// while that connection is still the player's and they are not at a table.
     /// </summary>
     public static void LoggedIn(Player p)
     {
@@ -51,6 +51,7 @@ static class LobbyEvents
             player["gift"] = 200;
             p.Send(new JsonObject { ["t"] = "player", ["player"] = player, ["reason"] = "levelup" });
         });
+        Later(12000, p, session, () => p.Send(new JsonObject { ["t"] = "badge", ["badge"] = new JsonObject { ["name"] = "First steps" } }));
     }
 
     static void Later(int ms, Player p, Session session, Action action)

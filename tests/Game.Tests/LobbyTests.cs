@@ -323,6 +323,8 @@ public class LobbyTests : IDisposable
         Notification.Singleton.ShowInvite(new Dynamic { ["name"] = "Can", ["loc"] = "1/2", ["tpc"] = 5, ["fl"] = 1 });
         Until(() => All<NotificationModule>(lobby).Count == 1);
         Assert.Equal(5, All<NotificationModule>(lobby)[0].Info.Value.ToInt("PlayCount"));
+        CalrarioController.instance.receiveBadge(new Dynamic { ["name"] = "First steps" });
+        Assert.Equal(Notification.BadgeType, All<NotificationModule>(lobby)[1].Info.Value.ToInt("Type"));
     }
 
     [Fact]

@@ -245,6 +245,9 @@ namespace Calrario.Net
                 case "gift":
                     c.receiveGift(m.ToDynamic("gift"));
                     break;
+                case "badge":
+                    c.receiveBadge(m.ToDynamic("badge"));
+                    break;
                 case "error":
                     c.onError(m.ToInt("code"), m.ToString("message"));
                     break;
