@@ -1,4 +1,5 @@
-using System;
+// Stands in for the Android host (the part of Android that starts an app): creates the activity,
+// runs its lifecycle, the UI loop and the GL view.
 using System.Threading;
 using Android.App;
 using Android.Opengl;
@@ -10,15 +11,9 @@ using Android.Opengl;
 /// </summary>
 class Program
 {
-    static int Main()
+    static void Main()
     {
-        var type = typeof(Velleza.GameActivity).Assembly.GetType("Velleza.YuzbirExtraActivity");
-        if (type == null)
-        {
-            Console.WriteLine("Velleza.YuzbirExtraActivity is not in the build.");
-            return 1;
-        }
-        var activity = (Activity)Activator.CreateInstance(type);
+        Activity activity = new Velleza.YuzbirExtraActivity();
         activity.PerformCreate(null);
         activity.PerformResume();
 
@@ -46,6 +41,5 @@ class Program
             clock.Restart();
         }
         while (view.Step());
-        return 0;
     }
 }
