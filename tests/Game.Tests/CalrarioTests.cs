@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using Calrario;
@@ -13,6 +11,7 @@ using Calrario.Module;
 using Calrario.Net;
 using Velleza;
 using Xunit;
+using static ServerStandIn;
 
 /// <summary>
 /// Records the controller hooks the game network calls.
@@ -40,25 +39,6 @@ public class CalrarioTests : IDisposable
     UISprite _root;
     readonly RecordingController _controller = new RecordingController();
 
-    static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-
-    /// <summary>
-    /// Runs frames until the condition holds (5 s at most).
-    /// </summary>
-    static void Until(Func<bool> condition)
-    {
-        for (var clock = Stopwatch.StartNew(); !condition() && clock.ElapsedMilliseconds < 5000; Thread.Sleep(5))
-            TestHost.Frames(1);
-        Assert.True(condition());
-    }
-
     /// <summary>
     /// Points the API at a free port, with the server stand-in on it unless loginAnswer is null,
     /// and loads the test layout with a fresh controller.
@@ -73,9 +53,7 @@ public class CalrarioTests : IDisposable
         Environment.SetEnvironmentVariable("GAME_API_URL", $"http://127.0.0.1:{api}/");
         if (loginAnswer != null)
         {
-            var start = new ProcessStartInfo("dotnet") { ArgumentList = { Path.Combine(AppContext.BaseDirectory, "Server.dll"), "--api", api.ToString(), "--game", game.ToString(), "--login", loginAnswer } };
-            _server = Process.Start(start);
-            Until(() => { try { new TcpClient("127.0.0.1", game).Close(); return true; } catch (SocketException) { return false; } });
+            _server = StartServer(api, game, loginAnswer);
         }
         Storage.Delete("__privacyStatus__");
         CalrarioController.Setup(_controller, new TableModel());

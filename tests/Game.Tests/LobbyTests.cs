@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using Calrario;
 using Calrario.Model;
@@ -12,6 +10,7 @@ using Calrario.Module;
 using Calrario.Net;
 using Velleza;
 using Xunit;
+using static ServerStandIn;
 using Yuzbir;
 using Yuzbir.Dialogs;
 using Yuzbir.Ui;
@@ -27,25 +26,6 @@ public class LobbyTests : IDisposable
 
     static YuzbirController Controller => (YuzbirController)CalrarioController.instance;
 
-    static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-
-    /// <summary>
-    /// Runs frames until the condition holds (5 s at most).
-    /// </summary>
-    static void Until(Func<bool> condition)
-    {
-        for (var clock = Stopwatch.StartNew(); !condition() && clock.ElapsedMilliseconds < 5000; Thread.Sleep(5))
-            TestHost.Frames(1);
-        Assert.True(condition());
-    }
-
     static List<T> All<T>(Sprite2D root) where T : Sprite2D
     {
         var found = new List<T>();
@@ -60,9 +40,7 @@ public class LobbyTests : IDisposable
 
     void StartServer()
     {
-        var start = new ProcessStartInfo("dotnet") { ArgumentList = { Path.Combine(AppContext.BaseDirectory, "Server.dll"), "--api", _api.ToString(), "--game", _game.ToString() } };
-        _server = Process.Start(start);
-        Until(() => { try { new TcpClient("127.0.0.1", _game).Close(); return true; } catch (SocketException) { return false; } });
+        _server = ServerStandIn.StartServer(_api, _game);
     }
 
     /// <summary>

@@ -3,14 +3,13 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using Calrario;
 using Calrario.Model;
 using Calrario.Net;
 using Velleza;
 using Xunit;
+using static ServerStandIn;
 using Yuzbir;
 using Yuzbir.Table;
 
@@ -25,15 +24,6 @@ public class TableTests : IDisposable
     Process _server;
 
     static TableScene Scene => Scene2D.currentScene as TableScene;
-
-    static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
 
     /// <summary>
     /// Runs frames until the condition holds, without the pauses that let a person watch others'
@@ -68,10 +58,7 @@ public class TableTests : IDisposable
         Scene2D.GotoByLayout("layout/lobby.scene.xml");
         int api = FreePort(), game = FreePort();
         Environment.SetEnvironmentVariable("GAME_API_URL", $"http://127.0.0.1:{api}/");
-        var start = new ProcessStartInfo("dotnet") { ArgumentList = { Path.Combine(AppContext.BaseDirectory, "Server.dll"), "--api", api.ToString(), "--game", game.ToString() } };
-        start.Environment["SERVER_SEED"] = seed.ToString();
-        _server = Process.Start(start);
-        Until(() => { try { new TcpClient("127.0.0.1", game).Close(); return true; } catch (SocketException) { return false; } });
+        _server = StartServer(api, game, null, seed);
         Auth.Login(LoginType.Guest, answer => GameNetwork.start(), null);
         Until(() => GlobalModel.lobbyList.Count > 0);
         GameNetwork.sendJoinLobby("1");
