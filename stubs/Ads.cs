@@ -79,6 +79,27 @@ namespace Android.Gms.Ads.Rewarded
         public virtual void OnAdFailedToLoad(LoadAdError err) { }
     }
 
+    public class ServerSideVerificationOptions
+    {
+        public string UserId { get; private set; }
+
+        public class Builder
+        {
+            readonly ServerSideVerificationOptions options = new ServerSideVerificationOptions();
+
+            public Builder SetUserId(string userId)
+            {
+                options.UserId = userId;
+                return this;
+            }
+
+            public ServerSideVerificationOptions Build()
+            {
+                return options;
+            }
+        }
+    }
+
     public class RewardedAd
     {
         /// <summary>
@@ -102,6 +123,11 @@ namespace Android.Gms.Ads.Rewarded
                 callback.OnAdLoaded(new RewardedAd { reward = TestFill });
             else
                 callback.OnAdFailedToLoad(LoadAdError.NoFill);
+        }
+
+        public void SetServerSideVerificationOptions(ServerSideVerificationOptions options)
+        {
+            Console.WriteLine($"[Ads] rewarded user id {options.UserId}");
         }
 
         public void Show(Activity activity, IOnUserEarnedRewardListener listener)

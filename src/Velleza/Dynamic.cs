@@ -3,8 +3,8 @@ using System.Collections.Generic;
 namespace Velleza
 {
 	/// <summary>
-	/// JSON-style object: a missing key reads as null; the To* members read a key leniently (see
-	/// TypeExtensions).
+	/// JSON-style object: a missing key reads as null; TypeExtensions' keyed To* forms read a key
+	/// leniently.
 	/// </summary>
 	public class Dynamic : Dictionary<string, object>
 	{
@@ -12,26 +12,6 @@ namespace Velleza
 		{
 			get { return TryGetValue(key, out object value) ? value : null; }
 			set { base[key] = value; }
-		}
-
-		public int ToInt(string key)
-		{
-			return this[key].ToInt();
-		}
-
-		public long ToLong(string key)
-		{
-			return this[key].ToLong();
-		}
-
-		public bool ToBool(string key)
-		{
-			return this[key].ToBool();
-		}
-
-		public string ToString(string key)
-		{
-			return TypeExtensions.Str(this[key]);
 		}
 
 		public Dynamic ToDynamic(string key)

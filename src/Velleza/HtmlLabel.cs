@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Text.RegularExpressions;
 
 namespace Velleza
@@ -49,7 +48,7 @@ namespace Velleza
                         if (m.Groups[1].Value == "Face")
                             style.face = value;
                         else if (m.Groups[1].Value == "Size")
-                            style.size = float.Parse(value, CultureInfo.InvariantCulture);
+                            style.size = value.ToFloat();
                         else if (m.Groups[1].Value == "Color")
                             style.color = ParseColor(value);
                     }

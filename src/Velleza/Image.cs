@@ -21,7 +21,7 @@ namespace Velleza
 			public void CreateTexture(Action<RemoteImageCacheItem> handler)
 			{
 				Texture = new BytesTexture();
-				Texture.load(Bytes, (Texture tex) => {
+				Texture.Load(Bytes, (Texture tex) => {
 					handler?.Invoke(this);
 				});
 			}

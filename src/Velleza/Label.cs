@@ -8,21 +8,19 @@ namespace Velleza
     /// break at '\n' and, when Multiline, at the last space before the wrap width (Width, else
     /// MaxWidth); a word longer than the width stays whole. HAlign 0, 1, 2 puts each line left,
     /// centred or right in the wider of Width and the text. The content size is the widest line
-    /// by the sum of the line steps. Kerning is added after every character.
+    /// by the sum of the line steps.
     /// </summary>
     public class Label : UISprite
     {
         private string _text;
         private string _face;
         private float _size;
-        private float _kerning;
         private int _hAlign;
         private bool _multiline;
 
         public string Text { get { return _text; } set { if (value != _text) { _text = value; MarkContentInvalid(); } } }
         public string Face { get { return _face; } set { if (value != _face) { _face = value; MarkContentInvalid(); } } }
         public float Size { get { return _size; } set { if (value != _size) { _size = value; MarkContentInvalid(); } } }
-        public float Kerning { get { return _kerning; } set { if (value != _kerning) { _kerning = value; MarkContentInvalid(); } } }
         public int HAlign { get { return _hAlign; } set { if (value != _hAlign) { _hAlign = value; MarkContentInvalid(); } } }
         public bool Multiline { get { return _multiline; } set { if (value != _multiline) { _multiline = value; MarkContentInvalid(); } } }
 
@@ -68,7 +66,7 @@ namespace Velleza
             foreach (var c in text)
             {
                 var g = c == '\n' ? null : font.getGlyph(c);
-                float advance = c == '\n' ? 0 : (g != null ? g.advance : font.spaceWidth) + _kerning;
+                float advance = c == '\n' ? 0 : g != null ? g.advance : font.spaceWidth;
                 _pieces.Add(new Piece { Font = font, Glyph = g, Code = c, Color = color, Advance = advance });
             }
         }
@@ -95,7 +93,7 @@ namespace Velleza
             for (int i = 0; i < _pieces.Count; i++)
             {
                 var p = _pieces[i];
-                if (p.Code == '\n' || (wrap > 0 && p.Glyph != null && x + p.Advance - _kerning > wrap && lastSpace > lineStart))
+                if (p.Code == '\n' || (wrap > 0 && p.Glyph != null && x + p.Advance > wrap && lastSpace > lineStart))
                 {
                     // A wrap ends the line at the last space and goes on after it.
                     int end = p.Code == '\n' ? i : lastSpace;

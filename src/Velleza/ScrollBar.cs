@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 
 namespace Velleza
 {
@@ -28,18 +27,18 @@ namespace Velleza
 		{
 			base.UpdateBehaviours(time, isParentVisible);
 
-			double min = Min == null ? 0 : Convert.ToDouble(Min.Value, CultureInfo.InvariantCulture);
-			double max = Max == null ? 0 : Convert.ToDouble(Max.Value, CultureInfo.InvariantCulture);
+			double min = Min == null ? 0 : Min.Value.ToDouble();
+			double max = Max == null ? 0 : Max.Value.ToDouble();
 			if (_dragging && Width > 0)
 			{
 				Ratio = Math.Clamp(GlobalToLocal(Stage2D.I.pointerX, Stage2D.I.pointerY).x / Width, 0, 1);
 				long value = (long)Math.Round(min + (max - min) * Ratio);
-				if (Value != null && Convert.ToInt64(Value.Value, CultureInfo.InvariantCulture) != value)
+				if (Value != null && Value.Value.ToLong() != value)
 					Value.Value = value;
 			}
 			else if (Value != null && max > min)
 			{
-				Ratio = (float)Math.Clamp((Convert.ToDouble(Value.Value, CultureInfo.InvariantCulture) - min) / (max - min), 0, 1);
+				Ratio = (float)Math.Clamp((Value.Value.ToDouble() - min) / (max - min), 0, 1);
 			}
 
 			if (THUMB != null)

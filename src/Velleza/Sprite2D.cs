@@ -35,7 +35,7 @@ namespace Velleza
 		public uint Color { get; set; } = 0xFFFFFFFF;
 		public int BlendMode;
 		public int Depth;
-		public bool StayOnTop, StopPropagation, KeyboardSensitive, HideScene, HideLowFPS, PixelSnapping, Clipping;
+		public bool StayOnTop, StopPropagation, HideScene, HideLowFPS, PixelSnapping, Clipping;
 		public Rectangle2D _ClipExtend;
 		public Matrix3D ColorTransform;
 		public Animation ShowAnimation;

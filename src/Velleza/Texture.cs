@@ -180,11 +180,6 @@ namespace Velleza
 				callback(this);
 		}
 
-		public void load(byte[] bytes, Action<Texture> callback)
-		{
-			Load(bytes, callback);
-		}
-
 		/// <summary>
 		/// Sends pending pixels (Sync), binds to the texture unit and sets filters and wrapping.
 		/// </summary>

@@ -65,7 +65,7 @@ namespace Velleza
 			return o is IDictionary<string, object> d && d.TryGetValue(key, out object v) ? v : null;
 		}
 
-		internal static string Str(object v)
+		static string Str(object v)
 		{
 			return v == null ? null : Convert.ToString(v, CultureInfo.InvariantCulture);
 		}

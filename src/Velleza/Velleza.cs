@@ -143,11 +143,14 @@ namespace Velleza
 		{
 		}
 
+		private static string _userId;
+
 		/// <summary>
-		/// The ad requests carry no user id, so the id is not kept.
+		/// Kept for the rewarded ads, whose rewards the ad network's server checks by this id.
 		/// </summary>
 		public static void SetUserId(string userId)
 		{
+			_userId = userId;
 		}
 		#endregion
 
@@ -187,6 +190,7 @@ namespace Velleza
             // The show callback must be attached before Show, or failed-show and dismiss events
             // would not reach this class.
             _rewardedVideoAd.FullScreenContentCallback = new MyRewardedAdShowCallback();
+            _rewardedVideoAd.SetServerSideVerificationOptions(new Android.Gms.Ads.Rewarded.ServerSideVerificationOptions.Builder().SetUserId(_userId).Build());
 
             OnRewardedReady?.Invoke();
 		}

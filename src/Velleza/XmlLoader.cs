@@ -265,7 +265,7 @@ namespace Velleza
 			throw new Exception("no binding " + name);
 		}
 
-		private static bool RowValue(object item, string name, out object value)
+		internal static bool RowValue(object item, string name, out object value)
 		{
 			value = item;
 			if (name == "Item")

@@ -419,7 +419,7 @@ namespace Yuzbir
                     else PickFromPlayerAndThrow(seat);
                     break;
                 case "takeback": if (me) GiveBacktoPlayer(left); else CollectBackFromPlayer(seat); break;
-                case "discard": ThrowStone(seat); break;
+                case "discard": ThrowStone(seat); if (!me) GameNetwork.I.DelayFrameCount = 30; break;
                 case "open":
                 case "useful":
                     if (me)
@@ -432,10 +432,8 @@ namespace Yuzbir
                     if (model.ActStones.Count > 2 && model.ActStones[2] == -1)
                         RefreshTwinInfo(seat);
                     break;
-                case "finish": (Scene2D.currentScene as TableScene)?.ShowScores(); break;
+                case "finish": (Scene2D.currentScene as TableScene)?.ShowScores(); GameNetwork.I.DelayFrameCount = 120; break;
             }
-            if (model.Act.ToString("k") == "finish" || model.Act.ToString("k") == "discard" && !me)
-                GameNetwork.I.DelayFrameCount = model.Act.ToString("k") == "finish" ? 120 : 30;
         }
 
         public void CollectBackFromPlayer(int seat)

@@ -1,6 +1,5 @@
 // The server stand-in's lobby events: what a player in the lobby gets without asking (a friend
-// request, the daily bonus, a level up, a badge) and the answers that refuse (a table whose bet is above
-// anyone's money, a lobby that needs more experience than a new player has).
+// request, the daily bonus, a level up, a badge).
 using System;
 using System.Collections.Generic;
 using System.Text.Json.Nodes;
@@ -9,16 +8,6 @@ using System.Threading.Tasks;
 static class LobbyEvents
 {
     static readonly HashSet<Player> _greeted = new HashSet<Player>();
-
-    /// <summary>
-    /// Adds a table nobody can afford to "Pros" and lets "Masters" admit by money, so that its
-    /// experience need is what refuses a new player.
-    /// </summary>
-    public static void Seed()
-    {
-        World.NewTable(World.Lobbies[1], 50000, 11, 1).Seats[0] = World.Players[3];
-        World.Lobbies[2].Params["minMoney"] = 5000L;
-    }
 
     /// <summary>
     /// After the game socket first took the player: a bot asks to be friends (3 s), the daily

@@ -55,11 +55,6 @@ class Lobby
         return new JsonObject { ["id"] = Id, ["name"] = Name, ["params"] = Params.DeepClone() };
     }
 
-    public bool Admits(Player p)
-    {
-        return p.Money >= (long)Params["minMoney"] && p.Xp >= (int)Params["minXP"];
-    }
-
     public JsonObject TablesMessage()
     {
         return new JsonObject { ["t"] = "tables", ["list"] = new JsonArray(Tables.Select(t => (JsonNode)t.Json()).ToArray()) };
@@ -105,7 +100,8 @@ static class World
             NewPlayer("bot:" + name, name).Bot = true;
         AddLobby("1", "Beginners", 100, 1000, "[[100,300],[300,1000]]", 0, 0);
         AddLobby("2", "Pros", 1000, 10000, "[[1000,3000],[3000,10000]]", 5000, 0);
-        AddLobby("3", "Masters", 10000, 100000, "[[10000,30000],[30000,100000]]", 50000, 500);
+        // "Masters" admits by money, so that its experience need is what refuses a new player.
+        AddLobby("3", "Masters", 10000, 100000, "[[10000,30000],[30000,100000]]", 5000, 500);
         // A few tables with bots seated, so the lists are not empty.
         foreach (var lobby in Lobbies)
         {
@@ -114,7 +110,8 @@ static class World
             t.Seats[0] = Players[1];
             t.Seats[2] = Players[2];
         }
-        LobbyEvents.Seed();
+        // A table in "Pros" whose bet is above anyone's money.
+        NewTable(Lobbies[1], 50000, 11, 1).Seats[0] = Players[3];
     }
 
     static void AddLobby(string id, string name, long minBet, long maxBet, string betFilter, long minMoney, int minXP)

@@ -15,6 +15,8 @@ public class RuleTests
 
     static int[] Tiles(string tiles) => tiles.Split(' ').Select(t => t == "-" ? -1 : Tile(t)).ToArray();
 
+    static string Names(IEnumerable<int> rack) => string.Join(" ", rack.Select(t => t < 0 ? "-" : t == 52 ? "J" : "YBKR"[t / 13] + (t % 13 + 1).ToString()));
+
     /// <summary>
     /// A 30-slot rack from two rows of tiles, "-" an empty slot.
     /// </summary>
@@ -84,16 +86,14 @@ public class RuleTests
     {
         var rack = new Sorter2().sort(Tiles("R5 Y1 K9 Y2 B5 Y3 K5 K7 B12 K8").ToList()).OrderedHand;
         Assert.Equal(30, rack.Count);
-        var rows = string.Join(" ", rack.Select(t => t < 0 ? "-" : t == 52 ? "J" : "YBKR"[t / 13] + (t % 13 + 1).ToString()));
-        Assert.Equal("Y1 Y2 Y3 - K7 K8 K9 - B5 K5 R5 - - - - - - - - - - - - - - - - - - B12", rows);
+        Assert.Equal("Y1 Y2 Y3 - K7 K8 K9 - B5 K5 R5 - - - - - - - - - - - - - - - - - - B12", Names(rack));
     }
 
     [Fact]
     public void SortTwinsPairsTheTilesAndAJokerWithTheHighestSingle()
     {
         var rack = new Sorter2().sortTwins(Tiles("R5 Y1 R5 J B7 Y1 K2 B13").ToList()).OrderedHand;
-        var rows = string.Join(" ", rack.Select(t => t < 0 ? "-" : t == 52 ? "J" : "YBKR"[t / 13] + (t % 13 + 1).ToString()));
-        Assert.Equal("R5 R5 - Y1 Y1 - J B13 - - - - - - - - - - - - - - - - - - - - B7 K2", rows);
+        Assert.Equal("R5 R5 - Y1 Y1 - J B13 - - - - - - - - - - - - - - - - - - - - B7 K2", Names(rack));
         // Eleven pairs do not fit two rows of fifteen with a gap after each.
         var pairs = Enumerable.Range(0, 11).SelectMany(i => new[] { i, i }).ToList();
         Assert.Null(new Sorter2().sortTwins(pairs).OrderedHand);

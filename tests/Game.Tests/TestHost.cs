@@ -15,7 +15,7 @@ public static class TestHost
     /// Creates the activity once (OnCreate, OnResume), then runs one frame, which makes the GL
     /// context current on the calling thread.
     /// </summary>
-    public static GameActivity Start()
+    public static void Start()
     {
         if (activity == null)
         {
@@ -25,7 +25,6 @@ public static class TestHost
             view = (GLSurfaceView)activity.ContentView;
         }
         Frames(1);
-        return activity;
     }
 
     /// <summary>

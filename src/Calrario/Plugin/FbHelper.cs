@@ -42,8 +42,6 @@ namespace Velleza.Plugin.Facebook
         /// </summary>
         public static void Login(string[] permissions, Action<string> onToken)
         {
-            if (_callbacks == null)
-                Initialize(GameActivity.I, false);
             _onToken = onToken;
             LoginManager.Instance.LogInWithReadPermissions(GameActivity.I, permissions);
         }

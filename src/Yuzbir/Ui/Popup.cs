@@ -1,22 +1,18 @@
 using Calrario;
 using Calrario.Model;
 using Velleza;
+using Yuzbir.Dialogs;
 
 namespace Yuzbir.Ui
 {
     /// <summary>
-    /// A plain panel over the scene (level up, rate); a control in it closes it (Close).
+    /// A plain panel over the scene (level up, rate); a control in it closes it (Dialog.Close).
     /// Its static methods are what layout events call to open panels, play animations and reach
     /// the controller.
     /// </summary>
-    public class Popup : Group2D, IBindingContext
+    public class Popup : Dialog, IBindingContext
     {
         public Binding Me = new Binding(GlobalModel.ME, "ME");
-
-        public void Close()
-        {
-            RemoveSelf();
-        }
 
         /// <summary>
         /// Adds the layout to the stage; the numbers are its Script.Arg(0) and Script.Arg(1).

@@ -7,9 +7,9 @@ namespace Yuzbir.Ui
 {
     /// <summary>
     /// A label showing a bound Value (set Key, Words and Format first): Key names what to read of
-    /// it (a dictionary key, field or property, also static on a Type; "a.b" reads on; "a,b" reads
-    /// several), Words turns a read value into a word ("0=Any|1=Yes|2=No"), and Format places the
-    /// values ("Bet {0} - {1}"); when nothing is read the label is empty.
+    /// it (a dictionary key, field or property; "a.b" reads on; "a,b" reads several), Words turns
+    /// a read value into a word ("0=Any|1=Yes|2=No"), and Format places the values
+    /// ("Bet {0} - {1}"); when nothing is read the label is empty.
     /// </summary>
     public class ValueLabel : Label
     {
@@ -29,26 +29,12 @@ namespace Yuzbir.Ui
                     object v = value;
                     if (keys[i] != null)
                         foreach (string part in keys[i].Split('.'))
-                            v = Read(v, part);
+                            XmlLoader.RowValue(v, part, out v);
                     values[i] = Word(Convert.ToString(v, CultureInfo.InvariantCulture)) ?? v;
                     any |= v != null;
                 }
                 Text = any ? string.Format(CultureInfo.InvariantCulture, Format, values) : "";
             }
-        }
-
-        private static object Read(object from, string name)
-        {
-            if (from is IDictionary dictionary)
-                return dictionary.Contains(name) ? dictionary[name] : null;
-            if (from == null)
-                return null;
-            var type = from as Type ?? from.GetType();
-            var target = from is Type ? null : from;
-            var field = type.GetField(name);
-            if (field != null)
-                return field.GetValue(target);
-            return type.GetProperty(name)?.GetValue(target);
         }
 
         private string Word(string value)
