@@ -1,6 +1,5 @@
 using Velleza;
 using Calrario.Model;
-using Calrario.Module;
 
 namespace Calrario
 {
@@ -60,17 +59,11 @@ namespace Calrario
         }
 
         /// <summary>
-        /// A badge earned (badge: name); the panel (layout/notification.xml) opens here, in the
-        /// current scene, since the game adds nothing to it.
+        /// A badge earned (badge: name).
         /// </summary>
         public virtual void ShowAchivements(Dynamic badge)
         {
             NotificationParams = new Dynamic { ["Type"] = BadgeType, ["Params"] = badge };
-            var notification = XmlLoader.loadFromAsset<NotificationModule>("layout/notification.xml");
-            if (notification == null)
-                return;
-            notification.SetInfo(NotificationParams);
-            Scene2D.currentScene.AddChild(notification);
         }
     }
 }

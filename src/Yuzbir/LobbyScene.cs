@@ -6,7 +6,8 @@ namespace Yuzbir
 {
     /// <summary>
     /// The lobby: the lobby list, the joined lobby's tables (through the saved table filter), the
-    /// player, friends and the daily bonus, each following the tag the controller dispatches.
+    /// player, friends, blocked players and the daily bonus, each following the tag the controller
+    /// dispatches.
     /// </summary>
     public class LobbyScene : Scene2D, IBindingContext
     {
@@ -14,6 +15,7 @@ namespace Yuzbir
         public Binding Lobby = new Binding(GlobalModel.RequestedLobby, XmlConstants.TagLobbyListModuleLobby);
         public Binding TableList = new Binding(null, YuzbirController.TagTableList);
         public Binding Friends = new Binding(GlobalModel.socialModel.SortedFriends, XmlConstants.TagFriendListModuleFriendList);
+        public Binding Blocked = new Binding(GlobalModel.socialModel.BlockedFriends, XmlConstants.TagBlockedFriendListModuleBlockedFriendList);
         public Binding DailyBonus = new Binding(BonusModel.GetBonusClaimInfo(BonusType.Daily), "bonusinfo:" + BonusType.Daily);
         public Binding Me = new Binding(GlobalModel.ME, "ME");
         public LevelBar LEVEL;

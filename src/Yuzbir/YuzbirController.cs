@@ -74,6 +74,7 @@ namespace Yuzbir
                 }
 
                 GlobalModel.socialModel.setLastPlayed();
+                BlockManager.FetchBlockedIds();
                 Stage2D.I.Animation = "LevelBar:UpdateLevel";
 
                 // Same automatic denial as refreshFriend, applied to requests already pending at
@@ -281,6 +282,11 @@ namespace Yuzbir
                         break;
                     case "LevelUp":
                         return;
+                    case "login":
+                        // A new login holds back nothing an earlier one left unclaimed.
+                        _levelUpMoney = _levelUpCounter = 0;
+                        SummaryModel.Ready = false;
+                        break;
                     case "bonus:lobbyadbonus":
                         Coins.Update(player.ToLong("money"), oldPlayer.ToLong("money"), "bonus");
                         break;
@@ -556,10 +562,11 @@ namespace Yuzbir
 
         /// <summary>
         /// Releases the withheld level-up money and levels, resets the counters, and animates coins
-        /// from the held-back balance.
+        /// from the held-back balance; the level bar offers no claim until the next experience.
         /// </summary>
         public void ClaimLevelUpBonus()
         {
+            SummaryModel.Ready = false;
             if (_levelUpMoney <= 0) return;
             long currentMoney = GlobalModel.myMoney;
             GlobalModel.ME["money"] = currentMoney + _levelUpMoney;

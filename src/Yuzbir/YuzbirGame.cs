@@ -5,7 +5,8 @@ namespace Yuzbir
 {
     /// <summary>
     /// The game the activity runs: joins the stage, the controller with the table model, analytics
-    /// and notifications, registers the fonts of the config and opens the login scene.
+    /// and notifications, clears the scenes' stored frame rates, registers the fonts of the config
+    /// and opens the login scene.
     /// </summary>
     public class YuzbirGame : Game
     {
@@ -15,6 +16,7 @@ namespace Yuzbir
             CalrarioController.Setup(new YuzbirController(), new YuzbirTableModel());
             Analytics.Setup(new YuzbirAnalytics());
             Notification.Singleton = new YuzbirNotification();
+            FPSCounter.Init(new[] { nameof(LoginScene), nameof(LobbyScene), nameof(TableScene), nameof(Tutorial.TutorialScene) });
             TruetypeFont.RegisterFromConfig(Xml.Parse(Asset.Load<string>("config.xml")));
             Scene2D.GotoByLayout("layout/login.scene.xml");
         }

@@ -75,6 +75,12 @@ namespace Yuzbir
             OpenNotification(NotificationParams);
         }
 
+        public override void ShowAchivements(Dynamic badge)
+        {
+            base.ShowAchivements(badge);
+            OpenNotification(NotificationParams);
+        }
+
         public override void ShowInformation(Dynamic props)
         {
             base.ShowInformation(props);

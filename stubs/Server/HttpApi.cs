@@ -1,5 +1,6 @@
 // The server stand-in's HTTP JSON API: POST http://127.0.0.1:<api>/<route> with a JSON object,
-// answered with a JSON object. Every route but login needs the "token" of the login answer.
+// answered with a JSON object. Every route but login needs the "token" of the login answer;
+// "agreement" also takes a device "key" alone, before any login.
 using System;
 using System.IO;
 using System.Linq;
@@ -47,8 +48,11 @@ static class HttpApi
         if (route == "login")
             return Login(b);
         var p = World.Players.FirstOrDefault(x => x.Token != null && x.Token == (string)b["token"]);
+        // The device that accepted the agreement logs in with privacy accepted.
+        if (route == "agreement" && b["key"] != null)
+            World.AcceptedKeys.Add((string)b["key"]);
         if (p == null)
-            return null;
+            return route == "agreement" && b["key"] != null ? new JsonObject { ["accepted"] = true } : null;
         switch (route)
         {
             case "agreement":
@@ -96,6 +100,8 @@ static class HttpApi
             return new JsonObject { ["errorCode"] = ErrorCode.OldVersion };
         var type = (string)b["type"];
         var p = World.Login(type + ":" + (string)(type == "Facebook" ? b["token"] : b["key"]), out bool isNew);
+        if (World.AcceptedKeys.Contains((string)b["key"]))
+            p.Privacy = 1;
         int version = (int)b["version"] + (World.LoginAnswer == "newversion" ? 1 : 0);
         return new JsonObject
         {

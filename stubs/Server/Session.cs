@@ -105,8 +105,8 @@ class Session
         _me.Session = this;
         old?._client.Close();
         Send(new JsonObject { ["t"] = "player", ["player"] = _me.Json(), ["reason"] = "login" });
-        Send(new JsonObject { ["t"] = "login", ["RFDS"] = 3, ["RSDS"] = 2 });
         Send(new JsonObject { ["t"] = "friends", ["list"] = new JsonArray(_me.Relations.Select(r => (JsonNode)World.Find(r.Key).FriendJson(r.Value)).ToArray()) });
+        Send(new JsonObject { ["t"] = "login", ["RFDS"] = 3, ["RSDS"] = 2 });
         Send(new JsonObject { ["t"] = "lobbies", ["list"] = new JsonArray(World.Lobbies.Select(l => (JsonNode)l.Json()).ToArray()) });
         Send(new JsonObject { ["t"] = "bonus", ["id"] = "daily", ["info"] = new JsonObject { ["money"] = 500, ["remaining"] = 0 } });
         Send(new JsonObject { ["t"] = "custom", ["type"] = "custom", ["message"] = new JsonObject { ["Title"] = "Welcome", ["Text"] = "Tables are open." } });

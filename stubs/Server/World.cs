@@ -92,6 +92,7 @@ static class World
     public static string LoginAnswer = "";
     public static readonly List<Player> Players = new List<Player>();
     public static readonly List<Lobby> Lobbies = new List<Lobby>();
+    public static readonly HashSet<string> AcceptedKeys = new HashSet<string>();
     static int _tableId;
 
     static World()

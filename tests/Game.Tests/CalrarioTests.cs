@@ -10,6 +10,7 @@ using Calrario.Model;
 using Calrario.Module;
 using Calrario.Net;
 using Velleza;
+using Velleza.Plugin.Facebook;
 using Xunit;
 using static ServerStandIn;
 
@@ -114,6 +115,18 @@ public class CalrarioTests : IDisposable
         GameNetwork.sendSitdownByLocation("1/1", 0);
         Until(() => _controller.Calls.Contains("refreshTable:1"));
         Assert.Equal(1, GlobalModel.tableModel.getSeatNoByPlayerId(GlobalModel.myId));
+    }
+
+    [Fact]
+    public void FacebookLoginIsKnownByItsFacebookToken()
+    {
+        var auth = Start();
+        FbHelper.Initialize(null, false);
+        auth.FacebookLogin();
+        Until(() => Played("Auth:Privacy"));
+        auth.PrivacyStepAccept();
+        Until(() => _controller.Calls.Contains("refreshLobbyList"));
+        Assert.Equal("Facebook:test-user-token", GlobalModel.ME.ToString("psid"));
     }
 
     [Theory]

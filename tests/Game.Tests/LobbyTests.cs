@@ -52,14 +52,15 @@ public class LobbyTests : IDisposable
         TestHost.Start();
         foreach (var key in new[] { TableFilter.TABLEFILTERPARAMKEY, "5" + YuzbirSettings.PlaynowParamsKey, "__lastTablePercent__", "__lastTableFlags__" })
             Storage.Delete(key);
-        Storage.Save("__privacyStatus__", 1);
+        Storage.Delete("__privacyStatus__");
         TableFilter.FinalFlags = new FilterFlags();
         TableFilter.FinalBetInterval = new BetInterval();
         new YuzbirGame().Start();
     }
 
     /// <summary>
-    /// Logs in as a guest on the login scene, accepts the privacy step and waits for the lobby.
+    /// As on a fresh device: accepts privacy, logs in as a guest (not asked again), then picks
+    /// Beginners from the login scene's lobby list and waits for its lobby.
     /// </summary>
     LobbyScene Login()
     {
@@ -68,24 +69,25 @@ public class LobbyTests : IDisposable
         Environment.SetEnvironmentVariable("GAME_API_URL", $"http://127.0.0.1:{_api}/");
         TestHost.Start();
         StartServer();
+        return LogIn();
+    }
+
+    LobbyScene LogIn()
+    {
         StartGame();
         Assert.IsType<LoginScene>(Scene2D.currentScene);
         var auth = Scene2D.currentScene.GetChild<AuthModule2>();
+        Click(640, 480);
+        Until(() => auth.PrivacyStatus == 1);
         auth.GuestLogin();
-        Until(() => auth.GetChildByNameRecursive("Privacy").Visible);
-        auth.PrivacyStepAccept();
-        Until(() => Scene2D.currentScene is LobbyScene);
+        Until(() => Scene2D.currentScene.GetChildByNameRecursive("Lobbies").Visible);
+        Assert.False(auth.GetChildByNameRecursive("Privacy").Visible);
         // The server's welcome (an information panel over everything) is closed first.
         Until(() => Stage2D.I.GetChild<NotificationModule>() != null);
         Stage2D.I.GetChild<NotificationModule>().RemoveSelf();
+        Click(640, 255);
+        Until(() => Scene2D.currentScene is LobbyScene && GlobalModel.lobbyId == "1");
         return (LobbyScene)Scene2D.currentScene;
-    }
-
-    static LobbyScene Join(LobbyScene lobby, string id)
-    {
-        GameNetwork.sendJoinLobby(id);
-        Until(() => lobby.Lobby.Value.ToString("id") == id);
-        return lobby;
     }
 
     static void Click(float x, float y)
@@ -96,6 +98,7 @@ public class LobbyTests : IDisposable
 
     public void Dispose()
     {
+        UserPreferences.FriendRequest = true;
         if (_server != null && !_server.HasExited)
             _server.Kill();
         GameNetwork.I?.kill();
@@ -112,11 +115,31 @@ public class LobbyTests : IDisposable
     [Fact]
     public void GameStartsAtLoginAndAGuestReachesTheLobbyAndItsTables()
     {
+        // The start clears the scenes' stored frame rates.
+        TestHost.Start();
+        Storage.Save("__fpscount__LobbyScene", 60);
+        StartGame();
+        Assert.Equal(0, Storage.Load("__fpscount__LobbyScene", 0));
         var lobby = Login();
         Assert.Equal(3, ((List<object>)lobby.LobbyList.Value).Count);
         Assert.Equal(10000, GlobalModel.myMoney);
-        Join(lobby, "1");
         Assert.Equal(2, ((List<object>)lobby.TableList.Value).Count);
+
+        // A lobby button and a dialog button each report their click.
+        var output = new StringWriter();
+        var console = Console.Out;
+        Console.SetOut(output);
+        try
+        {
+            Click(84, 688);
+            Click(780, 500);
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
+        Assert.Contains("[AppCenter] event ButtonClickCount {Settings: Count}", output.ToString());
+        Assert.Contains("[AppCenter] event Dialogs {Settings: Close}", output.ToString());
         TestHost.Frames(2);
         Assert.Equal(0x1F2630FFu, TestHost.Pixel(5, 450));
 
@@ -128,7 +151,7 @@ public class LobbyTests : IDisposable
     [Fact]
     public void TableFilterKeepsCoupledOnlyAndOneBetRange()
     {
-        var lobby = Join(Login(), "1");
+        var lobby = Login();
         Popup.Open("layout/table.filter.xml");
         var filter = Stage2D.I.GetChild<TableFilter>();
         filter.SetValues(1, TableFilter.YES);
@@ -154,7 +177,7 @@ public class LobbyTests : IDisposable
     [Fact]
     public void CreateTableSendsBetHandsAndOptionsAndKeepsThem()
     {
-        Join(Login(), "1");
+        Login();
         UserPreferences.LastTablePercent = 0.5f;
         Popup.Open("layout/create.table.xml");
         var create = Stage2D.I.GetChild<CreateTable>();
@@ -171,6 +194,14 @@ public class LobbyTests : IDisposable
         Assert.Equal(1, UserPreferences.LastTableFlags);
         Assert.Equal(0.5f, UserPreferences.LastTablePercent);
 
+        // Reopened, the dialog lights the options Create sends.
+        create.RemoveSelf();
+        Popup.Open("layout/create.table.xml");
+        TestHost.Frames(1);
+        var options = All<RowList>(Stage2D.I.GetChild<CreateTable>()).Last();
+        Assert.Equal(1f, options.FirstChild.Next.Alpha);
+        Assert.Equal(0.5f, options.FirstChild.Alpha);
+
         create.ShowNotification(0);
         Assert.Equal(302, Notification.Singleton.NotificationParams.ToInt("Type"));
         create.ShowNotification(5);
@@ -180,9 +211,10 @@ public class LobbyTests : IDisposable
     [Fact]
     public void PlayNowAsksFirstThenSendsAtOnceWhenNotShownAgain()
     {
-        var lobby = Join(Login(), "1");
-        Assert.Equal(2, G.PlayNow());
-        var dialog = lobby.GetChildByNameRecursive<YuzbirSettings>("PlayNowDialog");
+        var lobby = Login();
+        Click(430, 145);
+        Assert.True(lobby.GetChildByNameRecursive("PlayNowDialog").Visible);
+        var dialog = All<YuzbirSettings>(lobby).Single();
         dialog.SetValues(1, 1);
         dialog.SetValues(3, 1);
         var kept = YuzbirSettings.GetPlayNowModel();
@@ -191,15 +223,55 @@ public class LobbyTests : IDisposable
         Assert.Equal(1, G.PlayNow());
         Until(() => GlobalModel.tableModel.getSeatNoByPlayerId(GlobalModel.myId) >= 0);
         Assert.Equal(2, GlobalModel.tableModel.id);
+        G.LeaveTable();
+        Until(() => Scene2D.currentScene is LobbyScene);
+
+        // Settings shows the dialog again: it opens with what is saved, and Play sits again.
+        lobby = (LobbyScene)Scene2D.currentScene;
+        Popup.Open("layout/settings.xml");
+        var settings = Stage2D.I.GetChild<YuzbirSettings>();
+        settings.SetValues(3, 0);
+        settings.RemoveSelf();
+        Click(430, 145);
+        Assert.True(lobby.GetChildByNameRecursive("PlayNowDialog").Visible);
+        var shown = All<YuzbirSettings>(lobby).Single().PlayNowParameters.Value;
+        Assert.True(shown.ToInt("Coupled") == 1 && !shown.ToBool("DontShowAgain"));
+        Assert.Equal(1, G.PlayNow(true));
+        Until(() => GlobalModel.tableModel.getSeatNoByPlayerId(GlobalModel.myId) >= 0);
 
         GlobalModel.ME["money"] = 0;
         Assert.Equal(0, G.PlayNow());
     }
 
     [Fact]
+    public void FriendsListTurnsDownRequestsWhenOffAndShowsBlockedPlayersUntilUnblocked()
+    {
+        TestHost.Start();
+        UserPreferences.FriendRequest = false;
+        var lobby = Login();
+        // The request pending at login (Can's) is turned down at login.
+        Until(() => GlobalModel.socialModel.SortedFriends.Count == 1);
+        Assert.False(GlobalModel.socialModel.SortedFriends[0].IsPending);
+
+        G.ConnectingPlayers((int)RelationType.Blocked, 1);
+        G.ConnectingPlayers((int)RelationType.Blocked, 2);
+        Until(() => ((List<FriendModel>)lobby.Blocked.Value).Count == 2);
+        TestHost.Frames(1);
+        Click(1205, 458);
+        Until(() => ((List<FriendModel>)lobby.Blocked.Value).Count == 1 && !BlockManager.IsBlocked(1));
+
+        // After a restart the one still blocked is listed and known to BlockManager.
+        GameNetwork.I.kill();
+        BlockManager.SetBlockedIds(new List<float>());
+        lobby = LogIn();
+        Assert.Equal(2, Assert.Single((List<FriendModel>)lobby.Blocked.Value).PlayerId);
+        Until(() => BlockManager.IsBlocked(2));
+    }
+
+    [Fact]
     public void JoinRefusesShortExperienceOrMoneyAndSitsByLocation()
     {
-        Join(Login(), "1");
+        Login();
         Assert.Equal(2, G.Join("3", "5"));
         Assert.Equal(0, G.Join(null, null, "1/2"));
         Until(() => GlobalModel.tableModel.id == 2);
@@ -238,6 +310,15 @@ public class LobbyTests : IDisposable
         Coins.Update(0, 0, "bonus", 50);
         Assert.Equal(1150L, Coins.OldCoins.Value);
         Coins.Finish();
+
+        // A new login shows the server's money and level, nothing held back or offered.
+        Assert.False(SummaryModel.Ready);
+        Controller.refreshPlayer(GlobalModel.ME = new Dynamic { ["id"] = 5, ["money"] = 1400, ["level"] = 3, ["xp"] = 200, ["gift"] = 200 }, "levelup", old);
+        Assert.Equal(1200, GlobalModel.myMoney);
+        Controller.refreshPlayer(GlobalModel.ME = new Dynamic { ["id"] = 5, ["money"] = 1400, ["level"] = 3, ["xp"] = 200 }, "login", old);
+        Assert.Equal(1400, GlobalModel.myMoney);
+        Assert.Equal(3, GlobalModel.myLevelId);
+        Assert.False(SummaryModel.Ready);
     }
 
     [Fact]
@@ -252,6 +333,8 @@ public class LobbyTests : IDisposable
         Stage2D.I.GetChild<Connection>().Reconnect();
         Until(() => Scene2D.currentScene is LoginScene && Scene2D.currentScene.GetChildByNameRecursive("Privacy").Visible);
         Scene2D.currentScene.GetChild<AuthModule2>().PrivacyStepAccept();
+        Until(() => Scene2D.currentScene.GetChildByNameRecursive("Lobbies")?.Visible == true);
+        GameNetwork.sendJoinLobby("1");
         Until(() => Scene2D.currentScene is LobbyScene && Stage2D.I.GetChild<Connection>() == null);
 
         // A login elsewhere keeps the dialog open.
@@ -301,7 +384,10 @@ public class LobbyTests : IDisposable
         Notification.Singleton.ShowInvite(new Dynamic { ["name"] = "Can", ["loc"] = "1/2", ["tpc"] = 5, ["fl"] = 1 });
         Until(() => All<NotificationModule>(lobby).Count == 1);
         Assert.Equal(5, All<NotificationModule>(lobby)[0].Info.Value.ToInt("PlayCount"));
+        // A badge replaces the open notification, as the others do.
         CalrarioController.instance.receiveBadge(new Dynamic { ["name"] = "First steps" });
+        Until(() => All<NotificationModule>(lobby).Count == 2);
+        Assert.False(All<NotificationModule>(lobby)[0].Visible);
         Assert.Equal(Notification.BadgeType, All<NotificationModule>(lobby)[1].Info.Value.ToInt("Type"));
     }
 

@@ -19,7 +19,7 @@ namespace Calrario.Net
         private static readonly HttpClient _http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
 
         /// <summary>
-        /// The session of the last login, sent with every call.
+        /// The session of the last login, sent with every call that brings no token of its own.
         /// </summary>
         public static string Token;
 
@@ -28,7 +28,8 @@ namespace Calrario.Net
 
         internal static Task<Dynamic> Post(string route, Dynamic body)
         {
-            body["token"] = Token;
+            if (!body.ContainsKey("token"))
+                body["token"] = Token;
             string url = Address + route;
             var done = new TaskCompletionSource<Dynamic>();
             Task.Run(async () =>
@@ -51,9 +52,12 @@ namespace Calrario.Net
             return JsonModel.Deserialize<T>(await Post(route, body) ?? new Dynamic());
         }
 
+        /// <summary>
+        /// Names the device, so an agreement accepted before login counts at its login.
+        /// </summary>
         public static Task<T> AcceptAgreement<T>()
         {
-            return Model<T>("agreement", new Dynamic());
+            return Model<T>("agreement", new Dynamic { ["key"] = Key.Value });
         }
 
         /// <summary>

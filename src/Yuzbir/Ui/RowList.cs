@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using Velleza;
 
 namespace Yuzbir.Ui
@@ -6,7 +7,9 @@ namespace Yuzbir.Ui
     /// <summary>
     /// One XmlPath row per item of Items (set XmlPath first; a text is a comma list), placed Gap
     /// apart down or, when Horizontal, across. A click on a row sets Selected to First plus the
-    /// row's index, then calls OnSelect; with Selected, the other rows are dimmed.
+    /// row's index, then calls OnSelect; with Selected, the other rows are dimmed. A type as
+    /// Selected (CreateTable's TableFlags) selects the number its static bool properties make as
+    /// bits, the first property 1, the next 2, and so on.
     /// </summary>
     public class RowList : Group2D
     {
@@ -37,13 +40,27 @@ namespace Yuzbir.Ui
         {
             base.UpdateBehaviours(time, isParentVisible);
             int i = 0;
+            object selected = Selected?.Value is Type flags ? Bits(flags) : Selected?.Value;
             for (Sprite2D row = FirstChild; row != null; row = row.Next, i++)
             {
                 row.X = Horizontal ? i * Gap : 0;
                 row.Y = Horizontal ? 0 : i * Gap;
                 if (Selected != null)
-                    row.Alpha = Selected.Value is IConvertible && Selected.Value.ToInt() == First + i ? 1 : 0.5f;
+                    row.Alpha = selected is IConvertible && selected.ToInt() == First + i ? 1 : 0.5f;
             }
+        }
+
+        private static int Bits(Type flags)
+        {
+            int bits = 0, bit = 1;
+            foreach (var p in flags.GetProperties(BindingFlags.Public | BindingFlags.Static))
+                if (p.PropertyType == typeof(bool))
+                {
+                    if ((bool)p.GetValue(null))
+                        bits |= bit;
+                    bit <<= 1;
+                }
+            return bits;
         }
 
         private void Click(Sprite2D hit)
