@@ -221,6 +221,8 @@ namespace Yuzbir
             if (scene == null)
             {
                 Scene2D.Goto<TableScene>("layout/table.scene.xml");
+                // A stay at a table starts with no outcome tracked (G.LeaveTable).
+                TableScene.successType = MatchMakingSuccess.None;
                 // Set only when switching scenes, right after the table scene is requested.
                 GameNetwork.I.DelayFrameCount = 4;
             }

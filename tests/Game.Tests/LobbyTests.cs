@@ -362,6 +362,28 @@ public class LobbyTests : IDisposable
         Assert.False(rate.GetChildByNameRecursive("RateButton").Visible);
         Assert.True(Stage2D.I.GetChildByNameRecursive("Hint").Visible);
         TestHost.Touch(2, 300, 310);
+
+        // Feedback with two stars mails support, closes the dialog and counts as the answer.
+        Storage.Delete("__rateStatus__42");
+        Rate.Singleton.Setup(1, 0, 7, 42, false);
+        Until(() => Rate.Singleton.Check());
+        TestHost.Touch(0, 520, 310);
+        TestHost.Touch(2, 520, 310);
+        var output = new StringWriter();
+        var console = Console.Out;
+        Console.SetOut(output);
+        try
+        {
+            Click(640, 450);
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
+        Assert.Contains("[Activity] start android.intent.action.VIEW mailto:support@games.example", output.ToString());
+        Assert.Contains("Stars:%202", output.ToString());
+        Assert.Null(Stage2D.I.GetChild<Popup>());
+        Assert.True(RateMe.GetRateModel(42).Completed);
     }
 
     [Fact]

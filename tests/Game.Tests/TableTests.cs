@@ -81,6 +81,12 @@ public class TableTests : IDisposable
 
     static int[] Slots() => Scene.Rack.Board();
 
+    static void Click(float x, float y)
+    {
+        TestHost.Touch(0, x, y);
+        TestHost.Touch(2, x, y);
+    }
+
     static IEnumerable<string> Rows()
     {
         for (var c = Scene.Chat.FirstChild; c != null; c = c.Next)
@@ -187,6 +193,13 @@ public class TableTests : IDisposable
         Assert.True(Scene.Discard3.Visible);
         Assert.Equal(Model.Discards[3][0], Scene.Discard3.No);
         Assert.Equal(17, Scene.PileCount.Value);
+        // The left player's only discard, taken, is given back at its empty spot.
+        Click(200, 460);
+        Until(() => Model.Drew && Model.Discards[3].Count == 0);
+        Assert.False(Scene.Discard3.Visible);
+        Until(() => !Scene.Rack.Stones.Any(t => t.Moving));
+        Click(200, 460);
+        Until(() => !Model.Drew && Model.Discards[3].Count == 1);
         Scene.PickStone();
         Until(() => Model.Drew);
         Until(() => Scene.Rack.Stones.Count() == 22);
@@ -226,10 +239,46 @@ public class TableTests : IDisposable
         Until(() => Scene.GetChildByNameRecursive("Seat0").GetChildByNameRecursive("GiftBox").Visible);
         PlayUntil(() => Scene.Scores.Visible);
         Assert.Single(Model.ScoreList);
+        // Closing a lost hand's scores offers no rating; a won hand's does, once Rate allows.
+        Storage.Delete("__rateStatus__" + GlobalModel.myId);
+        Rate.Singleton.Setup(1, 0, 7, GlobalModel.myId, false);
+        Until(() => Rate.Singleton.Check());
+        var rate = Scene.GetChildByNameRecursive("RateDialog");
+        Click(910, 142);
+        Assert.False(rate.Visible);
+        Model.AmIWinner = true;
+        Scene.ShowScores();
+        Click(910, 142);
+        Assert.True(rate.Visible);
+        Model.AmIWinner = false;
         Until(() => TableScene.gameCount == 2);
         Assert.True(Scene.GetChildByNameRecursive("Seat3").GetChildByNameRecursive("GiftBox").Visible);
         G.LeaveTable();
         Assert.Equal(0, TableScene.gameCount);
+        Until(() => Scene2D.currentScene is LobbyScene);
+
+        // Each later stay is tracked on its own: left before a turn, then after one.
+        Stay(false);
+        Assert.Equal(MatchMakingSuccess.Leave, TableScene.successType);
+        Stay(true);
+        Assert.Equal(MatchMakingSuccess.Draw, TableScene.successType);
+    }
+
+    /// <summary>
+    /// Creates a table, plays a turn when asked, and leaves back to the lobby.
+    /// </summary>
+    static void Stay(bool playATurn)
+    {
+        GameNetwork.sendCreateTable("1", new Dynamic { ["bet"] = 100, ["tpc"] = 2, ["fl"] = 0 });
+        Until(() => Scene != null && Model.Hand.Count == 22 && Scene.Rack.Stones.Count() == 22);
+        if (playATurn)
+        {
+            var stone = Scene.Rack.Stones.First();
+            Move(stone, Scene.Discard0);
+            Assert.True(Scene.Throw(stone));
+            Until(() => TableScene.roundCount == 1);
+        }
+        G.LeaveTable();
         Until(() => Scene2D.currentScene is LobbyScene);
     }
 }

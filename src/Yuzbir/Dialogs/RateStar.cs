@@ -92,6 +92,8 @@ namespace Yuzbir.Dialogs
             // The blank lines at the start of the body leave room for the player's text above the
             // player id, star count, game name and platform.
             Device.OpenUrl("mailto:support@games.example?body=%0D%0A%0D%0A%0D%0A%0D%0A%0D%0A%0D%0A%0D%0A%0D%0A%0D%0A%0D%0AMy%20Player%20Id:%20" + GlobalModel.myId + "%0D%0AStars:%20" + _count + "%0D%0AGame:%20" + GameInfo.Name.Replace(" ", "") + "%0D%0APlatform:%20ANDROID", "android.intent.action.VIEW");
+            // Handing the mail to the mail app counts as the feedback sent.
+            OnMessageSent?.Invoke(this);
         }
         private void PointerUpHandler(Sprite2D sprite)
         {
