@@ -1,6 +1,6 @@
 // The server stand-in's HTTP JSON API: POST http://127.0.0.1:<api>/<route> with a JSON object,
-// answered with a JSON object. Every route but login needs the "token" of the login answer;
-// "agreement" also takes a device "key" alone, before any login.
+// answered with a JSON object. Every route but login and agreement (which names the device by
+// its "key") needs the "token" of the login answer.
 using System;
 using System.IO;
 using System.Linq;
@@ -47,17 +47,17 @@ static class HttpApi
     {
         if (route == "login")
             return Login(b);
-        var p = World.Players.FirstOrDefault(x => x.Token != null && x.Token == (string)b["token"]);
-        // The device that accepted the agreement logs in with privacy accepted.
-        if (route == "agreement" && b["key"] != null)
+        // The device that accepted the agreement, before login or after, logs in with it accepted.
+        if (route == "agreement")
+        {
             World.AcceptedKeys.Add((string)b["key"]);
+            return new JsonObject { ["accepted"] = true };
+        }
+        var p = World.Players.FirstOrDefault(x => x.Token != null && x.Token == (string)b["token"]);
         if (p == null)
-            return route == "agreement" && b["key"] != null ? new JsonObject { ["accepted"] = true } : null;
+            return null;
         switch (route)
         {
-            case "agreement":
-                p.Privacy = 1;
-                return new JsonObject { ["accepted"] = true };
             case "message":
                 return new JsonObject { ["id"] = p.Id, ["unread"] = p.Unread };
             case "blocked":
@@ -100,12 +100,10 @@ static class HttpApi
             return new JsonObject { ["errorCode"] = ErrorCode.OldVersion };
         var type = (string)b["type"];
         var p = World.Login(type + ":" + (string)(type == "Facebook" ? b["token"] : b["key"]), out bool isNew);
-        if (World.AcceptedKeys.Contains((string)b["key"]))
-            p.Privacy = 1;
         int version = (int)b["version"] + (World.LoginAnswer == "newversion" ? 1 : 0);
         return new JsonObject
         {
-            ["errorCode"] = ErrorCode.Success, ["privacy"] = p.Privacy, ["availableVersion"] = version, ["isNew"] = isNew, ["token"] = p.Token,
+            ["errorCode"] = ErrorCode.Success, ["privacy"] = World.AcceptedKeys.Contains((string)b["key"]) ? 1 : 0, ["availableVersion"] = version, ["isNew"] = isNew, ["token"] = p.Token,
             ["game"] = new JsonObject { ["host"] = Program.Host, ["port"] = World.GamePort, ["token"] = p.Token }
         };
     }

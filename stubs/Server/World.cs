@@ -24,7 +24,7 @@ class Player
     public int Id;
     public string Key, Name, Token, Loc;
     public long Money = 10000;
-    public int Xp, Privacy, Unread = 1;
+    public int Xp, Unread = 1;
     public bool Bot, Rated;
     public Dictionary<int, int> Relations = new Dictionary<int, int>();
     public Session Session;
@@ -92,6 +92,9 @@ static class World
     public static string LoginAnswer = "";
     public static readonly List<Player> Players = new List<Player>();
     public static readonly List<Lobby> Lobbies = new List<Lobby>();
+    /// <summary>
+    /// The device keys that accepted the privacy agreement.
+    /// </summary>
     public static readonly HashSet<string> AcceptedKeys = new HashSet<string>();
     static int _tableId;
 

@@ -210,19 +210,12 @@ public class CalrarioTests : IDisposable
     [Fact]
     public void AnalyticsEventsReachAppCenterAndFirebaseOneLineEach()
     {
-        var output = new StringWriter();
-        var console = Console.Out;
-        Console.SetOut(output);
-        try
+        var output = TestHost.Printed(() =>
         {
             new Analytics().TrackButtonClick("Play");
             new Analytics().LogFirebaseEvent("PlayedEver");
-        }
-        finally
-        {
-            Console.SetOut(console);
-        }
-        var lines = output.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries);
+        });
+        var lines = output.Split('\n', StringSplitOptions.RemoveEmptyEntries);
         Assert.Equal(2, lines.Length);
         Assert.Equal("[AppCenter] event ButtonClickCount {Play: Count}", lines[0]);
         Assert.StartsWith("[Firebase] event PlayedEver", lines[1]);

@@ -77,7 +77,7 @@ public class LobbyTests : IDisposable
         StartGame();
         Assert.IsType<LoginScene>(Scene2D.currentScene);
         var auth = Scene2D.currentScene.GetChild<AuthModule2>();
-        Click(640, 480);
+        TestHost.Click(640, 480);
         Until(() => auth.PrivacyStatus == 1);
         auth.GuestLogin();
         Until(() => Scene2D.currentScene.GetChildByNameRecursive("Lobbies").Visible);
@@ -85,15 +85,9 @@ public class LobbyTests : IDisposable
         // The server's welcome (an information panel over everything) is closed first.
         Until(() => Stage2D.I.GetChild<NotificationModule>() != null);
         Stage2D.I.GetChild<NotificationModule>().RemoveSelf();
-        Click(640, 255);
+        TestHost.Click(640, 255);
         Until(() => Scene2D.currentScene is LobbyScene && GlobalModel.lobbyId == "1");
         return (LobbyScene)Scene2D.currentScene;
-    }
-
-    static void Click(float x, float y)
-    {
-        TestHost.Touch(0, x, y);
-        TestHost.Touch(2, x, y);
     }
 
     public void Dispose()
@@ -126,20 +120,13 @@ public class LobbyTests : IDisposable
         Assert.Equal(2, ((List<object>)lobby.TableList.Value).Count);
 
         // A lobby button and a dialog button each report their click.
-        var output = new StringWriter();
-        var console = Console.Out;
-        Console.SetOut(output);
-        try
+        var output = TestHost.Printed(() =>
         {
-            Click(84, 688);
-            Click(780, 500);
-        }
-        finally
-        {
-            Console.SetOut(console);
-        }
-        Assert.Contains("[AppCenter] event ButtonClickCount {Settings: Count}", output.ToString());
-        Assert.Contains("[AppCenter] event Dialogs {Settings: Close}", output.ToString());
+            TestHost.Click(84, 688);
+            TestHost.Click(780, 500);
+        });
+        Assert.Contains("[AppCenter] event ButtonClickCount {Settings: Count}", output);
+        Assert.Contains("[AppCenter] event Dialogs {Settings: Close}", output);
         TestHost.Frames(2);
         Assert.Equal(0x1F2630FFu, TestHost.Pixel(5, 450));
 
@@ -185,8 +172,8 @@ public class LobbyTests : IDisposable
         Assert.Equal(550L, create.Bet.Value);
         Assert.Equal(11, All<Fill>(create.HandCountContainer).Count(f => f.Parent == create.HandCountContainer));
 
-        Click(486, 330);
-        Click(450, 410);
+        TestHost.Click(486, 330);
+        TestHost.Click(450, 410);
         Assert.Equal(3, create.Hand.Value);
         Assert.True(TableFlags.Coupled && !TableFlags.Assisted);
         create.Accept();
@@ -212,7 +199,7 @@ public class LobbyTests : IDisposable
     public void PlayNowAsksFirstThenSendsAtOnceWhenNotShownAgain()
     {
         var lobby = Login();
-        Click(430, 145);
+        TestHost.Click(430, 145);
         Assert.True(lobby.GetChildByNameRecursive("PlayNowDialog").Visible);
         var dialog = All<YuzbirSettings>(lobby).Single();
         dialog.SetValues(1, 1);
@@ -232,7 +219,7 @@ public class LobbyTests : IDisposable
         var settings = Stage2D.I.GetChild<YuzbirSettings>();
         settings.SetValues(3, 0);
         settings.RemoveSelf();
-        Click(430, 145);
+        TestHost.Click(430, 145);
         Assert.True(lobby.GetChildByNameRecursive("PlayNowDialog").Visible);
         var shown = All<YuzbirSettings>(lobby).Single().PlayNowParameters.Value;
         Assert.True(shown.ToInt("Coupled") == 1 && !shown.ToBool("DontShowAgain"));
@@ -257,7 +244,7 @@ public class LobbyTests : IDisposable
         G.ConnectingPlayers((int)RelationType.Blocked, 2);
         Until(() => ((List<FriendModel>)lobby.Blocked.Value).Count == 2);
         TestHost.Frames(1);
-        Click(1205, 458);
+        TestHost.Click(1205, 458);
         Until(() => ((List<FriendModel>)lobby.Blocked.Value).Count == 1 && !BlockManager.IsBlocked(1));
 
         // After a restart the one still blocked is listed and known to BlockManager.
@@ -369,19 +356,9 @@ public class LobbyTests : IDisposable
         Until(() => Rate.Singleton.Check());
         TestHost.Touch(0, 520, 310);
         TestHost.Touch(2, 520, 310);
-        var output = new StringWriter();
-        var console = Console.Out;
-        Console.SetOut(output);
-        try
-        {
-            Click(640, 450);
-        }
-        finally
-        {
-            Console.SetOut(console);
-        }
-        Assert.Contains("[Activity] start android.intent.action.VIEW mailto:support@games.example", output.ToString());
-        Assert.Contains("Stars:%202", output.ToString());
+        var output = TestHost.Printed(() => TestHost.Click(640, 450));
+        Assert.Contains("[Activity] start android.intent.action.VIEW mailto:support@games.example", output);
+        Assert.Contains("Stars:%202", output);
         Assert.Null(Stage2D.I.GetChild<Popup>());
         Assert.True(RateMe.GetRateModel(42).Completed);
     }

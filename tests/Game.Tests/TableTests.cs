@@ -81,12 +81,6 @@ public class TableTests : IDisposable
 
     static int[] Slots() => Scene.Rack.Board();
 
-    static void Click(float x, float y)
-    {
-        TestHost.Touch(0, x, y);
-        TestHost.Touch(2, x, y);
-    }
-
     static IEnumerable<string> Rows()
     {
         for (var c = Scene.Chat.FirstChild; c != null; c = c.Next)
@@ -194,11 +188,11 @@ public class TableTests : IDisposable
         Assert.Equal(Model.Discards[3][0], Scene.Discard3.No);
         Assert.Equal(17, Scene.PileCount.Value);
         // The left player's only discard, taken, is given back at its empty spot.
-        Click(200, 460);
+        TestHost.Click(200, 460);
         Until(() => Model.Drew && Model.Discards[3].Count == 0);
         Assert.False(Scene.Discard3.Visible);
         Until(() => !Scene.Rack.Stones.Any(t => t.Moving));
-        Click(200, 460);
+        TestHost.Click(200, 460);
         Until(() => !Model.Drew && Model.Discards[3].Count == 1);
         Scene.PickStone();
         Until(() => Model.Drew);
@@ -244,11 +238,11 @@ public class TableTests : IDisposable
         Rate.Singleton.Setup(1, 0, 7, GlobalModel.myId, false);
         Until(() => Rate.Singleton.Check());
         var rate = Scene.GetChildByNameRecursive("RateDialog");
-        Click(910, 142);
+        TestHost.Click(910, 142);
         Assert.False(rate.Visible);
         Model.AmIWinner = true;
         Scene.ShowScores();
-        Click(910, 142);
+        TestHost.Click(910, 142);
         Assert.True(rate.Visible);
         Model.AmIWinner = false;
         Until(() => TableScene.gameCount == 2);

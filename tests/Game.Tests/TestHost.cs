@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using Android.App;
 using Android.Opengl;
 using Android.Views;
@@ -56,5 +58,33 @@ public static class TestHost
         var action = type == 0 ? MotionEventActions.Down : type == 1 ? MotionEventActions.Move : MotionEventActions.Up;
         view.DispatchTouchEvent(new MotionEvent(action, x, y));
         Frames(1);
+    }
+
+    /// <summary>
+    /// A press and release at (x, y).
+    /// </summary>
+    public static void Click(float x, float y)
+    {
+        Touch(0, x, y);
+        Touch(2, x, y);
+    }
+
+    /// <summary>
+    /// What the action writes to the console.
+    /// </summary>
+    public static string Printed(Action action)
+    {
+        var output = new StringWriter();
+        var console = Console.Out;
+        Console.SetOut(output);
+        try
+        {
+            action();
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
+        return output.ToString();
     }
 }
