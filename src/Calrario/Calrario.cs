@@ -701,6 +701,9 @@ namespace Calrario
         private static void OnResume()
         {
             IsActive = true;
+            // The second cut short by the pause is not counted.
+            FPS = 0;
+            FPSTimer = Platform.GetActualTimer();
         }
     }
 }

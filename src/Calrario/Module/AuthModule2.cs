@@ -28,8 +28,8 @@ namespace Calrario.Module
         public Binding IsPrivacyEverAccepted = new Binding(0);
 
         /// <summary>
-        /// Queue of pending post-login steps, run front first. Entries are appended per successful
-        /// login and only removed by Proceed.
+        /// Queue of pending post-login steps, run front first. Each successful login replaces the
+        /// entries; Proceed removes them.
         /// </summary>
         private List<Action> Steps = new List<Action>();
 
@@ -76,7 +76,8 @@ namespace Calrario.Module
                     Calrario.Net.GameNetwork.I?.kill();
                     // Steps are queued in a fixed order: privacy, then version prompt, then
                     // connect, so the connection starts only after the earlier screens call
-                    // Proceed.
+                    // Proceed. Steps left from an earlier login are dropped first.
+                    Steps.Clear();
                     if (response.Privacy < 1)
                         Steps.Add(PrivacyStep);
                     if (GameInfo.Build < response.AvailableVersion)
