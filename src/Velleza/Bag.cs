@@ -18,11 +18,10 @@ namespace Velleza
 
 		public void Add(T item)
 		{
-			// Capacity doubles when full, e.g. 16 then 32 then 64. An initial size of 0 would stay
-			// at 0, since 0 times 2 is 0.
+			// Capacity doubles when full, e.g. 16 then 32 then 64; an initial size of 0 grows to 1.
 			if (_items == null || _count == _items.Length)
 			{
-				T[] bigger = new T[_items.Length * 2];
+				T[] bigger = new T[Mathf.Max(1, _items.Length * 2)];
 				Array.Copy(_items, bigger, _count);
 				_items = bigger;
 			}

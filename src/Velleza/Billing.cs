@@ -182,9 +182,12 @@ namespace Velleza
                 _tcsConnect?.TrySetResult(_isConnected);
             }
 
+            // Ends a connect or purchase still waiting, since the dropped client will not answer it.
             void OnDisconnected()
             {
                 Reset();
+                _tcsConnect?.TrySetResult(false);
+                _tcsPurchase?.TrySetCanceled();
             }
 
             // When already connected, _tcsConnect already holds the earlier true result, so
@@ -574,7 +577,7 @@ namespace Velleza
                     {
                         ex = e;
                         Billing.Reset();
-                        Task.Delay(150);
+                        Task.Delay(150).Wait();
                     }
                 }
 

@@ -11,9 +11,10 @@ namespace Velleza {
         }
         public void Full() { X1 = Y1 = double.MaxValue; X2 = Y2 = double.MinValue; }
         /// <summary>
-        /// Sets all four fields to the largest double, so any added point lowers the minimum.
+        /// Sets the minimum to the largest double and the maximum to the smallest, so any added
+        /// point lowers the one and raises the other.
         /// </summary>
-        public void Empty() { X1 = Y1 = X2 = Y2 = double.MaxValue; }
+        public void Empty() { X1 = Y1 = double.MaxValue; X2 = Y2 = double.MinValue; }
         public void Add(ref Vec3 p) {
             if (p.X < X1) X1 = p.X;
             if (p.X > X2) X2 = p.X;

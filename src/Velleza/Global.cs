@@ -138,13 +138,12 @@ namespace Velleza
             newTexture.drawY = (int)MathF.Round(vy0+ascent*scale);
             newTexture.rotated = false;
 
-            // Both UV axes use the width, which only matches pixel units while the atlas stays
-            // square.
             var t1 = 1 / (float)atlas.pixmap.Width;
+            var t2 = 1 / (float)atlas.pixmap.Height;
             var ux = (float)xy[0] * t1;
-            var uy = (float)xy[1] * t1;
+            var uy = (float)xy[1] * t2;
             var ux2 = (float)(xy[0] + w) * t1;
-            var uy2 = (float)(xy[1] + h) * t1;
+            var uy2 = (float)(xy[1] + h) * t2;
 
             newTexture.x1 = ux; newTexture.y1 = uy;
             newTexture.x2 = ux2; newTexture.y2 = uy;
@@ -177,6 +176,9 @@ namespace Velleza
             }
             else
             {
+                // The parent glyph is queued too, so Step draws its pixels before this glyph
+                // copies them.
+                parent.getGlyph(code);
                 newGlyph.next = _dirtyBlurList;
                 _dirtyBlurList = newGlyph;
             }
@@ -220,8 +222,8 @@ namespace Velleza
 
             if (blurSize > 0)
             {
-                // Asking the parent for the glyph may allocate it and push it onto the plain dirty
-                // list, which Step has already cleared, so it is drawn on a later pass.
+                // The parent glyph was queued with this one and drawn first; null means the atlas
+                // had no room for it.
                 var noblur = g.ttf.parent.getGlyph( g.code) as TrueTypeGlyph;
                 if (noblur == null) return;
                 atlas.pixmap.Copy(noblur.gx, noblur.gy, noblur.gw, noblur.gh, x + blurSize, y + blurSize);
@@ -287,7 +289,6 @@ namespace Velleza
             // Rounds up to an even pixel size, so 13 and 14 both build at 14; the cache key still
             // uses the exact size.
             var innerSize = (int)((size + 1) / 2) * 2;
-            blurSize = 0;
             var descString = name + "-" + size.ToString() + "-" + blurSize.ToString();
             var rc = fontCache[descString];
             if (rc != null)
@@ -318,6 +319,8 @@ namespace Velleza
                 if (c != null) c.invalidate();
             }
             if (_GlobalAtlas != null) _GlobalAtlas.clear();
+            // Glyphs still waiting to be drawn point at cells the cleared atlas hands out again.
+            _dirtyList = _dirtyBlurList = null;
         }
 
         public static void Prebuild(string face, int size, int blurSize, int[] codes)

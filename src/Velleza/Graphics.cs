@@ -811,7 +811,7 @@ namespace Velleza
 					break;
 				case BlendMode.Additive: //additive, good for light effects
 					GL.Enable( EnableCap.Blend ); // BLEND = 0x0BE2
-					GL.BlendFunc( BlendingFactorSrc.One, BlendingFactorDest.DstAlpha );
+					GL.BlendFunc( BlendingFactorSrc.One, BlendingFactorDest.One );
 					break;
 				case BlendMode.Multiply: //cross multiply, good for shadows layers
 					GL.Enable( EnableCap.Blend ); // BLEND = 0x0BE2

@@ -71,21 +71,26 @@ namespace Velleza
 				{
 					found.Loading = true;
 					found.OnComplete += onComplete;
-					// The callback runs outside the lock, so Loading and OnComplete are set before
-					// starting the request.
+					// Loading and OnComplete are set before starting the request; the callback takes
+					// the lock too and keeps Loading until the texture is built.
 					net.Http.load<byte[]>(path, response => {
-						found.Loading = false;
-						found.Bytes = response;
-						if (response != null) {
-							found.CreateTexture((tex) => {
-								found.OnComplete?.Invoke(found);
-								// Cleared after invoking so each waiting caller is notified
-								// exactly once.
+						lock (CachedImages) {
+							found.Bytes = response;
+							if (response != null) {
+								found.CreateTexture((tex) => {
+									found.Loading = false;
+									var waiting = found.OnComplete;
+									// Cleared before invoking so each waiting caller is notified
+									// exactly once.
+									found.OnComplete = null;
+									waiting?.Invoke(found);
+								});
+							} else {
+								found.Loading = false;
+								var waiting = found.OnComplete;
 								found.OnComplete = null;
-							});
-						} else {
-							found.OnComplete?.Invoke(found);
-							found.OnComplete = null;
+								waiting?.Invoke(found);
+							}
 						}
 					});
 				}
@@ -282,9 +287,8 @@ namespace Velleza
 			calculatedTexture = texture;
 			if (calculatedTexture != null)
 			{
-				// Cropping only happens once per crop or source change; a rebuild with a clean
-				// crop shows the whole texture.
-				if (cropRectArray != null && _cropDirty)
+				// Every rebuild crops again, since calculatedTexture starts from the whole texture.
+				if (cropRectArray != null)
 				{
 					calculatedTexture = Texture2D.fromTexture2D(texture, cropRectArray[0], cropRectArray[1], cropRectArray[2], cropRectArray[3]);
 					_cropDirty = false;

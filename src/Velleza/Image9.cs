@@ -37,19 +37,17 @@ namespace Velleza
 
 		private void updateParts()
 		{
-			// With no grid set, the texture's own scale9 value is used.
-			if (texture != null && _scale9Grid == null)
+			// With no grid set, the current texture's own scale9 value is used.
+			string grid = _scale9Grid ?? texture?.scale9;
+			if (grid != null && texture != null)
 			{
-				_scale9Grid = texture.scale9;
-			}
-			if (_scale9Grid != null && texture != null)
-			{
-				_info = texture.GetScale9(_scale9Grid);
+				_info = texture.GetScale9(grid);
 				_partDirty = false;
 			}
 			else
 			{
 				_info = null;
+				_quadCount = 0;
 			}
 			_myWidth = _myHeight = 0;
 			_oldTexture = texture;

@@ -265,7 +265,7 @@ namespace Velleza
             IndexBuffer.Upload(true);
 
             TriangleBuffer = new VertexBuffer2D(MAX_TRIANGLES);
-            TriangleIndexBuffer = new GPUIndexBuffer(1024, true);
+            TriangleIndexBuffer = new GPUIndexBuffer(MAX_TRIANGLES * 3, true);
 
             int[] grad = {
                 64,
@@ -416,8 +416,9 @@ namespace Velleza
 
         /// <summary>
         /// Transforms the two corners through CurrentMatrix, so only translation and scale give a
-        /// correct scissor; rotated clips are bounded by the two corners only. Y is flipped because
-        /// the GL scissor origin is bottom-left.
+        /// correct scissor; rotated clips are bounded by the two corners only. On the screen Y is
+        /// flipped because the GL scissor origin is bottom-left; an offscreen target's projection
+        /// already flips y, so there it is not.
         /// </summary>
         public static void setClipRect(float x, float y, float width, float height)
         {
@@ -454,7 +455,7 @@ namespace Velleza
             }
 
             OpenTK.Graphics.ES20.GL.Enable(OpenTK.Graphics.ES20.EnableCap.ScissorTest);
-            OpenTK.Graphics.ES20.GL.Scissor((int)(ClipX = (int)x1), (int)(ClipY = (int)(Device.screenHeight - u1 - height)), (int)(ClipW = (int)width), (int)(ClipH = (int)height));
+            OpenTK.Graphics.ES20.GL.Scissor((int)(ClipX = (int)x1), (int)(ClipY = (int)(Camera.viewport != null ? u1 : Device.screenHeight - u1 - height)), (int)(ClipW = (int)width), (int)(ClipH = (int)height));
             Clipping = true;
         }
 
@@ -482,6 +483,7 @@ namespace Velleza
 
         public static void restoreClipRect()
         {
+            Flush();
             Clipping = SavedClipping;
             ClipX = SavedClipX;
             ClipY = SavedClipY;
@@ -683,9 +685,15 @@ namespace Velleza
         {
             SwitchToTriangleMode();
 
+            // Pending geometry is drawn first when this mesh does not fit behind it.
+            if (VertexCount + count > MAX_TRIANGLES || IndexCount + indexCount > MAX_TRIANGLES * 3)
+            {
+                Flush();
+            }
+
             int vertexOffset = VertexCount;
             // Vertex numbers are offset by vertexOffset because the triangle buffer can hold
-            // several calls' geometry. No capacity check is done here before writing.
+            // several calls' geometry.
             VertexCount += TriangleBuffer.Triangle(VertexCount, CurrentMatrix, vertices, count, ref CurrentColor);
 
             for (int i = 0; i < indexCount; i++)

@@ -41,7 +41,8 @@ namespace Velleza
 		}
 		~Texture()
 		{
-			Dispose();
+			// GL calls need the GL context, so the deletes run on the game thread.
+			Threading.RunOnGameThread(Dispose);
 		}
 
 		public void Dispose()

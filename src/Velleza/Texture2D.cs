@@ -186,9 +186,9 @@ namespace Velleza
 						AtlasInfo = new Dynamic();
 				}
 				var atlasMap = AtlasInfo.ToDynamic("map");
-				if (atlasMap != null && atlasMap.TryGetValue(id, out object idx))
+				if (atlasMap != null && AtlasInfo["atlas"] is List<object> atlases && atlasMap.TryGetValue(id, out object idx))
 				{
-					var atlas = (AtlasInfo["atlas"] as List<object>)[idx.ToInt()];
+					var atlas = atlases[idx.ToInt()];
 					// Loading the atlas registers all its regions, so the id is then read back
 					// from the map.
 					loadVellezaAtlas(atlas.ToString("i"), atlas.ToString("j"), idx.ToInt());
@@ -214,6 +214,8 @@ namespace Velleza
 					AtlasInfo = new Dynamic();
 			}
 			var atlas = AtlasInfo["atlas"] as List<object>;
+			if (atlas == null)
+				return;
 			for (int i = 0; i < atlas.Count; i++)
 			{
 				object _atlas = atlas[i];
@@ -459,6 +461,7 @@ namespace Velleza
 			var info = Json.parse<List<object>>(Asset.Load<string>(jsonPath));
 			if (info == null)
 			{
+				t.Dispose();
 				return -1;
 			}
 			// Marked only after both the image and the JSON have loaded.

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using OpenTK.Graphics.ES20;
 
 namespace Velleza
 {
@@ -107,15 +108,17 @@ namespace Velleza
 				cell = _freeCells;
 				_freeCells = _freeCells.Next;
 
-				// Render state is saved and forced to identity, full alpha and the add blend so
-				// the cell gets the raw pixels; the matrix and alpha are put back afterwards so
-				// the caller's drawing is unaffected.
+				// Render state is saved and forced to identity, full alpha and no blending so
+				// the cell gets the raw pixels; the matrix, alpha and blend factors are put back
+				// afterwards so the caller's drawing is unaffected.
 				Matrix2D m = Render2D.getModelMatrix();
 				Render2D.setModelMatrix(Matrix2D.IDENTITY, true);
 				Render2D.setRenderTarget(_fb);
 				float alpha = Render2D.getGlobalAlpha();
 				Render2D.setGlobalAlpha(1);
-				Render2D.setBlendMode(-1); // Add
+				bool blend = GL.IsEnabled(EnableCap.Blend);
+				int src = GL.GetInteger(GetPName.BlendSrcRgb), dst = GL.GetInteger(GetPName.BlendDstRgb);
+				Render2D.setBlendMode(-1); // Off
 
 				// The cell may hold pixels from a key released earlier, so it is cleared before
 				// drawing.
@@ -125,6 +128,7 @@ namespace Velleza
 
 				Render2D.setModelMatrix(m, true);
 				Render2D.setGlobalAlpha(alpha);
+				Render2D.setBlendModeExtended(blend ? src : 0, blend ? dst : 0);
 
 				_cells[key] = cell;
 			}

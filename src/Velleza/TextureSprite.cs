@@ -22,9 +22,9 @@ namespace Velleza
 
 		/// <summary>
 		/// Setting Src loads through Texture2D.get, and Texture's setter then sets _src to null;
-		/// _src is written again afterwards so it ends up holding the new value.
+		/// _src is written afterwards so it ends up holding the new value.
 		/// </summary>
-		public string Src { get { return _src; } set { if (value != _src){ _src = value; Texture = Texture2D.get(value); _BuildQuad(); } } }
+		public string Src { get { return _src; } set { if (value != _src){ Texture = Texture2D.get(value); _src = value; _BuildQuad(); } } }
 		/// <summary>
 		/// Assigning a texture directly drops any Src, because the texture no longer comes from
 		/// that path.

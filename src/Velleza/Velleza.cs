@@ -327,10 +327,10 @@ namespace Velleza
 						((JsonModel)el).Deserialize(eJson);
 						objList.Add(el);
 					}
-					else if (typeof(IList).IsAssignableFrom(arrayElementType) == true)
-						objList.Add(Deserialize<IList>(eJson));
+					else if (typeof(IList).IsAssignableFrom(arrayElementType) == true || arrayElementType.IsEnum)
+						objList.Add(typeof(JsonModel).GetMethod(nameof(Deserialize), 1, new[] { typeof(Object) }).MakeGenericMethod(arrayElementType).Invoke(null, new[] { eJson }));
 					else
-						objList.Add(Deserialize<object>(eJson));
+						objList.Add(eJson is IConvertible ? Convert.ChangeType(eJson, arrayElementType, System.Globalization.CultureInfo.InvariantCulture) : eJson);
 				}
 				return obj;
 			}

@@ -491,9 +491,11 @@ namespace Velleza
 					if (c.Parent == Scene2D.currentScene)
 						break;
 
+				// The ancestor itself holds the screenshot, so only what follows it is drawn; the
+				// screenshot's own siblings were drawn above.
 				if (c != null)
 				{
-					for (; c != null; c = c.Next)
+					for (c = c != last ? c.Next : null; c != null; c = c.Next)
 						RenderSprite(c);
 
 					c = Scene2D.currentScene.Next;
@@ -509,7 +511,7 @@ namespace Velleza
 
 					if (c != null)
 					{
-						c = c.Next;
+						c = c != last ? c.Next : null;
 						for (; c != null; c = c.Next)
 							RenderSprite(c);
 					}

@@ -234,8 +234,8 @@ namespace Yuzbir
 				}
 			}
 
-			// The two highest singles are tracked only when jokers are held; each joker is then
-			// paired with one of them.
+			// The two highest singles other than aces are tracked only when jokers are held; each
+			// joker is then paired with one of them.
 			for (i = 0; (pairs[52] > 0) && (i < stones.Count); ++i)
 			{
 				s = stones[i];
@@ -259,17 +259,25 @@ namespace Yuzbir
 
 			for (i = 0; i < pairs.Length; i++)
 			{
-				// This decrements the joker count on every step. Up to two jokers are paired, the
-				// first with highests[1] and the second with highests[0].
+				// This decrements the joker count on every step. Up to two jokers are paired: one
+				// joker with highests[1], two with highests[0] and then highests[1]. A joker whose
+				// slot names no single still held (a slot left at its default 0) stays loose.
 				if ((pairs[52]--) > 0)
 				{
 					s = highests[(pairs[52] + 1) % 2];
-					pairList.Add(new List<int>()
+					if (pairs[s] == 1)
 					{
-						52,
-						s
-					});
-					pairs[s]--;
+						pairList.Add(new List<int>()
+						{
+							52,
+							s
+						});
+						pairs[s]--;
+					}
+					else
+					{
+						otherList.Add(52);
+					}
 				}
 
 				if (pairs[i] == 1)
@@ -426,6 +434,7 @@ namespace Yuzbir
 							if (end2 < 51 && end2 % 13 < 12 && bBoard[end2 + 1] < originalBoard[end2 + 1])
 							{
 								p.length++;
+								p.score += (end2 + 1) % 13 + 1;
 								bBoard[end2 + 1]++;
 								modded = true;
 								continue;
@@ -436,6 +445,7 @@ namespace Yuzbir
 							{
 								p.start--;
 								p.length++;
+								p.score += (start2 - 1) % 13 + 1;
 								bBoard[start2 - 1]++;
 								modded = true;
 							}
@@ -464,13 +474,15 @@ namespace Yuzbir
 										if (pj.start != -1)
 										{
 											// Runs of one colour that touch end to start are
-											// joined into one run. The absorbed run is marked with
-											// start -1 and skipped from then on.
+											// joined into one run, which takes over its score. The
+											// absorbed run is marked with start -1 and skipped
+											// from then on.
 											if (p.start / 13 == pj.start / 13) //suited
 											{
 												if (p.start + p.length == pj.start)
 												{
 													p.length = p.length + pj.length;
+													p.score += pj.score;
 													pj.start = -1;
 												}
 											}

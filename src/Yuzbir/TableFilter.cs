@@ -106,7 +106,7 @@ namespace Yuzbir
 
         public void UpdateTableList()
         {
-            FinalFlags = Flags.Value as FilterFlags;
+            FinalFlags = new FilterFlags(TempFilterFlags.Multiplied, TempFilterFlags.Coupled, TempFilterFlags.Assisted);
             FinalBetInterval.Equalz((BetInterval)TempBet.Value);
             FinalBetIndex = TempBetIndex.Value.ToInt();
             Binding.DispatchByTag("TableList", FilterTableList(GlobalModel.sortedTableList));
@@ -202,16 +202,16 @@ namespace Yuzbir
             if (data == 1) TempFilterFlags.Coupled = value;
             if (data == 2) TempFilterFlags.Assisted = value;
             Changed.Value = CheckIfValueChanged(TempFilterFlags);
-            // Flags gets a Dynamic here rather than a FilterFlags, which is why SaveValues reads
-            // it by key.
+            // Flags gets a Dynamic here rather than a FilterFlags, so SaveValues and UpdateTableList
+            // read TempFilterFlags, which Flags always mirrors.
             Flags.Value = new Dynamic { ["Multiplied"] = TempFilterFlags.Multiplied, ["Coupled"] = TempFilterFlags.Coupled, ["Assisted"] = TempFilterFlags.Assisted };
         }
 
         public void SaveValues()
         {
-            FinalFlags.Multiplied = Flags.Value.ToInt("Multiplied");
-            FinalFlags.Coupled = Flags.Value.ToInt("Coupled");
-            FinalFlags.Assisted = Flags.Value.ToInt("Assisted");
+            FinalFlags.Multiplied = TempFilterFlags.Multiplied;
+            FinalFlags.Coupled = TempFilterFlags.Coupled;
+            FinalFlags.Assisted = TempFilterFlags.Assisted;
             // From here _tempModel refers to the same object as FinalFlags, so later comparisons
             // run against the committed flags.
             _tempModel = FinalFlags;

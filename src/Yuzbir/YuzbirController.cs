@@ -260,9 +260,10 @@ namespace Yuzbir
             {
                 Calrario.Module.BuyModule.Initialize();
                 // The money-update signal is skipped when the only change is unclaimed level-up
-                // money, e.g. old 1000 plus pending 200 equal to new 1200.
+                // money, e.g. old 1000 plus pending 200 equal to new 1200; a level-up's own gift
+                // counts as pending.
                 if (Scene2D.currentScene is LobbyScene && player.ContainsKey("money") &&
-                    player.ToLong("money") != oldPlayer.ToLong("money") + _levelUpMoney)
+                    player.ToLong("money") != oldPlayer.ToLong("money") + _levelUpMoney + (reason == "levelup" ? player.ToLong("gift") : 0))
                 {
                     Binding.DispatchByTag("LobbyListModule:MoneyUpdate", true, null);
                 }

@@ -159,6 +159,17 @@ public class LobbyTests : IDisposable
         TableFilter.FinalFlags = new FilterFlags();
         TableFilter.FinalBetInterval.Equalz(new BetInterval { Min = 100, Max = 200 });
         Assert.Equal(2, TableFilter.FilterTableList(tables).Count);
+
+        // Saving only a bet keeps the stored options; an option applied unsaved filters too.
+        filter.RemoveSelf();
+        Popup.Open("layout/table.filter.xml");
+        filter = Stage2D.I.GetChild<TableFilter>();
+        filter.SetTempBet(0);
+        filter.SaveValues();
+        Assert.Equal(TableFilter.YES, TableFilter.FinalFlags.Coupled);
+        filter.SetValues(2, TableFilter.YES);
+        filter.UpdateTableList();
+        Assert.Equal(TableFilter.YES, TableFilter.FinalFlags.Assisted);
     }
 
     [Fact]

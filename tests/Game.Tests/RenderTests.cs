@@ -69,4 +69,65 @@ public class RenderTests
         Assert.Equal(130 / 256f, right.x1);
         Assert.Equal(70 / 256f, right.y2);
     }
+
+    static int Ink(Glyph glyph)
+    {
+        var pixmap = (Pixmap)glyph.texture.handle;
+        int x0 = (int)(glyph.texture.x1 * pixmap.Width), y0 = (int)(glyph.texture.y1 * pixmap.Height), ink = 0;
+        for (int y = y0; y < y0 + glyph.texture.height; y++)
+            for (int x = x0; x < x0 + glyph.width; x++)
+                ink += pixmap.Pixels[(y * pixmap.Width + x) * 4 + 3];
+        return ink;
+    }
+
+    [Fact]
+    public void BlurredGlyphIsPaddedAndCopiesItsNewParent()
+    {
+        TruetypeFont.registerTTF("fonts/DejaVuSans.ttf", "DejaVu");
+        TruetypeFont.Prebuild("DejaVu", 26, 2, new[] { (int)'Q' });
+        var blurred = TruetypeFont.getTTF("DejaVu", 26, 2).getGlyph('Q');
+        Assert.Equal(TruetypeFont.getTTF("DejaVu", 26).getGlyph('Q').width + 4, blurred.width);
+        Assert.True(Ink(blurred) > 0, "blurred glyph is blank");
+    }
+
+    [Fact]
+    public void GlyphsPendingAtInvalidateAreNotDrawnIntoTheClearedAtlas()
+    {
+        TruetypeFont.registerTTF("fonts/DejaVuSans.ttf", "DejaVu");
+        var stale = TruetypeFont.getTTF("DejaVu", 44).getGlyph('M');
+        TruetypeFont.invalidateFonts();
+        TruetypeFont.Step();
+        Assert.Equal(0, Ink(stale));
+    }
+
+    class CachingSprite : Sprite2D
+    {
+        public TextureCache Cache;
+        int draws;
+
+        public override void Draw()
+        {
+            Render2D.setBlendMode(0);
+            Cache.Register("fill" + draws++, Texture2D.fromTexture(Render2D.FillPixmap));
+            Render2D.fillRect(0, 0, 100, 50, 0xFFFF0000, 0.5f);
+        }
+    }
+
+    [Fact]
+    public void RegisteringWhileDrawingKeepsTheCallersBlendMode()
+    {
+        TestHost.Start();
+        Stage2D.Setup(new Point2D(1280, 720));
+        var fill = new Fill { Pivot = "0", X = 0, Y = 500, Width = 100, Height = 50, Color = 0xFF00FF00 };
+        var sprite = new CachingSprite { X = 0, Y = 500, Cache = new TextureCache(128, 128, 64, 64) };
+        Stage2D.I.AddChild(fill);
+        Stage2D.I.AddChild(sprite);
+        TestHost.Frames(2);
+        var f = fill.GetWorldMatrix();
+        var pixel = TestHost.Pixel((int)(f.m00 * 50 + f.m02), (int)(f.m11 * 25 + f.m12));
+        fill.RemoveSelf();
+        sprite.RemoveSelf();
+        // Half red over green blends to about 0x808000.
+        Assert.True((pixel >> 16 & 255) > 100, "pixel: " + pixel.ToString("X8"));
+    }
 }

@@ -69,6 +69,9 @@ public class RuleTests
     [InlineData("- - - - - - - - - - - - - Y1 Y2", "Y3 B5 K5 R5", false)]
     [InlineData("Y1 Y2 Y4", "B5 K5 R5", false)]
     [InlineData("B5 B5 R5", "K1 K2 K3", false)]
+    // A set has at most four tiles, jokers included.
+    [InlineData("Y8 B8 K8 R8 J", "K1 K2 K3", false)]
+    [InlineData("Y8 B8 K8 J J", "K1 K2 K3", false)]
     public void TheRackFinishesWhenEveryGroupOfEachRowIsARunOrASet(string top, string bottom, bool finishes)
     {
         Assert.Equal(finishes, OkeyCheck2.CanFinishGame(Rack(top, bottom)));
@@ -90,10 +93,21 @@ public class RuleTests
     }
 
     [Fact]
+    public void SortScoresEveryTileOfARunThatGrowsOrJoinsAnother()
+    {
+        // Y2 Y3 Y4 grows by Y1; Y1 Y2 Y3 and Y4 Y5 Y6 join into one run.
+        Assert.Equal(10, new Sorter2().sort(Tiles("Y1 Y2 Y3 Y4").ToList()).Score);
+        Assert.Equal(21, new Sorter2().sort(Tiles("Y1 Y2 Y3 Y4 Y5 Y6").ToList()).Score);
+    }
+
+    [Fact]
     public void SortTwinsPairsTheTilesAndAJokerWithTheHighestSingle()
     {
         var rack = new Sorter2().sortTwins(Tiles("R5 Y1 R5 J B7 Y1 K2 B13").ToList()).OrderedHand;
         Assert.Equal("R5 R5 - Y1 Y1 - J B13 - - - - - - - - - - - - - - - - - - - - B7 K2", Names(rack));
+        // A joker with no single left to pair stays loose.
+        rack = new Sorter2().sortTwins(Tiles("Y1 Y1 J J B7").ToList()).OrderedHand;
+        Assert.Equal("Y1 Y1 - J B7 - - - - - - - - - - - - - - - - - - - - - - - - J", Names(rack));
         // Eleven pairs do not fit two rows of fifteen with a gap after each.
         var pairs = Enumerable.Range(0, 11).SelectMany(i => new[] { i, i }).ToList();
         Assert.Null(new Sorter2().sortTwins(pairs).OrderedHand);

@@ -44,6 +44,100 @@ public class SpriteTests
     }
 
     [Fact]
+    public void CroppedImageStaysCroppedWhenRebuiltAfterAResize()
+    {
+        Stage2D.Setup(new Point2D(1280, 720));
+        var image = new Image { texture = Texture2D.fromTexture(new Texture { Width = 64, Height = 64 }), CropRect = "0,0,10,20" };
+        Stage2D.I.AddChild(image);
+        Stage2D.I.OnUpdate();
+        image.Width = 30;
+        Stage2D.I.OnUpdate();
+        Assert.Equal(20, image.GetNaturalHeight());
+        image.RemoveSelf();
+    }
+
+    [Fact]
+    public void LoadingAllAtlasesWithoutAtlasJsonLoadsNone()
+    {
+        Texture2D.LoadAllAtlases();
+        Assert.Null(Texture2D.get("no-such-art"));
+    }
+
+    [Fact]
+    public void NineSliceWithoutGridSlicesEachTextureByItsOwnScale9()
+    {
+        TestHost.Start();
+        Stage2D.Setup(new Point2D(1280, 720));
+        // 30x30: green border 10 wide around a red middle.
+        var pix = new Pixmap(30, 30);
+        for (int y = 0; y < 30; y++)
+            for (int x = 0; x < 30; x++)
+                pix.SetPixel(x, y, x >= 10 && x < 20 && y >= 10 && y < 20 ? 0xFF0000FFu : 0x00FF00FFu);
+        Texture2D a = Texture2D.fromTexture(pix), b = Texture2D.fromTexture(pix);
+        a.scale9 = "1,1,28,28";
+        b.scale9 = "10,10,10,10";
+        Texture2D.register("nineA", a);
+        Texture2D.register("nineB", b);
+        var image = new Image9 { Pivot = "0,0", Width = 100, Height = 100, Src = "nineA" };
+        Stage2D.I.AddChild(image);
+        TestHost.Frames(1);
+        image.Src = "nineB";
+        TestHost.Frames(1);
+        var p = new Point2D();
+        image.GetWorldMatrix().transform(25, 50, p);
+        Assert.Equal(0xFF0000FFu, TestHost.Pixel((int)p.x, (int)p.y));
+        image.RemoveSelf();
+    }
+
+    [Fact]
+    public void ClipCutsWhatWasDrawnUnderItOnScreenAndOffscreen()
+    {
+        TestHost.Start();
+        var target = new FrameBufferTexture(64, 64);
+        Render2D.prepare(true, true);
+        Render2D.setModelMatrix(Matrix2D.IDENTITY);
+        Render2D.setBlendMode(-1);
+        // Still pending when the saved clip (none) is restored.
+        Render2D.saveClipRect();
+        Render2D.setClipRect(0, 0, 16, 16);
+        Render2D.fillRect(0, 0, 64, 64, 0xFFFF0000, 1);
+        Render2D.restoreClipRect();
+        Render2D.Flush();
+        Assert.Equal(0xFF0000FFu, TestHost.Pixel(8, 8));
+        Assert.NotEqual(0xFF0000FFu, TestHost.Pixel(40, 40));
+
+        Render2D.setRenderTarget(target);
+        Render2D.ClearRect(0, 0, 64, 64);
+        Render2D.setClipRect(0, 0, 16, 16);
+        Render2D.fillRect(0, 0, 32, 32, 0xFFFF0000, 1);
+        Render2D.Flush();
+        var px = new byte[4];
+        OpenTK.Graphics.ES20.GL.ReadPixels(8, 8, 1, 1, OpenTK.Graphics.ES20.PixelFormat.Rgba, OpenTK.Graphics.ES20.PixelType.UnsignedByte, px);
+        Render2D.clearClipRect();
+        Render2D.setRenderTarget(null);
+        target.Dispose();
+        Assert.Equal(255, px[0]);
+    }
+
+    [Fact]
+    public void TriangleMeshesLargerThanOneBatchDraw()
+    {
+        TestHost.Start();
+        Render2D.prepare(true, true);
+        Render2D.setModelMatrix(Matrix2D.IDENTITY);
+        Render2D.beginQuad(Render2D.FillPixmap, 0xFF0000, 1, 7);
+        // A 32x32 square on the solid part of FillPixmap, its two triangles repeated to 1200 indices.
+        var vertices = new float[] { 0, 0, 0, 0, 32, 0, 0.5f, 0, 32, 32, 0.5f, 0.5f, 0, 32, 0, 0.5f };
+        var indices = new short[1200];
+        for (int i = 0; i < indices.Length; i++)
+            indices[i] = new short[] { 0, 1, 2, 0, 2, 3 }[i % 6];
+        for (int n = 0; n < 10; n++)
+            Render2D.DrawTriangles(vertices, 4, indices, indices.Length);
+        Render2D.Flush();
+        Assert.Equal(0xFF0000FFu, TestHost.Pixel(8, 8));
+    }
+
+    [Fact]
     public void FillDrawsItsColourWhereTheTreePlacesIt()
     {
         TestHost.Start();
@@ -125,13 +219,57 @@ public class SpriteTests
         Assert.Equal(new[] { 0f, 100f, 300f }, behaviour.Times);
     }
 
+    [Fact]
+    public void TextureSpriteKeepsItsSrc()
+    {
+        TestHost.Start();
+        var sprite = new TextureSprite { Src = "white" };
+        Assert.Equal("white", sprite.Src);
+    }
+
+    [Fact]
+    public void ScreenshotInASceneChildSkipsWhatItCovers()
+    {
+        TestHost.Start();
+        var scene = new Scene2D();
+        var group = new Group2D();
+        var covered = new CountingSprite();
+        var shot = new CountingShot();
+        group.AddChild(covered);
+        group.AddChild(shot);
+        scene.AddChild(group);
+        var old = Scene2D.currentScene;
+        Scene2D.currentScene = scene;
+        Stage2D.I.AddChild(scene);
+        TestHost.Frames(2);
+        Scene2D.currentScene = old;
+        scene.RemoveSelf();
+        Assert.Equal((1, 2), (covered.Draws, shot.Draws));
+    }
+
     class CountingSprite : Sprite2D
     {
-        public int Inits;
+        public int Inits, Draws;
 
         public override void Init()
         {
             Inits++;
+        }
+
+        public override void Draw()
+        {
+            Draws++;
+        }
+    }
+
+    class CountingShot : Screenshot
+    {
+        public int Draws;
+
+        public override void Draw()
+        {
+            Draws++;
+            base.Draw();
         }
     }
 

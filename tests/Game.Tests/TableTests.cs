@@ -162,6 +162,19 @@ public class TableTests : IDisposable
     }
 
     [Fact]
+    public void MovingATileAlongXEndsAtThatX()
+    {
+        Sit();
+        var stone = Scene.Rack.Stones.First();
+        var x = stone.X;
+        stone.MoveToX(x);
+        Assert.False(stone.Moving);
+        stone.MoveToX(x + 200);
+        Until(() => !stone.Moving);
+        Assert.Equal(x + 200, stone.X);
+    }
+
+    [Fact]
     public void SortingLaysTheRackOutAsSorter2Does()
     {
         Sit();

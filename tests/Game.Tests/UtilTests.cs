@@ -44,5 +44,30 @@ public class UtilTests
         Assert.Equal(0, bag.RemoveAt(0));
         Assert.Equal(new[] { 4, 1, 2, 3 }, new[] { bag[0], bag[1], bag[2], bag[3] });
         Assert.Equal(4, bag.Count);
+        var empty = new Bag<int>(0);
+        empty.Add(7);
+        Assert.Equal(7, empty[0]);
+    }
+
+    [Fact]
+    public void JsonModelDeserializesListsOfValuesAndOfLists()
+    {
+        Assert.Equal(new List<string> { "a", "b" }, JsonModel.Deserialize<List<string>>(Json.parse("[\"a\",\"b\"]")));
+        Assert.Equal(new List<double> { 1, 2.5 }, JsonModel.Deserialize<List<double>>(Json.parse("[1,2.5]")));
+        var nested = JsonModel.Deserialize<List<List<int>>>(Json.parse("[[1,2],[3]]"));
+        Assert.Equal(new[] { 1, 2 }, nested[0]);
+        Assert.Equal(new[] { 3 }, nested[1]);
+    }
+
+    [Fact]
+    public void EmptyBoundsGrowToTheAddedPoints()
+    {
+        var b = new Bounds();
+        b.Empty();
+        var p = new Vec3(10, 20);
+        b.Add(ref p);
+        p = new Vec3(30, 60);
+        b.Add(ref p);
+        Assert.Equal((20.0, 40.0), (b.Width, b.Height));
     }
 }

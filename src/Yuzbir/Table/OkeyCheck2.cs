@@ -343,8 +343,8 @@ namespace Yuzbir.Table
             if (group.Count == 1 && jokerCount == 2)
                 return true;
 
-            // Four or fewer real tiles are allowed.
-            if (group.Count > 4)
+            // Four or fewer tiles, jokers included, are allowed.
+            if (oldGroup.Count > 4)
                 return false;
 
             int realNo = GetRealNo(group[0]);

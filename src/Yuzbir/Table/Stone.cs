@@ -252,9 +252,8 @@ namespace Yuzbir.Table
 
     public void MoveToX(float x)
     {
-      // The checkpoint is offset from the current X, while the snap test and the distance use x as
-      // an absolute target.
-      CheckPoint.x = X + x;
+      // x is the absolute target, for the checkpoint, the snap test and the distance alike.
+      CheckPoint.x = x;
       float px = X - x;
 
       if (Mathf.Abs(px) <= 1)

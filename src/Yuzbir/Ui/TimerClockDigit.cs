@@ -25,9 +25,9 @@ namespace Yuzbir.Ui {
                     .Key2(600, 0, 0, Ease.backOut)
                     .End()
                     .Play(first);
+                // The other label still shows the old digit while it slides out.
                 Label second = first == label1 ? label0 : label1;
 
-                second.Text = value.ToString();
                 // Reset to 0 before animating out so a label reused from the last change starts
                 // from the centre.
                 second.AnimY = 0;
