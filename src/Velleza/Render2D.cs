@@ -185,9 +185,10 @@ namespace Velleza
 
         private static bool BatchingQuads;
 
-        private static int CurrentBlendSrc;
-        private static int CurrentBlendDst;
+        internal static int CurrentBlendSrc;
+        internal static int CurrentBlendDst;
         private static bool CurrentBlendEnabled;
+        internal static FrameBufferTexture CurrentTarget;
 
         private static bool TextureDirty;
 
@@ -910,6 +911,7 @@ namespace Velleza
         public static void setRenderTarget(FrameBufferTexture target)
         {
             Flush();
+            CurrentTarget = target;
 
             float width, height;
             if (target == null)

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using OpenTK.Graphics.ES20;
 
 namespace Velleza
 {
@@ -109,26 +108,26 @@ namespace Velleza
 				_freeCells = _freeCells.Next;
 
 				// Render state is saved and forced to identity, full alpha and no blending so
-				// the cell gets the raw pixels; the matrix, alpha and blend factors are put back
-				// afterwards so the caller's drawing is unaffected.
+				// the cell gets the raw pixels; the matrix, alpha, blend factors and render target
+				// are put back afterwards so the caller's drawing is unaffected.
 				Matrix2D m = Render2D.getModelMatrix();
 				Render2D.setModelMatrix(Matrix2D.IDENTITY, true);
+				FrameBufferTexture target = Render2D.CurrentTarget;
 				Render2D.setRenderTarget(_fb);
 				float alpha = Render2D.getGlobalAlpha();
 				Render2D.setGlobalAlpha(1);
-				bool blend = GL.IsEnabled(EnableCap.Blend);
-				int src = GL.GetInteger(GetPName.BlendSrcRgb), dst = GL.GetInteger(GetPName.BlendDstRgb);
+				int src = Render2D.CurrentBlendSrc, dst = Render2D.CurrentBlendDst;
 				Render2D.setBlendMode(-1); // Off
 
 				// The cell may hold pixels from a key released earlier, so it is cleared before
 				// drawing.
 				Render2D.ClearRect(cell.X, cell.Y, ItemWidth, ItemHeight);
 				RenderCell(cell, texture, key);
-				Render2D.setRenderTarget(null);
+				Render2D.setRenderTarget(target);
 
 				Render2D.setModelMatrix(m, true);
 				Render2D.setGlobalAlpha(alpha);
-				Render2D.setBlendModeExtended(blend ? src : 0, blend ? dst : 0);
+				Render2D.setBlendModeExtended(src, dst);
 
 				_cells[key] = cell;
 			}
