@@ -170,8 +170,8 @@ public class TableTests : IDisposable
         stone.MoveToX(x);
         Assert.False(stone.Moving);
         stone.MoveToX(x + 200);
-        Until(() => !stone.Moving);
-        Assert.Equal(x + 200, stone.X);
+        Until(() => stone.X == x + 200, 2000);
+        Assert.False(stone.Moving);
     }
 
     [Fact]
