@@ -39,10 +39,10 @@ namespace Yuzbir
         {
             // When friend requests are turned off in preferences, incoming pending requests are
             // denied automatically and not shown.
-            if (friend != null && (RelationType) (friend as FriendModel).RelationTypeId == RelationType.Pending &&
+            if (friend != null && (friend as FriendModel).RelationTypeId == RelationType.Pending &&
                 !Calrario.Model.UserPreferences.FriendRequest)
             {
-                SocialNetwork.ConnectingPlayers((int) RelationType.Deny, (int) (friend as FriendModel).PlayerId, null);
+                SocialNetwork.ConnectingPlayers((int) RelationType.Deny, (friend as FriendModel).PlayerId, null);
                 return;
             }
 
@@ -54,8 +54,8 @@ namespace Yuzbir
             {
                 string tag = XmlConstants.TagChatModuleChat;
                 Dynamic val = new Dynamic();
-                (val as Dynamic)["PlayerId"] = (friend as FriendModel).PlayerId;
-                (val as Dynamic)["UnreadCount"] = (friend as FriendModel).UnreadCount;
+                val["PlayerId"] = (friend as FriendModel).PlayerId;
+                val["UnreadCount"] = (friend as FriendModel).UnreadCount;
                 Binding.DispatchByTag(tag, val, null);
             }
         }
@@ -83,7 +83,7 @@ namespace Yuzbir
                 {
                     if (!Calrario.Model.UserPreferences.FriendRequest && t.IsPending)
                     {
-                        SocialNetwork.ConnectingPlayers((int) RelationType.Deny, (int) t.PlayerId, null);
+                        SocialNetwork.ConnectingPlayers((int) RelationType.Deny, t.PlayerId, null);
                     }
                 }
             }
@@ -126,7 +126,7 @@ namespace Yuzbir
         {
             Dialog.Close<Connection>();
             Scene2D.currentScene.Animation = "Scene:Loaded";
-            Binding.DispatchByTag(XmlConstants.TagLobbyListModuleLobbyList, GlobalModel.lobbyList as object, null);
+            Binding.DispatchByTag(XmlConstants.TagLobbyListModuleLobbyList, GlobalModel.lobbyList, null);
         }
 
         #endregion
@@ -134,7 +134,7 @@ namespace Yuzbir
         public override void refreshLastPlayedList()
         {
             Binding.DispatchByTag(XmlConstants.TagLastPlayedListModuleLastPlayed,
-                GlobalModel.socialModel.lastPlayed as object, null);
+                GlobalModel.socialModel.lastPlayed, null);
         }
 
         public override void refreshTableList()
@@ -143,9 +143,9 @@ namespace Yuzbir
             // A table list always lands on the lobby scene, switching to it when needed.
             if (!(Scene2D.currentScene is LobbyScene))
                 Scene2D.GotoByLayout("layout/lobby.scene.xml");
-            Binding.DispatchByTag(TagTableList, TableFilter.FilterTableList(GlobalModel.sortedTableList) as object,
+            Binding.DispatchByTag(TagTableList, TableFilter.FilterTableList(GlobalModel.sortedTableList),
                 null);
-            Binding.DispatchByTag(XmlConstants.TagLobbyListModuleLobby, GlobalModel.RequestedLobby as object, null);
+            Binding.DispatchByTag(XmlConstants.TagLobbyListModuleLobby, GlobalModel.RequestedLobby, null);
             // Tells friends where the player is; at a table the location becomes
             // "lobby/table/bet".
             SocialNetwork.sendPropertyUpdateForFriends(new Dynamic()

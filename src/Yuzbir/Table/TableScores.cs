@@ -39,7 +39,7 @@ namespace Yuzbir.Table
             // bot with avatar 50 and no money.
             for (int i = 0; i < 4; i++)
             {
-                if ((_tableModel.seats[i] as object).ToInt("id") == -1)
+                if (_tableModel.seats[i].ToInt("id") == -1)
                 {
                     list.Add(new Dynamic
                     {
@@ -52,9 +52,9 @@ namespace Yuzbir.Table
                 {
                     list.Add(new Dynamic
                     {
-                        ["nick"] = (_tableModel.seats[i] as object).ToString("name"),
-                        ["avatar"] = (_tableModel.seats[i] as object).ToString("avatar"),
-                        ["money"] = (_tableModel.seats[i] as object).ToLong("money")
+                        ["nick"] = _tableModel.seats[i].ToString("name"),
+                        ["avatar"] = _tableModel.seats[i].ToString("avatar"),
+                        ["money"] = _tableModel.seats[i].ToLong("money")
                     });
                 }
             }

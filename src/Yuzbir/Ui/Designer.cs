@@ -35,8 +35,8 @@ namespace Yuzbir.Ui {
         public void DoGrid() {
             base.Init();
             this.RemoveAllChildren();
-            float naturalWidth = (float)(this.GetNaturalWidth());
-            float naturalHeight = (float)(this.GetNaturalHeight());
+            float naturalWidth = this.GetNaturalWidth();
+            float naturalHeight = this.GetNaturalHeight();
             // Integer division, so the last line is placed at or before the right edge. Example:
             // width 1920, grid 10 gives 193 lines from 0 to 1920.
             int verticalLineCount = ((int)naturalWidth / this.GridSize);

@@ -27,7 +27,7 @@ namespace Yuzbir.Ui
                 Level.Value = GlobalModel.myLevelId;
                 // Example: 50 percent gives 100; small values are clamped to 5 so the thumb stays
                 // visible.
-                THUMB.Width = Mathf.Clamp((float)(GlobalModel.levelPercent * Max / 100), Min, Max);
+                THUMB.Width = Mathf.Clamp(GlobalModel.levelPercent * Max / 100, Min, Max);
             }
             else
             {
