@@ -52,11 +52,10 @@ namespace Yuzbir
             // Only a change to the unread count is pushed to the chat screen.
             if (changedProperties["unreadcount"] != null)
             {
-                string tag = XmlConstants.TagChatModuleChat;
                 Dynamic val = new Dynamic();
                 val["PlayerId"] = (friend as FriendModel).PlayerId;
                 val["UnreadCount"] = (friend as FriendModel).UnreadCount;
-                Binding.DispatchByTag(tag, val, null);
+                Binding.DispatchByTag(XmlConstants.TagChatModuleChat, val, null);
             }
         }
 

@@ -41,8 +41,7 @@ namespace Yuzbir.Ui
         {
             if (SummaryModel.Ready)
             {
-                var x = XmlLoader.loadFromAsset("layout/level.xp.up.xml");
-                Stage2D.I.AddChild(x);
+                Stage2D.I.AddChild(XmlLoader.loadFromAsset("layout/level.xp.up.xml"));
             }
             
         }
