@@ -52,16 +52,16 @@ namespace Yuzbir
         /// Below the lobby minimum it shows notification 302 with the minimum as Count; otherwise
         /// 303 with the maximum.
         /// </summary>
-        public void ShowNotification(int iterator)
+        public void ShowNotification(int handCount)
         {
             int minHand = Calrario.Model.GlobalModel.lobbyParams.ToInt("minTablePlayCount");
             int maxHand = Calrario.Model.GlobalModel.lobbyParams.ToInt("tablePlayCount");
             Velleza.Dynamic data = new Velleza.Dynamic
             {
                 ["Name"] = Calrario.Model.GlobalModel.lobbyName,
-                ["Count"] = (minHand > iterator ? minHand : maxHand)
+                ["Count"] = (minHand > handCount ? minHand : maxHand)
             };
-            Calrario.Notification.Singleton.ShowCustom(data, (minHand > iterator ? 302 : 303));
+            Calrario.Notification.Singleton.ShowCustom(data, (minHand > handCount ? 302 : 303));
         }
 
         public int GetFlags()

@@ -119,9 +119,9 @@ namespace Yuzbir
             long betMin = FinalBetInterval.Min;
             long betMax = FinalBetInterval.Max;
 
-            foreach (object deed in list)
+            foreach (object table in list)
             {
-                int flags = deed.ToInt("fl");
+                int flags = table.ToInt("fl");
                 // Bit 0 of "fl" is coupled, bit 1 assisted, bit 2 multiplied; e.g. fl = 5 is
                 // coupled and multiplied but not assisted.
                 bool coupled = (flags & (1 << 0)) > DOESNT_MATTER;
@@ -136,11 +136,11 @@ namespace Yuzbir
                 bool filterMultiplied = FinalFlags.Multiplied == YES && (multiplied) || 
                     FinalFlags.Multiplied == NO && !multiplied || FinalFlags.Multiplied == DOESNT_MATTER;
                 // Both bounds are inclusive; e.g. Min 100, Max 500 keeps bets 100 and 500.
-                bool filterBet = deed.ToInt("bet") >= betMin && deed.ToInt("bet") <= betMax || (betMin == 0 && betMax == 0);
+                bool filterBet = table.ToInt("bet") >= betMin && table.ToInt("bet") <= betMax || (betMin == 0 && betMax == 0);
 
                 if (filterCoupled && filterAssisted && filterMultiplied && filterBet)
                 {
-                    newList.Add(deed);
+                    newList.Add(table);
                 }
             }
 

@@ -60,8 +60,8 @@ namespace Yuzbir.Tutorial
                     _no = value;
                     // Image 53 is shown for a turned tile, so turned state must be set before No
                     // to get the back image.
-                    int YMMA_NO = Turned ? 53 : (value == 53) ? 53 : value;
-                    Src = $"s{YMMA_NO}";
+                    int imageNo = Turned ? 53 : (value == 53) ? 53 : value;
+                    Src = $"s{imageNo}";
                 }
             }
         }
@@ -72,8 +72,8 @@ namespace Yuzbir.Tutorial
         {
             Turned = !Turned;
             // Any tile number maps to itself here; only the Turned flag selects the back image.
-            int YMMA_NO = No != 53 ? No : 53;
-            Src = Turned ? "s53" : $"s{YMMA_NO}";
+            int imageNo = No != 53 ? No : 53;
+            Src = Turned ? "s53" : $"s{imageNo}";
         }
 
         public void MoveTo(float x, float y)

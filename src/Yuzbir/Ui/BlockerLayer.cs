@@ -76,15 +76,14 @@ namespace Yuzbir.Ui {
                 {
                     var fill = target as Fill;
 
-                    // The overlap rectangle runs from interX,interY to interW,interH, which are
-                    // edges, not sizes.
+                    // The overlap rectangle runs from interX,interY to interRight,interBottom.
                     var interX = fill.X > x ? fill.X : x;
                     var interY = fill.Y > y ? fill.Y : y;
-                    var interW = fill.X + fill.Width < destX ? fill.X + fill.Width : destX;
-                    var interH = fill.Y + fill.Height < destY ? fill.Y + fill.Height : destY;
+                    var interRight = fill.X + fill.Width < destX ? fill.X + fill.Width : destX;
+                    var interBottom = fill.Y + fill.Height < destY ? fill.Y + fill.Height : destY;
 
-                    float interWidth = interW - interX;
-                    float interHeight = interH - interY;
+                    float interWidth = interRight - interX;
+                    float interHeight = interBottom - interY;
 
                     if (interWidth > 0 && interHeight > 0)
                     {
@@ -107,51 +106,51 @@ namespace Yuzbir.Ui {
                                 fill.X,
                                 interY,
                                 interX - fill.X,
-                                interH - interY,
+                                interBottom - interY,
 
                             },
                             new List<float>
                             {
                                 fill.X,
-                                interH,
+                                interBottom,
                                 interX - fill.X,
-                                fillDestY -interH,
+                                fillDestY -interBottom,
                             },
 
                             new List<float>
                             {
-                                interW,
+                                interRight,
                                 fill.Y,
-                                fillDestX - interW,
+                                fillDestX - interRight,
                                 interY - fill.Y,
                             },
                             new List<float>
                             {
-                                interW,
+                                interRight,
                                 interY,
-                                fillDestX - interW,
-                                interH - interY,
+                                fillDestX - interRight,
+                                interBottom - interY,
                             },
                             new List<float>
                             {
-                                interW,
-                                interH,
-                                fillDestX - interW,
-                                fillDestY - interH,
+                                interRight,
+                                interBottom,
+                                fillDestX - interRight,
+                                fillDestY - interBottom,
                             },
                             new List<float>
                             {
                                 interX,
                                 fill.Y,
-                                interW - interX,
+                                interRight - interX,
                                 interY - fill.Y,
                             },
                             new  List<float>
                             {
                                 interX,
-                                interH,
-                                interW -interX,
-                                fillDestY- interH,
+                                interBottom,
+                                interRight -interX,
+                                fillDestY- interBottom,
                             },
 
                         };
