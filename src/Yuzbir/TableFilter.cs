@@ -68,7 +68,7 @@ namespace Yuzbir
         public Binding Changed = new Binding(false);
 
         public const string TABLEFILTERPARAMKEY = "__tableFilterParams__";
-        private FilterFlags _tempModel;
+        private FilterFlags _savedFlags;
 
         public override void Init()
         {
@@ -77,7 +77,7 @@ namespace Yuzbir
             TempFilterFlags = temp;
             Flags.Value = temp;
 
-            _tempModel = GetTableFilterModel();
+            _savedFlags = GetTableFilterModel();
 
             TempBetInterval.Equalz(FinalBetInterval);
             TempBet.Value = TempBetInterval;
@@ -180,27 +180,27 @@ namespace Yuzbir
         /// </summary>
         private bool CheckIfValueChanged(FilterFlags flags)
         {
-            if(_tempModel.Multiplied != flags.Multiplied) {
+            if(_savedFlags.Multiplied != flags.Multiplied) {
                 return true;
             }
-            if(_tempModel.Coupled != flags.Coupled) {
+            if(_savedFlags.Coupled != flags.Coupled) {
                 return true;
             }
-            if(_tempModel.Assisted != flags.Assisted) {
+            if(_savedFlags.Assisted != flags.Assisted) {
                 return true;
             }
             return false;
         }
 
         /// <summary>
-        /// data picks the option: 0 multiplied, 1 coupled, 2 assisted; other values change nothing
+        /// option picks the filter: 0 multiplied, 1 coupled, 2 assisted; other values change nothing
         /// but still refresh Changed and Flags.
         /// </summary>
-        public void SetValues(int data, int value)
+        public void SetValues(int option, int value)
         {
-            if (data == 0) TempFilterFlags.Multiplied = value;
-            if (data == 1) TempFilterFlags.Coupled = value;
-            if (data == 2) TempFilterFlags.Assisted = value;
+            if (option == 0) TempFilterFlags.Multiplied = value;
+            if (option == 1) TempFilterFlags.Coupled = value;
+            if (option == 2) TempFilterFlags.Assisted = value;
             Changed.Value = CheckIfValueChanged(TempFilterFlags);
             // Flags gets a Dynamic here rather than a FilterFlags, so SaveValues and UpdateTableList
             // read TempFilterFlags, which Flags always mirrors.
@@ -212,9 +212,9 @@ namespace Yuzbir
             FinalFlags.Multiplied = TempFilterFlags.Multiplied;
             FinalFlags.Coupled = TempFilterFlags.Coupled;
             FinalFlags.Assisted = TempFilterFlags.Assisted;
-            // From here _tempModel refers to the same object as FinalFlags, so later comparisons
+            // From here _savedFlags refers to the same object as FinalFlags, so later comparisons
             // run against the committed flags.
-            _tempModel = FinalFlags;
+            _savedFlags = FinalFlags;
 
             Changed.Value = false;
 
@@ -224,9 +224,9 @@ namespace Yuzbir
             FinalBetIndex = TempBetIndex.Value.ToInt();
 
             YuzbirAnalytics analytics = Analytics.Singleton as YuzbirAnalytics;
-            analytics.TrackTableFilter("Katlamali", _tempModel.Multiplied == YES ? "Evet" : _tempModel.Multiplied == NO ? "Hayir" : "Farketmez");
-            analytics.TrackTableFilter("Esli", _tempModel.Coupled == YES ? "Evet" : _tempModel.Coupled == NO ? "Hayir" : "Farketmez");
-            analytics.TrackTableFilter("Yardimli", _tempModel.Assisted == YES ? "Evet" : _tempModel.Assisted == NO ? "Hayir" : "Farketmez");
+            analytics.TrackTableFilter("Katlamali", _savedFlags.Multiplied == YES ? "Evet" : _savedFlags.Multiplied == NO ? "Hayir" : "Farketmez");
+            analytics.TrackTableFilter("Esli", _savedFlags.Coupled == YES ? "Evet" : _savedFlags.Coupled == NO ? "Hayir" : "Farketmez");
+            analytics.TrackTableFilter("Yardimli", _savedFlags.Assisted == YES ? "Evet" : _savedFlags.Assisted == NO ? "Hayir" : "Farketmez");
             Binding.DispatchByTag("TableList", FilterTableList(GlobalModel.sortedTableList));
         }
 
@@ -235,7 +235,7 @@ namespace Yuzbir
             FilterFlags temp = GetTableFilterModel();
             TempFilterFlags = temp;
             Flags.Value = temp;
-            _tempModel = GetTableFilterModel();
+            _savedFlags = GetTableFilterModel();
             Changed.Value = false;
         }
 

@@ -15,14 +15,14 @@ namespace Yuzbir.Dialogs
         /// </summary>
         public const string PlaynowParamsKey = "__playNowParams__";
         private PlayNowModel _playNowModel;
-        private PlayNowModel _tempModel;
+        private PlayNowModel _openedModel;
         private const string _autoZoomState = "__autoZoom__";
         public override void Init()
         {
             base.Init();
             // Two separate loads: one keeps the values as the dialog opened, so Dispose can tell
             // which filters changed.
-            _tempModel = GetPlayNowModel();
+            _openedModel = GetPlayNowModel();
             _playNowModel = GetPlayNowModel();
             HideLogoutButton.Value = Scene2D.currentScene is TableScene;
             SetBindingValues();
@@ -32,21 +32,21 @@ namespace Yuzbir.Dialogs
         /// Field index 0 is Multiplied, 1 Coupled, 2 Assisted, 3 DontShowAgain; any other index
         /// changes nothing but still refreshes and saves.
         /// </summary>
-        public void SetValues(int data, int value, bool shouldSave = true)
+        public void SetValues(int field, int value, bool shouldSave = true)
         {
-            if (data == 0)
+            if (field == 0)
             {
                 _playNowModel.Multiplied = value;
             }
-            else if (data == 1)
+            else if (field == 1)
             {
                 _playNowModel.Coupled = value;
             }
-            else if (data == 2)
+            else if (field == 2)
             {
                 _playNowModel.Assisted = value;
             }
-            else if (data == 3)
+            else if (field == 3)
             {
                 _playNowModel.DontShowAgain = value.ToBool();
             }
@@ -107,17 +107,17 @@ namespace Yuzbir.Dialogs
             base.Dispose();
             var analytics = Analytics.Singleton as YuzbirAnalytics;
             bool sentEvent = false;
-            if (_tempModel.Multiplied != _playNowModel.Multiplied)
+            if (_openedModel.Multiplied != _playNowModel.Multiplied)
             {
                 sentEvent = true;
                 analytics.TrackPlayNowFilter("Katlamali", _playNowModel.Multiplied == 1 ? "Evet" : _playNowModel.Multiplied == 2 ? "Hayir" : "Farketmez");
             }
-            if (_tempModel.Coupled != _playNowModel.Coupled)
+            if (_openedModel.Coupled != _playNowModel.Coupled)
             {
                 sentEvent = true;
                 analytics.TrackPlayNowFilter("Esli", _playNowModel.Coupled == 1 ? "Evet" : _playNowModel.Coupled == 2 ? "Hayir" : "Farketmez");
             }
-            if (_tempModel.Assisted != _playNowModel.Assisted)
+            if (_openedModel.Assisted != _playNowModel.Assisted)
             {
                 sentEvent = true;
                 analytics.TrackPlayNowFilter("Yardimli", _playNowModel.Assisted == 1 ? "Evet" : _playNowModel.Assisted == 2 ? "Hayir" : "Farketmez");
