@@ -36,7 +36,7 @@ namespace Yuzbir
         /// Copies the numbers instead of the reference, so the static FinalBetInterval never
         /// aliases the Temp interval being edited.
         /// </summary>
-        public void Equalz(BetInterval newValues)
+        public void CopyFrom(BetInterval newValues)
         {
             Min = newValues.Min;
             Max = newValues.Max;
@@ -79,7 +79,7 @@ namespace Yuzbir
 
             _savedFlags = GetTableFilterModel();
 
-            TempBetInterval.Equalz(FinalBetInterval);
+            TempBetInterval.CopyFrom(FinalBetInterval);
             TempBet.Value = TempBetInterval;
         }
 
@@ -107,7 +107,7 @@ namespace Yuzbir
         public void UpdateTableList()
         {
             FinalFlags = new FilterFlags(TempFilterFlags.Multiplied, TempFilterFlags.Coupled, TempFilterFlags.Assisted);
-            FinalBetInterval.Equalz((BetInterval)TempBet.Value);
+            FinalBetInterval.CopyFrom((BetInterval)TempBet.Value);
             FinalBetIndex = TempBetIndex.Value.ToInt();
             Binding.DispatchByTag("TableList", FilterTableList(GlobalModel.sortedTableList));
         }
@@ -152,7 +152,7 @@ namespace Yuzbir
             // A negative index means nothing is selected and the pending range is left as it is.
             if (index < 0) return;
             Changed.Value = true;
-            TempBetInterval.Equalz(Intervals[index]);
+            TempBetInterval.CopyFrom(Intervals[index]);
             TempBet.Value = TempBetInterval;
         }
 
@@ -169,7 +169,7 @@ namespace Yuzbir
         public void ResetOptionHolder()
         {
             // Drops unsaved stake edits by restoring the committed range and index.
-            TempBetInterval.Equalz(FinalBetInterval);
+            TempBetInterval.CopyFrom(FinalBetInterval);
             TempBet.Value = TempBetInterval;
             TempBetIndex.Value = FinalBetIndex;
         }
@@ -220,7 +220,7 @@ namespace Yuzbir
 
             SaveTableFilterModel(FinalFlags);
 
-            FinalBetInterval.Equalz((BetInterval)TempBet.Value);
+            FinalBetInterval.CopyFrom((BetInterval)TempBet.Value);
             FinalBetIndex = TempBetIndex.Value.ToInt();
 
             YuzbirAnalytics analytics = Analytics.Singleton as YuzbirAnalytics;

@@ -157,7 +157,7 @@ public class LobbyTests : IDisposable
         TableFilter.FinalFlags = new FilterFlags(TableFilter.NO, TableFilter.YES);
         Assert.Equal(new long[] { 300 }, TableFilter.FilterTableList(tables).Select(t => t.ToLong("bet")));
         TableFilter.FinalFlags = new FilterFlags();
-        TableFilter.FinalBetInterval.Equalz(new BetInterval { Min = 100, Max = 200 });
+        TableFilter.FinalBetInterval.CopyFrom(new BetInterval { Min = 100, Max = 200 });
         Assert.Equal(2, TableFilter.FilterTableList(tables).Count);
 
         // Saving only a bet keeps the stored options; an option applied unsaved filters too.
