@@ -110,17 +110,17 @@ namespace Yuzbir.Dialogs
             if (_openedModel.Multiplied != _playNowModel.Multiplied)
             {
                 sentEvent = true;
-                analytics.TrackPlayNowFilter("Katlamali", _playNowModel.Multiplied == 1 ? "Evet" : _playNowModel.Multiplied == 2 ? "Hayir" : "Farketmez");
+                analytics.TrackPlayNowFilter("Katlamali", _playNowModel.Multiplied == TableFilter.YES ? "Evet" : _playNowModel.Multiplied == TableFilter.NO ? "Hayir" : "Farketmez");
             }
             if (_openedModel.Coupled != _playNowModel.Coupled)
             {
                 sentEvent = true;
-                analytics.TrackPlayNowFilter("Esli", _playNowModel.Coupled == 1 ? "Evet" : _playNowModel.Coupled == 2 ? "Hayir" : "Farketmez");
+                analytics.TrackPlayNowFilter("Esli", _playNowModel.Coupled == TableFilter.YES ? "Evet" : _playNowModel.Coupled == TableFilter.NO ? "Hayir" : "Farketmez");
             }
             if (_openedModel.Assisted != _playNowModel.Assisted)
             {
                 sentEvent = true;
-                analytics.TrackPlayNowFilter("Yardimli", _playNowModel.Assisted == 1 ? "Evet" : _playNowModel.Assisted == 2 ? "Hayir" : "Farketmez");
+                analytics.TrackPlayNowFilter("Yardimli", _playNowModel.Assisted == TableFilter.YES ? "Evet" : _playNowModel.Assisted == TableFilter.NO ? "Hayir" : "Farketmez");
             }
             if (sentEvent)
             {

@@ -552,9 +552,9 @@ namespace Yuzbir.Table
 
             // The table row is found from the drop point: horizontal page bands each add 13 rows,
             // and every 50 px of height is one more row.
-            int row = (int)p.x / (13 * (38 + _playground.WidthSpaceBetweenCells)) * 13 +
-                      (int)p.x / (27 * (38 + _playground.WidthSpaceBetweenCells) + _playground.SerialPageSpacer + _playground.DoubleSpacer) * 13 +
-                      (int)p.x / (29 * (38 + _playground.WidthSpaceBetweenCells) + _playground.SerialPageSpacer + _playground.DoubleSpacer) * 13 +
+            int row = (int)p.x / (13 * (SmallStone.WIDTH + _playground.WidthSpaceBetweenCells)) * 13 +
+                      (int)p.x / (27 * (SmallStone.WIDTH + _playground.WidthSpaceBetweenCells) + _playground.SerialPageSpacer + _playground.DoubleSpacer) * 13 +
+                      (int)p.x / (29 * (SmallStone.WIDTH + _playground.WidthSpaceBetweenCells) + _playground.SerialPageSpacer + _playground.DoubleSpacer) * 13 +
                       (int)p.y / 50;
 
             // Highlights are redrawn only when the row under the stone changes.
