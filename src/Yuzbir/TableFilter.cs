@@ -124,9 +124,9 @@ namespace Yuzbir
                 int flags = table.ToInt("fl");
                 // Bit 0 of "fl" is coupled, bit 1 assisted, bit 2 multiplied; e.g. fl = 5 is
                 // coupled and multiplied but not assisted.
-                bool coupled = (flags & (1 << 0)) > DOESNT_MATTER;
-                bool assisted = (flags & (1 << 1)) > DOESNT_MATTER;
-                bool multiplied = (flags & (1 << 2)) > DOESNT_MATTER;
+                bool coupled = (flags & (1 << 0)) > 0;
+                bool assisted = (flags & (1 << 1)) > 0;
+                bool multiplied = (flags & (1 << 2)) > 0;
                 // A table passes an option when the setting is YES and the bit is set, NO and the
                 // bit is clear, or DOESNT_MATTER.
                 bool filterCoupled = (FinalFlags.Coupled == YES) && (coupled) || 
