@@ -36,7 +36,7 @@ public static class G
         if (GlobalModel.myMoney < GlobalModel.lobbyParams.ToLong("minBet"))
             return 0;
 
-        Dynamic pparams = new Dynamic
+        Dynamic playNowParams = new Dynamic
         {
             ["m"]   = model.Multiplied,
             ["c"]   = model.Coupled,
@@ -45,7 +45,7 @@ public static class G
         };
 
         // The send is deferred through Timer.delay instead of being sent inline.
-        Timer.delay(() => { GameNetwork.sendPlayNow(pparams); }, 150);
+        Timer.delay(() => { GameNetwork.sendPlayNow(playNowParams); }, 150);
         return 1;
     }
 

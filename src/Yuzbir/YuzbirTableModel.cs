@@ -48,27 +48,27 @@ namespace Yuzbir
             base.Update(table);
             TableFlags.Init(table.ToInt("fl"));
             IsAssisted = TableFlags.Assisted;
-            var g = table.ToDynamic("game") ?? new Dynamic { ["turn"] = -1, ["indicator"] = -1, ["taken"] = -1 };
-            Act = g.ToDynamic("act") ?? new Dynamic();
-            string k = Act.ToString("k");
+            var game = table.ToDynamic("game") ?? new Dynamic { ["turn"] = -1, ["indicator"] = -1, ["taken"] = -1 };
+            Act = game.ToDynamic("act") ?? new Dynamic();
+            string kind = Act.ToString("k");
             bool mine = Act.ToInt("seat") == MySeat;
-            Turn = g.ToInt("turn");
-            Drew = g.ToBool("drew");
-            Pile = g.ToInt("pile");
-            Indicator = g.ToInt("indicator");
-            Taken = g.ToInt("taken");
-            Hand = Ints(g["hand"]);
-            Counts = Ints(g["counts"]);
+            Turn = game.ToInt("turn");
+            Drew = game.ToBool("drew");
+            Pile = game.ToInt("pile");
+            Indicator = game.ToInt("indicator");
+            Taken = game.ToInt("taken");
+            Hand = Ints(game["hand"]);
+            Counts = Ints(game["counts"]);
             ActStones = Ints(Act["stones"]);
-            Discards = (g["discards"] as List<object> ?? new List<object>()).Select(Ints).ToList();
-            Melds = (g["melds"] as List<object> ?? new List<object>()).Cast<Dynamic>().ToList();
+            Discards = (game["discards"] as List<object> ?? new List<object>()).Select(Ints).ToList();
+            Melds = (game["melds"] as List<object> ?? new List<object>()).Cast<Dynamic>().ToList();
             isMyTurn = MySeat >= 0 && Turn == MySeat;
-            DidIOpened = MySeat >= 0 && (g["opened"] as List<object>)?.ElementAtOrDefault(MySeat).ToBool() == true;
-            DidIOpenedStonesThisTurn = isMyTurn && (DidIOpenedStonesThisTurn || mine && (k == "open" || k == "useful"));
-            if (k == "finish")
+            DidIOpened = MySeat >= 0 && (game["opened"] as List<object>)?.ElementAtOrDefault(MySeat).ToBool() == true;
+            DidIOpenedStonesThisTurn = isMyTurn && (DidIOpenedStonesThisTurn || mine && (kind == "open" || kind == "useful"));
+            if (kind == "finish")
                 AmIWinner = mine;
 
-            var scores = (g["scores"] as List<object> ?? new List<object>()).Select(Ints).ToList();
+            var scores = (game["scores"] as List<object> ?? new List<object>()).Select(Ints).ToList();
             ScoreList = scores.Select((s, i) => (object)Line("Hand " + (i + 1), s)).ToList();
             TotalScores = Line("Total", Enumerable.Range(0, 4).Select(i => scores.Sum(s => s[i])));
         }

@@ -478,7 +478,7 @@ namespace Yuzbir.Table
       // drag; any larger move ends that chance.
       if (_canMultiSelect && !_isMulti && time > 250)
       {
-        int id = 0;
+        int heldIndex = 0;
         if (Math.Abs(curX - _firstStartX) < 12 && Math.Abs(curY - _firstStartY) < 12)
         {
           int line = current.Anim / StoneLayer.StonesPerRow;
@@ -505,7 +505,7 @@ namespace Yuzbir.Table
               {
                 // The held stone's index in the run is kept so the run is laid out around it and
                 // it remains the anchor for playground checks.
-                id = _layer.DraggingStones.Count - 1;
+                heldIndex = _layer.DraggingStones.Count - 1;
                 _layer.DraggingStones.Remove(current);
               }
 
@@ -523,11 +523,11 @@ namespace Yuzbir.Table
             stone.Y = current.Y;
             // Run stones are placed side by side, one stone width plus the gap apart, offset from
             // the held stone's X.
-            stone.X = _layer.DraggingStones[id].X + ((i - id) * (Stone.WIDTH + StoneLayer.StonesGap));
+            stone.X = _layer.DraggingStones[heldIndex].X + ((i - heldIndex) * (Stone.WIDTH + StoneLayer.StonesGap));
             _anim.Play(stone);
           }
 
-          _clickIndex = id;
+          _clickIndex = heldIndex;
         }
         else
         {

@@ -146,25 +146,25 @@ namespace Yuzbir.Table
             }
             if (RunCheck(group))
             {
-                var zeroStart = 0;
-                var zeroEnd = 0;
+                var leadingWilds = 0;
+                var trailingWilds = 0;
                 if (group[0] == 52)
                 {
-                    while (group[zeroStart] == 52)
+                    while (group[leadingWilds] == 52)
                     {
-                        zeroStart++;
+                        leadingWilds++;
                     }
                 }
                 if (group[group.Length - 1] == 52)
                 {
-                    while (group[group.Length - 1 - zeroEnd] == 52)
+                    while (group[group.Length - 1 - trailingWilds] == 52)
                     {
-                        zeroEnd++;
+                        trailingWilds++;
                     }
                 }
                 // (first + last) * length / 2 with wilds at either end filled in, e.g. 3,4,5 with
                 // one leading wild gives (3 + 6) * 4 / 2 = 18.
-                return (int)((GetRealNo(group[zeroStart] - zeroStart) + 1 + GetRealNo(group[group.Length - 1 - zeroEnd]) + zeroEnd + 1) * group.Length / 2f);
+                return (int)((GetRealNo(group[leadingWilds] - leadingWilds) + 1 + GetRealNo(group[group.Length - 1 - trailingWilds]) + trailingWilds + 1) * group.Length / 2f);
             }
             return 0;
         }
