@@ -241,10 +241,10 @@ namespace Yuzbir
 				s = stones[i];
 				if (pairs[s] != 2)
 				{
-					var small = s % 13;
-					if (small > highests[0] % 13)
+					var rank = s % 13;
+					if (rank > highests[0] % 13)
 					{
-						if (small > highests[1] % 13)
+						if (rank > highests[1] % 13)
 						{
 							highests[0] = highests[1];
 							highests[1] = s;
@@ -286,11 +286,11 @@ namespace Yuzbir
 				}
 			}
 
-			var shuffled = fitToBoard(pairList, new List<List<int>>(), otherList, Table.StoneLayer.StonesPerRow);
+			var orderedHand = fitToBoard(pairList, new List<List<int>>(), otherList, Table.StoneLayer.StonesPerRow);
 
 			return new Result()
 			{
-				OrderedHand = shuffled,
+				OrderedHand = orderedHand,
 				Score = pairList.Count
 			};
 		}
@@ -545,7 +545,7 @@ namespace Yuzbir
 						// A five-bit window over ranks k..k+4 of one colour, with bit 0 as rank k.
 						// Bits past rank 13 stay zero. In the patterns, -1 marks a hole. For
 						// example, 0b01101 gives [k, -1, k+2, k+3].
-						var count =
+						var pattern =
 							(originalBoard[startP + k] > 0 ? 0b00001 : 0) +
 							(originalBoard[startP + k + 1] > 0 ? 0b00010 : 0) +
 							(k + 2 < 13 && originalBoard[startP + k + 2] > 0 ? 0b00100 : 0) +
@@ -553,19 +553,19 @@ namespace Yuzbir
 							(k + 4 < 13 && originalBoard[startP + k + 4] > 0 ? 0b10000 : 0);
 						// When a pair is followed by a lone stone two ranks later (0b10011), only
 						// the pair is kept.
-						if (count == 0b10011)
+						if (pattern == 0b10011)
 						{
-							count = 0b00011;
+							pattern = 0b00011;
 						}
 
 						for (var l = 0; l < setRuns.Length; ++l)
 						{
-							if (count == setRuns[l])
+							if (pattern == setRuns[l])
 							{
 								var list = new List<int>();
 								for (var b = 0; b < 5; ++b)
 								{
-									if (((count) & (1 << b)) != 0)
+									if (((pattern) & (1 << b)) != 0)
 									{
 										list.Add(startP + k + b);
 										originalBoard[startP + k + b]--;
@@ -671,12 +671,12 @@ namespace Yuzbir
 				}
 			}
 
-			var shuffled = fitToBoard(ordered, splitted, others, Table.StoneLayer.StonesPerRow);
+			var orderedHand = fitToBoard(ordered, splitted, others, Table.StoneLayer.StonesPerRow);
 
 			// If the rack cannot hold everything, the smallest partial group is broken up and its
 			// stones are moved to the loose leftovers. When no partial groups are left, null is
 			// returned.
-			while (shuffled == null)
+			while (orderedHand == null)
 			{
 				if (splitted.Count == 0)
 				{
@@ -700,38 +700,38 @@ namespace Yuzbir
 				}
 
 
-				shuffled = fitToBoard(ordered, splitted, others, Table.StoneLayer.StonesPerRow);
+				orderedHand = fitToBoard(ordered, splitted, others, Table.StoneLayer.StonesPerRow);
 			}
 
-			result.OrderedHand = shuffled;
+			result.OrderedHand = orderedHand;
 			return result;
 		}
 
 		/// <summary>
 		/// Lays the groups out over two rows of stonesPerRow slots, with -1 as an empty slot and a
-		/// gap after each group while room is left. Returns null if a group from pairs or others
+		/// gap after each group while room is left. Returns null if a group from melds or partials
 		/// will not fit. Loose stones go flush right on row 1, and any that do not fit there go
 		/// flush right on row 0. With slots 16, row 1 holding 10 and 8 loose stones, required is 2:
 		/// 2 go to row 0 and 6 to row 1.
 		/// </summary>
-		List<int> fitToBoard(List<List<int>> pairs, List<List<int>> others, List<int> rest, int stonesPerRow)
+		List<int> fitToBoard(List<List<int>> melds, List<List<int>> partials, List<int> rest, int stonesPerRow)
 		{
-			var shuffled = new[]
+			var rows = new[]
 			{
 				new List<int>(),
 				new List<int>()
 			};
-			foreach (var o in pairs)
+			foreach (var o in melds)
 			{
 				var inserted = false;
 				for (var i = 0; i < 2; i++)
 				{
-					if (shuffled[i].Count + o.Count <= stonesPerRow)
+					if (rows[i].Count + o.Count <= stonesPerRow)
 					{
-						shuffled[i].AddRange(o);
-						if (shuffled[i].Count < stonesPerRow)
+						rows[i].AddRange(o);
+						if (rows[i].Count < stonesPerRow)
 						{
-							shuffled[i].Add(-1);
+							rows[i].Add(-1);
 						}
 
 						inserted = true;
@@ -745,17 +745,17 @@ namespace Yuzbir
 				}
 			}
 
-			foreach (var o in others)
+			foreach (var o in partials)
 			{
 				var inserted = false;
 				for (var i = 0; i < 2; i++)
 				{
-					if (shuffled[i].Count + o.Count <= stonesPerRow)
+					if (rows[i].Count + o.Count <= stonesPerRow)
 					{
-						shuffled[i].AddRange(o);
-						if (shuffled[i].Count < stonesPerRow)
+						rows[i].AddRange(o);
+						if (rows[i].Count < stonesPerRow)
 						{
-							shuffled[i].Add(-1);
+							rows[i].Add(-1);
 						}
 
 						inserted = true;
@@ -769,37 +769,37 @@ namespace Yuzbir
 				}
 			}
 
-			var required = shuffled[1].Count + rest.Count - stonesPerRow;
-			var remainSpace = stonesPerRow - required - shuffled[0].Count;
+			var required = rows[1].Count + rest.Count - stonesPerRow;
+			var remainSpace = stonesPerRow - required - rows[0].Count;
 			if (required > 0)
 			{
 				// Loose stones may spill into row 0 only when there are no partial groups, so the
 				// caller gets null and can break one up.
-				if (others.Count != 0)
+				if (partials.Count != 0)
 				{
 					return null;
 				}
 
 				while (remainSpace-- > 0)
 				{
-					shuffled[0].Add(-1);
+					rows[0].Add(-1);
 				}
 
-				shuffled[0].AddRange(rest.GetRange(0, required));
+				rows[0].AddRange(rest.GetRange(0, required));
 				rest.RemoveRange(0, required);
 			}
 
-			while (shuffled[1].Count < stonesPerRow - rest.Count)
+			while (rows[1].Count < stonesPerRow - rest.Count)
 			{
-				shuffled[1].Add(-1);
+				rows[1].Add(-1);
 			}
 
-			shuffled[1].AddRange(rest);
+			rows[1].AddRange(rest);
 
 			var result = new List<int>();
 			for (var i = 0; i < 2; i++)
 			{
-				result.AddRange(shuffled[i]);
+				result.AddRange(rows[i]);
 				while (result.Count < stonesPerRow * (i + 1))
 				{
 					result.Add(-1);
@@ -1022,9 +1022,9 @@ namespace Yuzbir
 					items[size] = new Group();
 				}
 
-				var p1 = items[size++];
-				p1.reset();
-				p1.add(p);
+				var group = items[size++];
+				group.reset();
+				group.add(p);
 			}
 
 			public bool checkAndAdd(int start, Group g1, Group g2, sbyte[] org)
@@ -1051,10 +1051,10 @@ namespace Yuzbir
 						items[size] = new Group();
 					}
 
-					var p1 = items[size++];
-					p1.reset();
-					p1.merge(g1);
-					p1.merge(g2);
+					var group = items[size++];
+					group.reset();
+					group.merge(g1);
+					group.merge(g2);
 					return true;
 				}
 

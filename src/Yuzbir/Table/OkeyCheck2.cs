@@ -14,14 +14,14 @@ namespace Yuzbir.Table
         static private bool Check2(int[] myStones, int i, int j)
         {
             // Holds the number (value % 13) that every non-joker tile in the set must share.
-            int renk = 0;
+            int number = 0;
             // A set spans j - i + 1 tiles, so it must have 3 or 4 tiles.
             if (j - i < 2 || j - i > 3)
                 return false;
             for (int x = i; x <= j; x++)
                 if (myStones[x] != 52)
                 {
-                    renk = myStones[x] % 13;
+                    number = myStones[x] % 13;
                     break;
                 }
             // Two equal non-joker codes are the same number in the same color, which a set cannot
@@ -40,7 +40,7 @@ namespace Yuzbir.Table
             {
                 if (myStones[x] != 52)
                 {
-                    if (renk != myStones[x] % 13)
+                    if (number != myStones[x] % 13)
                         return false;
                 }
             }
@@ -386,10 +386,10 @@ namespace Yuzbir.Table
 
             // A 1 may end a run instead (…12-13-1), and the second pass below tries that.
             bool oneAtHead = GetRealNo(group[0]) == 1;
-            bool resetOneAtTail = true;
+            bool isRun = true;
             for (int i = 0; i < group.Count - 1; i++)
             {
-                if (!resetOneAtTail)
+                if (!isRun)
                     break;
                 int diff = group[i + 1] - group[i];
 
@@ -407,26 +407,26 @@ namespace Yuzbir.Table
                     }
                     else
                     {
-                        resetOneAtTail = false;
+                        isRun = false;
                     }
                 }
                 else if (diff == 0)
                 {
-                    resetOneAtTail = false;
+                    isRun = false;
                 }
             }
 
-            if (oneAtHead && !resetOneAtTail)
+            if (oneAtHead && !isRun)
             {
                 // Moves the 1 to the end as code + 13, so 13 is followed by 14. For example, a red
                 // 1 (13) becomes 26, directly after a red 13 (25).
                 int value = group[0] + 13;
                 group.RemoveAt(0);
                 group.Add(value);
-                resetOneAtTail = true;
+                isRun = true;
                 for (int i = 0; i < group.Count - 1; i++)
                 {
-                    if (!resetOneAtTail)
+                    if (!isRun)
                         break;
                     int diff = group[i + 1] - group[i];
 
@@ -442,16 +442,16 @@ namespace Yuzbir.Table
                         }
                         else
                         {
-                            resetOneAtTail = false;
+                            isRun = false;
                         }
                     }
                     else if (diff == 0)
                     {
-                        resetOneAtTail = false;
+                        isRun = false;
                     }
                 }
             }
-            return resetOneAtTail;
+            return isRun;
         }
     }
 }
