@@ -11,7 +11,7 @@ namespace Yuzbir.Table
     public class OkeyCheck
     {
         //Ayni sayi, farkli renk kontrol
-        static private bool Check2(int[] myStones, int i, int j)
+        static private bool CheckSet(int[] myStones, int i, int j)
         {
             // Holds the number (value % 13) that every non-joker tile in the set must share.
             int number = 0;
@@ -49,7 +49,7 @@ namespace Yuzbir.Table
         }
 
         //Ardisik dizi kontrol
-        static private bool Check1(int[] myStones, int i, int j, int okey)
+        static private bool CheckRun(int[] myStones, int i, int j, int okey)
         {
             // Holds the first non-joker tile. The run's color (value / 13) and direction are
             // measured from it.
@@ -114,9 +114,9 @@ namespace Yuzbir.Table
         }
 
         //En az 3 tas birlikte dogru sirali mi
-        static private bool Checkx(int[] board, int i, int j, int okey)
+        static private bool CheckGroup(int[] board, int i, int j, int okey)
         {
-            return Check1(board, i, j, okey) || Check2(board, i, j);
+            return CheckRun(board, i, j, okey) || CheckSet(board, i, j);
         }
 
         //Tum taslar dogru gruplara ayriliyor mu
@@ -136,7 +136,7 @@ namespace Yuzbir.Table
             {
                 if (j - a <= 2)
                     a = j;
-                if (Checkx(board, i, a, okey))
+                if (CheckGroup(board, i, a, okey))
                 {
                     if (a == j)
                         return true;
