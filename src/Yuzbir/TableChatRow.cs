@@ -35,7 +35,7 @@ namespace Yuzbir
             {
                 nickColor = "#C1C1C1";
                 string messageColor = "#C1C1C1";
-                SkewX = -15f;//italik gifler i癟in
+                SkewX = -15f;//italik gifler için
                 Text =
                     string.Format("<Font Color=\"{0}\" Face=\"{1}\" Size=\"{2}\">{3}  </Font>", nickColor, FaceNick, FontSize, nick) +
                     string.Format("<Font Color=\"{0}\" Face=\"{1}\" Size=\"{2}\">{3}</Font> ", messageColor, FaceMessage, FontSize, message);

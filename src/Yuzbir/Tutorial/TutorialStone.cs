@@ -60,7 +60,7 @@ namespace Yuzbir.Tutorial
                     _no = value;
                     // Image 53 is shown for a turned tile, so turned state must be set before No
                     // to get the back image.
-                    int imageNo = Turned ? 53 : (value == 53) ? 53 : value;
+                    int imageNo = Turned ? 53 : value;
                     Src = $"s{imageNo}";
                 }
             }
