@@ -64,7 +64,7 @@ namespace Calrario.Module
                 var hasResponse = response != null;
                 // A null response is treated as NoResponse, so the failure branch still picks an
                 // error animation.
-                var loginError = hasResponse ? (LoginError) response.ErrorCode : LoginError.NoResponse;
+                var loginError = hasResponse ? response.ErrorCode : LoginError.NoResponse;
                 _response = response;
                 if (hasResponse)
                     BanDuration = response.BanDuration;
@@ -167,7 +167,7 @@ namespace Calrario.Module
         {
             if((int) IsPrivacyEverAccepted.Value == 1)
                 Proceed();
-            var response = await Api.AcceptAgreement<AgreementModel>();
+            await Api.AcceptAgreement<AgreementModel>();
             PrivacyStatus = 1;
         }
 
