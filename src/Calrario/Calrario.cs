@@ -56,11 +56,11 @@ namespace Calrario
         {
             String dev = null;
 
-            String key = Build.Serial;
+            String serial = Build.Serial;
 
             // Each Build field adds one digit, its length mod 10, so the key changes only when a
             // field's length changes.
-            String s1 = "35"
+            String buildDigits = "35"
                 + (Build.Board.Length % 10)
                 + (Build.Brand.Length % 10)
                 + (Build.CpuAbi.Length % 10)
@@ -76,10 +76,10 @@ namespace Calrario
                 + (Build.User.Length % 10);
 
             var contentResolver = GameActivity.I.ContentResolver;
-            var s2 = Settings.Secure.GetString(contentResolver, Settings.Secure.AndroidId);
-            WifiManager m = (WifiManager)GameActivity.I.GetSystemService(Context.WifiService);
-            String s3 = m.ConnectionInfo.MacAddress;
-            String s = key + s1 + s2 + s3;
+            var androidId = Settings.Secure.GetString(contentResolver, Settings.Secure.AndroidId);
+            WifiManager wifiManager = (WifiManager)GameActivity.I.GetSystemService(Context.WifiService);
+            String macAddress = wifiManager.ConnectionInfo.MacAddress;
+            String s = serial + buildDigits + androidId + macAddress;
 
             // MD5 of the ASCII concatenation, written as 32 uppercase hex characters.
             MD5 md5 = MD5.Create();
