@@ -54,8 +54,6 @@ namespace Calrario
 
         private static String CalculateVersion0()
         {
-            String dev = null;
-
             String serial = Build.Serial;
 
             // Each Build field adds one digit, its length mod 10, so the key changes only when a
@@ -92,8 +90,7 @@ namespace Calrario
             {
                 sb.Append(hash[i].ToString("X2"));
             }
-            dev = sb.ToString().ToUpperInvariant();
-            return dev;
+            return sb.ToString().ToUpperInvariant();
         }
 
         /// <summary>
