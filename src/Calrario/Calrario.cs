@@ -516,14 +516,14 @@ namespace Calrario
         private Int64 GetFirstLoginTime()
         {
             // 0 means no first login has been stored yet.
-            var firLoginTime = Storage.Load<Int64>(_firstLoginTimeKey, 0);
-            if (firLoginTime == 0)
+            var firstLoginTime = Storage.Load<Int64>(_firstLoginTimeKey, 0);
+            if (firstLoginTime == 0)
             {
-                firLoginTime = DateTime.Now.Ticks;
-                Storage.Save(_firstLoginTimeKey, firLoginTime);
+                firstLoginTime = DateTime.Now.Ticks;
+                Storage.Save(_firstLoginTimeKey, firstLoginTime);
             }
 
-            return firLoginTime;
+            return firstLoginTime;
         }
 
         public void TrackOffer(String offerId, String showType)
