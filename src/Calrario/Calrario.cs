@@ -535,11 +535,11 @@ namespace Calrario
             LogAppCenterEvent("Offer", param);
         }
 
-        public void TrackMatchMaking(String playTypeName, String MatchMakingSuccess)
+        public void TrackMatchMaking(String playTypeName, String matchMakingSuccess)
         {
             var param = new Dictionary<String, String>();
 
-            param.Add(playTypeName, MatchMakingSuccess);
+            param.Add(playTypeName, matchMakingSuccess);
 
             LogAppCenterEvent("MatchMaking", param);
         }
