@@ -20,9 +20,9 @@ namespace Calrario.Module
         
         public GameNetworkErrorModule()
         {
-            ErrorCode.OnChange = (sprite, val1, val2) =>
+            ErrorCode.OnChange = (sprite, value, oldValue) =>
             {
-                var code = (LoginError)TypeExtensions.ToInt(val1);
+                var code = (LoginError)TypeExtensions.ToInt(value);
                 if (code == LoginError.NetworkKilled)
                 {
                     // A kill while recovering counts as a retry only while attempts remain; with
@@ -40,7 +40,7 @@ namespace Calrario.Module
                 else
                 {
                     Stage2D.I.Animation = "GameNetworkError:Open";
-                    Error.Value = (int) val1;
+                    Error.Value = (int) value;
                     _tryingToRecover = true;
                 }
                 return true;
@@ -48,7 +48,7 @@ namespace Calrario.Module
 
             // Any update of the player model means the connection is back, so the dialog closes
             // and the retry state resets.
-            Me.OnChange = (sprite, value, val2) =>
+            Me.OnChange = (sprite, value, oldValue) =>
             {
                 Stage2D.I.Animation = "GameNetworkError:Close";
                 _reconnectattempt = 0;
