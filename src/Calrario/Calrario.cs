@@ -384,14 +384,14 @@ namespace Calrario
         public void TrackAds(String adType, String result)
         {
             var param = new Dictionary<String, String>();
-            var param2 = new Dictionary<String, String>();
+            var countryParam = new Dictionary<String, String>();
 
             param.Add(adType, result);
             // Countries outside the fixed list are grouped under "OTHERS".
-            param2.Add(CountriesTags.Contains(GlobalModel.myCountry) ?GlobalModel.myCountry : OtherCountriesTag, result);
+            countryParam.Add(CountriesTags.Contains(GlobalModel.myCountry) ?GlobalModel.myCountry : OtherCountriesTag, result);
             
             LogAppCenterEvent("Ad", param);
-            LogAppCenterEvent("AdCountry", param2);
+            LogAppCenterEvent("AdCountry", countryParam);
         }
 
         public virtual void SendPlayed()
