@@ -266,7 +266,7 @@ namespace Velleza
 						} else {
 							texture = null;
 						}
-						setFlags(12);
+						setFlags(LOCAL_DIRTY | WORLD_DIRTY);
 						MarkContentInvalid();
 						RemoteImageLoaded = true;
 						// Deferred through the stage so listeners do not run inside the download
@@ -276,7 +276,7 @@ namespace Velleza
 				});
 			} else {
 				texture = _Src != null ? Texture2D.get(_Src) : null;
-				setFlags(12);
+				setFlags(LOCAL_DIRTY | WORLD_DIRTY);
 				MarkContentInvalid();
 			}
 			_cropDirty = true;
@@ -298,7 +298,7 @@ namespace Velleza
 				// An explicit Width or Height wins; 0 falls back to the texture's draw size.
 				_quad.SetSize(calculatedTexture.drawX, calculatedTexture.drawY, Width > 0 ? Width : calculatedTexture.drawWidth, Height > 0 ? Height : calculatedTexture.drawHeight);
 			}
-			setFlags(12);
+			setFlags(LOCAL_DIRTY | WORLD_DIRTY);
 			// -1 never matches a matrix version, forcing the quad cache to refresh on next draw.
 			_matrixVersion = -1;
 			_cacheDirty = true;

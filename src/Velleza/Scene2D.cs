@@ -30,7 +30,7 @@ namespace Velleza
 
         public Scene2D()
         {
-            setFlags(16);
+            setFlags(INTERACTIVE_CHILDREN);
             X = Stage2D.I.designSize.x / 2;
             Y = Stage2D.I.designSize.y / 2;
             Depth = 0;
@@ -78,7 +78,7 @@ namespace Velleza
                 _height = Stage2D.I.designSize.y;
             }
 
-            setFlags(12);
+            setFlags(LOCAL_DIRTY | WORLD_DIRTY);
         }
 
         public override float GetNaturalWidth()

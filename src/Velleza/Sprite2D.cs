@@ -16,7 +16,7 @@ namespace Velleza
 		/// waiting for InvalidateContent.
 		/// </summary>
 		public const int RENDERABLE = 1, DONT_DRAW = 32;
-		const int INTERACTIVE = 2, LOCAL_DIRTY = 4, WORLD_DIRTY = 8, INTERACTIVE_CHILDREN = 16, IN_STAGE = 64, CONTENT_INVALID = 128;
+		internal const int INTERACTIVE = 2, LOCAL_DIRTY = 4, WORLD_DIRTY = 8, INTERACTIVE_CHILDREN = 16, IN_STAGE = 64, CONTENT_INVALID = 128;
 
 		internal int _flags = RENDERABLE | LOCAL_DIRTY;
 

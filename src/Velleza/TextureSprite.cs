@@ -45,7 +45,7 @@ namespace Velleza
                 _quad.SetSize(_texture.drawX, _texture.drawY, _texture.drawWidth, _texture.drawHeight);
 			}
 
-			setFlags(12);
+			setFlags(LOCAL_DIRTY | WORLD_DIRTY);
 			// -1 never equals a live CacheVersion, so the next Draw always recomputes the quad
 			// against the current model matrix.
 			_matrixVersion = -1; // force update of quad cache

@@ -73,7 +73,7 @@ namespace Velleza
 
 		public UISprite()
 		{
-			setFlags(18);
+			setFlags(INTERACTIVE | INTERACTIVE_CHILDREN);
 		}
 
 		/// <summary>
@@ -129,7 +129,7 @@ namespace Velleza
 				if (value != _ContentWidth)
 				{
 					_ContentWidth = value;
-					setFlags(12);
+					setFlags(LOCAL_DIRTY | WORLD_DIRTY);
 				}
 			}
 		}
@@ -146,7 +146,7 @@ namespace Velleza
 				if (value != _ContentHeight)
 				{
 					_ContentHeight = value;
-					setFlags(12);
+					setFlags(LOCAL_DIRTY | WORLD_DIRTY);
 				}
 			}
 		}
@@ -266,7 +266,7 @@ namespace Velleza
 				{
 					_Width = value;
 					clamp();
-					setFlags(12);
+					setFlags(LOCAL_DIRTY | WORLD_DIRTY);
 					MarkContentInvalid();
 				}
 			}
@@ -285,7 +285,7 @@ namespace Velleza
 				{
 					_Height = value;
 					clamp();
-					setFlags(12);
+					setFlags(LOCAL_DIRTY | WORLD_DIRTY);
 					MarkContentInvalid();
 				}
 			}
@@ -294,7 +294,7 @@ namespace Velleza
 		internal SnapEnum _Snap;
 
 		/// <summary>
-		/// Snapping is applied at once only when attached and the flag 128 is not set; otherwise it
+		/// Snapping is applied at once only when attached and CONTENT_INVALID is not set; otherwise it
 		/// waits for the next content invalidation.
 		/// </summary>
 		public SnapEnum Snap
@@ -307,7 +307,7 @@ namespace Velleza
 			set
 			{
 				_Snap = value;
-				if (!hasFlags(128) && Parent != null)
+				if (!hasFlags(CONTENT_INVALID) && Parent != null)
 				{
 					updateSnap();
 				}

@@ -70,7 +70,7 @@ namespace Velleza
 		private Stage2D(Point2D designSize)
 		{
 			this.designSize = designSize;
-			setFlags(82);
+			setFlags(INTERACTIVE | INTERACTIVE_CHILDREN | IN_STAGE);
 
             OnResize();
 			Input.addPointerListener(_PointerListener);
