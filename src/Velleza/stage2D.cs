@@ -134,13 +134,13 @@ namespace Velleza
 		{
 			switch (type)
 			{
-				case 0: //down
+				case Input.PointerDown:
 					_HandlePointerDown(x, y);
 					break;
-				case 1: //move
+				case Input.PointerMove:
 					_HandlePointerMove(x, y);
 					break;
-				case 2: //up
+				case Input.PointerUp:
 					_HandlePointerUp(x, y);
 					break;
 			}
@@ -302,7 +302,7 @@ namespace Velleza
 		public void OnUpdate()
 		{
 			long t = DateTime.Now.Ticks;
-			if (t - _FPSTimer <= 10000000L)
+			if (t - _FPSTimer <= TimeSpan.TicksPerSecond)
 				_FPS++;
 			else
 			{
