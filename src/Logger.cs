@@ -19,26 +19,26 @@ public class Logger
     /// their arguments are not evaluated there.
     /// </summary>
     [Conditional("DEBUG")]
-    public static void Log(object dyn)
+    public static void Log(object message)
     {
-        Console.WriteLine(dyn.ToString());
+        Console.WriteLine(message.ToString());
     }
 
     [Conditional("DEBUG")]
-    public static void LogErr(object dyn)
+    public static void LogErr(object message)
     {
-        Console.Error.WriteLine(dyn.ToString());
+        Console.Error.WriteLine(message.ToString());
     }
 
     [Conditional("DEBUG")]
-    public static void LogVerbose(object dyn)
+    public static void LogVerbose(object message)
     {
-        Console.WriteLine(dyn.ToString());
+        Console.WriteLine(message.ToString());
     }
 
     [Conditional("DEBUG")]
-    public static void LogSpecial(object dyn)
+    public static void LogSpecial(object message)
     {
-        Console.WriteLine(dyn.ToString());
+        Console.WriteLine(message.ToString());
     }
 }
