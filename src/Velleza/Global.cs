@@ -66,7 +66,7 @@ namespace Velleza
             var scaleForPixelHeight = info.GetScaleForPixelHeight(lineHeightValue);
 
             ascent = MathF.Round(ascentUnits * scaleForPixelHeight);
-            var deascent = MathF.Round(descentUnits * scaleForPixelHeight);
+            var descent = MathF.Round(descentUnits * scaleForPixelHeight);
             var linegap = MathF.Round(lineGapUnits * scaleForPixelHeight);
 
             lineHeight = (int)MathF.Round(lineHeightValue);

@@ -401,7 +401,7 @@ namespace Velleza
 				SpriteVertex* vptr = ( SpriteVertex* ) VertexBuffer + VertexCount;
 				ushort* iptr = ( ushort* ) IndexBuffer + IndexCount;
 				int idx = VertexCount;
-				int num = 0;
+				int written = 0;
 				for ( int i = 0; i < count; i++ )
 				{
 					Quad a = quads[ i + offset ];
@@ -452,18 +452,18 @@ namespace Velleza
 						iptr[ 5 ] = ( ushort ) ( idx + 3 );
 						iptr += 6;
 						idx += 4;
-						++num;
+						++written;
 					}
 				}
 
-				if ( num > 0 )
+				if ( written > 0 )
 				{
-					VertexCount = VertexCount + ( num << 2 );
-					IndexCount = IndexCount + ( num * 6 );
+					VertexCount = VertexCount + ( written << 2 );
+					IndexCount = IndexCount + ( written * 6 );
 					VertexDirty = ( IndexDirty = true );
 				}
 
-				return num;
+				return written;
 			}
 			/// <summary>
 			/// Copies vertices through the matrix and appends indices shifted by the current vertex

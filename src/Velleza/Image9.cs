@@ -79,20 +79,19 @@ namespace Velleza
 
 			dx = 0;
 			_quadCount = 0;
-			for (var iy = 0; iy < 3; iy++)
+			for (var col = 0; col < 3; col++)
 			{
 				dy = 0;
 				ex = dx;
-				for (var ix = 0; ix < 3; ix++)
+				for (var row = 0; row < 3; row++)
 				{
-					// Parts are stored column by column: index = ix * 3 + iy, so iy here walks
-					// columns and ix walks rows.
-					int index = ix * 3 + iy;
+					// Parts are stored row by row, but they are laid out here column by column.
+					int index = row * 3 + col;
 					Texture2D t = parts[index];
 					if (t != null)
 					{
-						w = (iy == 1) ? gw : (int)t.drawWidth;
-						h = (ix == 1) ? gh : (int)t.drawHeight;
+						w = (col == 1) ? gw : (int)t.drawWidth;
+						h = (row == 1) ? gh : (int)t.drawHeight;
 						_quads[_quadCount].SetTexture(t);
 						_quads[_quadCount].SetSize((int)dx, (int)dy, (int)w, (int)h);
 						_quadCount++;

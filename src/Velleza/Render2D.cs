@@ -288,8 +288,8 @@ namespace Velleza
                 int colx = colStop;
                 while (grad[j] != 0)
                 {
-                    uint size = unchecked((uint)grad[j++]);
-                    FillPixmap.SetPixel(colx, rowy, (size << 24) | (size << 16) | (size << 8) | size);
+                    uint grey = unchecked((uint)grad[j++]);
+                    FillPixmap.SetPixel(colx, rowy, (grey << 24) | (grey << 16) | (grey << 8) | grey);
                     colx++;
                 }
                 {
@@ -435,12 +435,12 @@ namespace Velleza
             float right = x + width;
             float bottom = y + height;
             float x1 = x * a + y * b + c;
-            float u1 = x * d + y * e + f;
+            float y1 = x * d + y * e + f;
             float x2 = right * a + bottom * b + c;
-            float u2 = right * d + bottom * e + f;
+            float y2 = right * d + bottom * e + f;
 
             width = x2 - x1;
-            height = u2 - u1;
+            height = y2 - y1;
 
             // Negative extents come from mirrored scales; they are normalised so Scissor gets a
             // non-negative width and height.
@@ -451,12 +451,12 @@ namespace Velleza
             }
             if (height < 0)
             {
-                u1 += height;
+                y1 += height;
                 height = -height;
             }
 
             OpenTK.Graphics.ES20.GL.Enable(OpenTK.Graphics.ES20.EnableCap.ScissorTest);
-            OpenTK.Graphics.ES20.GL.Scissor((int)(ClipX = (int)x1), (int)(ClipY = (int)(Camera.viewport != null ? u1 : Device.screenHeight - u1 - height)), (int)(ClipW = (int)width), (int)(ClipH = (int)height));
+            OpenTK.Graphics.ES20.GL.Scissor((int)(ClipX = (int)x1), (int)(ClipY = (int)(Camera.viewport != null ? y1 : Device.screenHeight - y1 - height)), (int)(ClipW = (int)width), (int)(ClipH = (int)height));
             Clipping = true;
         }
 

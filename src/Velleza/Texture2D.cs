@@ -88,18 +88,18 @@ namespace Velleza
 		/// </summary>
 		public Texture2D contract(int left, int top, int right, int bottom)
 		{
-			float u = left / (float)(handle.Width);
-			float v = top / (float)(handle.Height);
-			float newWidth = right / (float)(handle.Width);
-			float newHeight = bottom / (float)(handle.Height);
-			this.x1 += u;
-			this.x4 += u;
-			this.x2 -= newWidth;
-			this.x3 -= newWidth;
-			this.y1 += v;
-			this.y2 += v;
-			this.y3 -= newHeight;
-			this.y4 -= newHeight;
+			float uLeft = left / (float)(handle.Width);
+			float vTop = top / (float)(handle.Height);
+			float uRight = right / (float)(handle.Width);
+			float vBottom = bottom / (float)(handle.Height);
+			this.x1 += uLeft;
+			this.x4 += uLeft;
+			this.x2 -= uRight;
+			this.x3 -= uRight;
+			this.y1 += vTop;
+			this.y2 += vTop;
+			this.y3 -= vBottom;
+			this.y4 -= vBottom;
 			this.drawWidth -= (float)(left + right);
 			this.drawHeight -= (float)(top + bottom);
 			this.drawX += (float)left;
@@ -213,13 +213,13 @@ namespace Velleza
 				else
 					AtlasInfo = new Dynamic();
 			}
-			var atlas = AtlasInfo["atlas"] as List<object>;
-			if (atlas == null)
+			var atlases = AtlasInfo["atlas"] as List<object>;
+			if (atlases == null)
 				return;
-			for (int i = 0; i < atlas.Count; i++)
+			for (int i = 0; i < atlases.Count; i++)
 			{
-				object _atlas = atlas[i];
-				loadVellezaAtlas(_atlas.ToString("i"), _atlas.ToString("j"), i, uncollectible);
+				object atlas = atlases[i];
+				loadVellezaAtlas(atlas.ToString("i"), atlas.ToString("j"), i, uncollectible);
 			}
 		}
 
@@ -576,13 +576,13 @@ namespace Velleza
 				var parts = key.Split(",");
 				if (parts.Length >= 4)
                 {
-					var scaleGridArray = new Rectangle2D(parts[0].ToInt(), parts[1].ToInt(), parts[2].ToInt(), parts[3].ToInt());
+					var grid = new Rectangle2D(parts[0].ToInt(), parts[1].ToInt(), parts[2].ToInt(), parts[3].ToInt());
 					var left = 0;
 					var top = 0;
-					var gridLeft = (int)scaleGridArray.x;
-					var gridTop = (int)scaleGridArray.y;
-					var gridRight = gridLeft + (int)scaleGridArray.width;
-					var gridBottom = gridTop + (int)scaleGridArray.height;
+					var gridLeft = (int)grid.x;
+					var gridTop = (int)grid.y;
+					var gridRight = gridLeft + (int)grid.width;
+					var gridBottom = gridTop + (int)grid.height;
 					// The full size is the trimmed size plus its left/top offset; any right or
 					// bottom trim lies outside it.
 					var fullWidth = Mathf.Round(drawWidth + drawX);
@@ -601,7 +601,7 @@ namespace Velleza
 							Texture2D.fromTexture2DOld(this, gridLeft, gridBottom, gridRight - gridLeft, fullHeight - gridBottom),
 							Texture2D.fromTexture2DOld(this, gridRight, gridBottom, fullWidth - gridRight, fullHeight - gridBottom),
 						},
-						Grid = scaleGridArray,
+						Grid = grid,
 					};
 				}
             }

@@ -39,9 +39,9 @@ namespace Velleza
 
     public class MyInterstitialAdLoadCallback : InterstitialAdLoadCallback
 	{
-		public override void OnAdLoaded(Android.Gms.Ads.Interstitial.InterstitialAd _interstitialAd)
+		public override void OnAdLoaded(Android.Gms.Ads.Interstitial.InterstitialAd interstitialAd)
 		{
-            AdAPI.Singleton.OnInterstitialAdLoaded(_interstitialAd);
+            AdAPI.Singleton.OnInterstitialAdLoaded(interstitialAd);
 		}
 
 		public override void OnAdFailedToLoad(Android.Gms.Ads.LoadAdError err)

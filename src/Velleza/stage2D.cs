@@ -317,7 +317,7 @@ namespace Velleza
 			}
 
 			ClearBackground = true;
-            bool flag = false;
+            bool invalidated = false;
 			if (Sprite2D.InvalidationCounter != 0)
 			{
 				Sprite2D.InvalidationCounter = 0;
@@ -326,7 +326,7 @@ namespace Velleza
 				// raised in the second pass waits for the next frame.
 				if (Sprite2D.InvalidationCounter != 0)
 					InvalidateSprite(this);
-				flag = true;
+				invalidated = true;
 			}
 
 			if (this._invokeLaterCount > 0)
@@ -352,10 +352,10 @@ namespace Velleza
 				InvalidateSprite(this);
 				if (Sprite2D.InvalidationCounter != 0)
 					InvalidateSprite(this);
-				flag = true;
+				invalidated = true;
 			}
 
-			if (flag)
+			if (invalidated)
             {
 				// InitCompleted is called once per scene, after the first frame that ran an
 				// invalidation.
@@ -530,9 +530,9 @@ namespace Velleza
 				for (;sprite != null;)
 				{
 					RenderSprite(sprite);
-					var temp = sprite.BatchNext;
+					var next = sprite.BatchNext;
 					sprite.BatchNext = null;
-					sprite = temp;
+					sprite = next;
 				}
 			}
 
