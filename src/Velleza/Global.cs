@@ -140,10 +140,10 @@ namespace Velleza
 
             var t1 = 1 / (float)atlas.pixmap.Width;
             var t2 = 1 / (float)atlas.pixmap.Height;
-            var ux = (float)xy[0] * t1;
-            var uy = (float)xy[1] * t2;
-            var ux2 = (float)(xy[0] + w) * t1;
-            var uy2 = (float)(xy[1] + h) * t2;
+            var ux = xy[0] * t1;
+            var uy = xy[1] * t2;
+            var ux2 = (xy[0] + w) * t1;
+            var uy2 = (xy[1] + h) * t2;
 
             newTexture.x1 = ux; newTexture.y1 = uy;
             newTexture.x2 = ux2; newTexture.y2 = uy;

@@ -1002,10 +1002,10 @@ namespace Velleza
 					case RenderCommandType.Clear:
 						// The clear colour is packed ARGB, alpha in the top byte. Example:
 						// 0x80FF0000 gives red 1, green 0, blue 0, alpha about 0.5.
-						GL.ClearColor( ( float ) ( ( cmd.ClearParameter >> 16 ) & 0xFF ) / 255f,
-										( float ) ( ( cmd.ClearParameter >> 8 ) & 0xFF ) / 255f,
-										( float ) ( cmd.ClearParameter & 0xFF ) / 255f,
-										( float ) ( ( cmd.ClearParameter >> 24 ) & 0xFF ) / 255f );
+						GL.ClearColor( ( ( cmd.ClearParameter >> 16 ) & 0xFF ) / 255f,
+										( ( cmd.ClearParameter >> 8 ) & 0xFF ) / 255f,
+										( cmd.ClearParameter & 0xFF ) / 255f,
+										( ( cmd.ClearParameter >> 24 ) & 0xFF ) / 255f );
 						clearFlag |= ClearBufferMask.ColorBufferBit;
 						break;
 					case RenderCommandType.ClearStencil:

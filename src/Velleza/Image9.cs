@@ -93,7 +93,7 @@ namespace Velleza
 						w = (col == 1) ? gw : (int)t.drawWidth;
 						h = (row == 1) ? gh : (int)t.drawHeight;
 						_quads[_quadCount].SetTexture(t);
-						_quads[_quadCount].SetSize((int)dx, (int)dy, (int)w, (int)h);
+						_quads[_quadCount].SetSize(dx, dy, w, h);
 						_quadCount++;
 
 						// The next column starts at the widest right edge in this one; missing

@@ -456,7 +456,7 @@ namespace Velleza
             }
 
             OpenTK.Graphics.ES20.GL.Enable(OpenTK.Graphics.ES20.EnableCap.ScissorTest);
-            OpenTK.Graphics.ES20.GL.Scissor((int)(ClipX = (int)x1), (int)(ClipY = (int)(Camera.viewport != null ? y1 : Device.screenHeight - y1 - height)), (int)(ClipW = (int)width), (int)(ClipH = (int)height));
+            OpenTK.Graphics.ES20.GL.Scissor(ClipX = (int)x1, ClipY = (int)(Camera.viewport != null ? y1 : Device.screenHeight - y1 - height), ClipW = (int)width, ClipH = (int)height);
             Clipping = true;
         }
 
@@ -774,9 +774,9 @@ namespace Velleza
         {
             if (texture != null)
             {
-                x += (float)texture.drawX;
-                y += (float)texture.drawY;
-                drawTexture(x, y, (float)texture.drawWidth, (float)texture.drawHeight, texture.x1, texture.y1, texture.x2, texture.y2, texture.x3, texture.y3, texture.x4, texture.y4);
+                x += texture.drawX;
+                y += texture.drawY;
+                drawTexture(x, y, texture.drawWidth, texture.drawHeight, texture.x1, texture.y1, texture.x2, texture.y2, texture.x3, texture.y3, texture.x4, texture.y4);
             }
         }
 

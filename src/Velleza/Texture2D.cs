@@ -100,10 +100,10 @@ namespace Velleza
 			this.y2 += vTop;
 			this.y3 -= vBottom;
 			this.y4 -= vBottom;
-			this.drawWidth -= (float)(left + right);
-			this.drawHeight -= (float)(top + bottom);
-			this.drawX += (float)left;
-			this.drawY += (float)top;
+			this.drawWidth -= left + right;
+			this.drawHeight -= top + bottom;
+			this.drawX += left;
+			this.drawY += top;
 			return this;
 		}
 
