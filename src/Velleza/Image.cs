@@ -238,7 +238,6 @@ namespace Velleza
 
 		public static string RemoteImageByteHash(string src)
 		{
-			var hexString = new System.Text.StringBuilder();
 			// Reads the shared list without taking its lock.
 			RemoteImageCacheItem cachedItem = CachedImages.FirstOrDefault((x) => x.Path == src);
 			if (cachedItem == null || cachedItem.Bytes == null || cachedItem.Bytes.Length == 0)
@@ -247,8 +246,7 @@ namespace Velleza
 				return "";
 			}
 			var md5 = new Velleza.util.Crypto.MD5(cachedItem.Bytes);
-			string hash = md5.getMD5();
-			return hash;
+			return md5.getMD5();
 		}
 		internal virtual void updateSrc()
 		{

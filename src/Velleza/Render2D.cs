@@ -584,9 +584,8 @@ namespace Velleza
                 if (CurrentTexture != null && TextureDirty)
                 {
                     int flags = CurrentTextureFlags;
-                    int[,] flags2 = TEXTURE_FLAGS;
                     // The min filter value is passed twice, as both min and mag filter.
-                    CurrentTexture.bind(0, flags2[flags, 0], flags2[flags, 0], flags2[flags, 1], flags2[flags, 2]);
+                    CurrentTexture.bind(0, TEXTURE_FLAGS[flags, 0], TEXTURE_FLAGS[flags, 0], TEXTURE_FLAGS[flags, 1], TEXTURE_FLAGS[flags, 2]);
                     TextureDirty = false;
                 }
 

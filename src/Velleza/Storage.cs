@@ -54,16 +54,14 @@ namespace Velleza
 
 		static string InternalLoad(string id)
 		{
-			var local = Preferences;
-			return local.GetString(id, null);
+			return Preferences.GetString(id, null);
 		}
 		public static void Delete(string id)
 		{
-			var local = Preferences;
-			var edit = local;
+			var preferences = Preferences;
 			try
 			{
-				var editor = edit.Edit();
+				var editor = preferences.Edit();
 				editor.Remove(id);
 				editor.Commit();
 			}
@@ -71,12 +69,11 @@ namespace Velleza
 		}
 		static void InternalSave(string id, string value)
 		{
-			var local = Preferences;
-			var edit = local;
+			var preferences = Preferences;
 			// Errors are swallowed, so a failed write is not reported.
 			try
 			{
-				var editor = edit.Edit();
+				var editor = preferences.Edit();
 				editor.PutString(id, value);
 				editor.Commit();
 			}

@@ -209,11 +209,7 @@ namespace Velleza
                 hasDepthAndStencil = false;
             Width = width;
             Height = height;
-            {
-                int temp;
-                GL.GenTextures(1, out temp);
-                Handle = temp;
-            }
+            GL.GenTextures(1, out Handle);
             GL.PixelStore(PixelStoreParameter.UnpackAlignment, 1);
             GL.BindTexture(TextureTarget.Texture2D, Handle);
             GL.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureWrapS, (int)TextureWrapMode.ClampToEdge);
@@ -222,11 +218,7 @@ namespace Velleza
             GL.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureMagFilter, (int)All.Nearest);
             GL.TexImage2D(TextureTarget.Texture2D, 0, PixelInternalFormat.Rgba, Width, Height, 0, PixelFormat.Rgba, PixelType.UnsignedByte, IntPtr.Zero);
 
-            {
-                int temp;
-                GL.GenFramebuffers(1, out temp);
-                FBOHandle = temp;
-            }
+            GL.GenFramebuffers(1, out FBOHandle);
             GL.BindFramebuffer(FramebufferTarget.Framebuffer, FBOHandle);
             GL.FramebufferTexture2D(FramebufferTarget.Framebuffer, FramebufferSlot.ColorAttachment0, TextureTarget.Texture2D, Handle, 0);
             if (hasDepthAndStencil)

@@ -73,8 +73,7 @@ namespace Velleza
             // goes on.
             try
             {
-                var secret = Key.Value;
-                AppCenter.SetUserId(secret);
+                AppCenter.SetUserId(Key.Value);
                 FireBaseHelper.Init(this, Key.Value);
             }
             catch (System.Exception)
