@@ -21,13 +21,13 @@ namespace Velleza
         /// 16384 vertices = 4096 quads * 4; indices are stored as short, so vertex numbers must
         /// stay within the signed 16-bit range (max 32767).
         /// </summary>
-        public const int VERTEX_PER_BATCH = 16384 /* 0x4000 */;
-        public const int QUAD_PER_BATCH = 4096 /* 0x1000 */;
+        public const int VERTEX_PER_BATCH = 16384;
+        public const int QUAD_PER_BATCH = 4096;
         /// <summary>
         /// 24576 = 4096 quads * 6 indices (two triangles per quad).
         /// </summary>
-        private const int INDEX_PER_BATCH = 24576 /* 0x6000 */;
-        private const int MAX_TRIANGLES = 3072 /* 0xC00 */;
+        private const int INDEX_PER_BATCH = 24576;
+        private const int MAX_TRIANGLES = 3072;
 
         internal static int IndexCount;
 
@@ -43,7 +43,7 @@ namespace Velleza
 
         private static Vec3 ClearColor = new Vec3();
 
-        public static readonly Pixmap FillPixmap = new Pixmap(64 /* 0x40 */, 64 /* 0x40 */);
+        public static readonly Pixmap FillPixmap = new Pixmap(64, 64);
 
         /// <summary>
         /// Indexed by the 0..7 flags passed to beginQuad: bit 0 picks Nearest over Linear, bit 1
