@@ -337,7 +337,7 @@ namespace Velleza
 			else if (_caretLocation < 0)
 				_caretLocation = 0;
 
-			_caretX = Font.measureText(Text, 0, _caretLocation, Kerning, false) + 2;
+			_caretX = Font.measureText(Text, 0, _caretLocation, Kerning, false) + _caretMarginX;
 		}
 
         public void DoneButton()
