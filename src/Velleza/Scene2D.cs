@@ -162,9 +162,9 @@ namespace Velleza
             }
             else
             {
-                for (Sprite2D i = sprite.FirstChild; i != null; i = i.Next)
+                for (Sprite2D child = sprite.FirstChild; child != null; child = child.Next)
                 {
-                    max = Mathf.Max(SetAnimation(i, name, queue), max);
+                    max = Mathf.Max(SetAnimation(child, name, queue), max);
                 }
             }
             return max;

@@ -220,9 +220,9 @@ namespace Velleza
 			_reward = 0;
 		}
 
-		public void OnUserEarnedReward(Android.Gms.Ads.Rewarded.IRewardItem p)
+		public void OnUserEarnedReward(Android.Gms.Ads.Rewarded.IRewardItem reward)
 		{
-			_reward = p.Amount;
+			_reward = reward.Amount;
 		}
 		#endregion
 
