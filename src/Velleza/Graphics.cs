@@ -396,7 +396,7 @@ namespace Velleza
 				// beyond what gets used.
 				EnsureCapacity( count << 2, count * 6 );
 
-				// The vertex pointer assumes this mesh's layout matches SpriteVertex, 6 floats per
+				// The vertex pointer assumes this mesh's layout matches SpriteVertex, 7 floats per
 				// vertex as in DefaultMeshFormat.
 				SpriteVertex* vptr = ( SpriteVertex* ) VertexBuffer + VertexCount;
 				ushort* iptr = ( ushort* ) IndexBuffer + IndexCount;
